@@ -1,0 +1,13 @@
+using Octopus.Core.Model.Configuration;
+using Octopus.Migrator.Core.ImportProcess;
+using Octopus.Shared.Configuration;
+
+namespace Octopus.Migrator.Core.DocumentImporters
+{
+    /// <summary>
+    /// Defines no members.
+    /// </summary>
+    public class ActivityLogStorageConfigurationImporter
+    {
+    }
+}
