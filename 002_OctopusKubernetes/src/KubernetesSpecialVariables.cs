@@ -169,6 +169,16 @@ namespace Octopus.Kubernetes
                 {
                     return $"Octopus.Action.KubernetesContainers.SecretData[{key}].FileName";
                 }
+
+                // The names the containers step reads these keys by.
+                public const string Containers = DeploymentContainers;
+                public const string CustomResourceYaml = CustomResources;
+                public const string CustomResourceYamlFileName = CustomResourcesFileName;
+                public const string KubernetesConfigMapEnabled = ConfigMapEnabled;
+                public const string KubernetesSecretEnabled = SecretEnabled;
+                public const string NodeAffinity = NodeAffinitySettings;
+                public const string PodAffinity = PodAffinitySettings;
+                public const string PodAntiAffinity = PodAntiAffinitySettings;
             }
             
             public static class Helm

@@ -14,7 +14,7 @@ namespace Octopus.Kubernetes
     /// Validates a deployment action's resource definitions and reports each problem as a readable
     /// message.
     /// </summary>
-    internal class KubernetesValidation : IDeploymentActionValidator
+    internal partial class KubernetesValidation : IDeploymentActionValidator
     {
         /// <summary>
         /// Runs every resource group in a fixed order, so messages come out grouped by resource:

@@ -16,7 +16,7 @@ namespace Octopus.Kubernetes
     /// Each failing rule records one error for the whole set of deployments, not one per object.
     /// Checking stops at the first deployment that fails that rule.
     /// </summary>
-    internal class KubernetesValidation : IDeploymentActionValidator
+    internal partial class KubernetesValidation : IDeploymentActionValidator
     {
         public bool Validate(IDeploymentPreparation context, IDeploymentValidationResult actionValidation)
         {

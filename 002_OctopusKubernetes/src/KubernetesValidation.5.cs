@@ -118,6 +118,15 @@ namespace Octopus.Kubernetes
             return term.LabelSelector?.MatchExpressions?.All(p => p.KeyValid) ?? true;
         }
 
+        /// <summary>
+        /// A term passes when every match expression has a valid key, values and operator; a term
+        /// with no selector or expressions passes.
+        /// </summary>
+        static bool PodAntiAffinityRequiredTermMatchExpressionsValid(PodAffinityTerm term)
+        {
+            return term.LabelSelector?.MatchExpressions?.All(p => p.KeyValid && p.ValuesValid && p.OperatorValid) ?? true;
+        }
+
         static bool PodAntiAffinityRequiredMatchExpressionsValid(Deployment deployment)
         {
             // A missing anti-affinity section or an empty required list counts as valid, the same

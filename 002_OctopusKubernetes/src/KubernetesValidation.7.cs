@@ -11,7 +11,7 @@ namespace Octopus.Kubernetes
     /// Validates manifest files by registering rule sets for deployments, pods, ingresses and
     /// network policies, then decoding the content against them.
     /// </summary>
-    class KubernetesValidation : IDeploymentActionValidator
+    partial class KubernetesValidation : IDeploymentActionValidator
     {
         public IEnumerable<ValidationError> Validate(ManifestFileContent content)
         {

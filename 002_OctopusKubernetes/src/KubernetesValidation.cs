@@ -5,12 +5,9 @@ using FluentValidation;
 using Octopus.Extensibility.Actions;
 using Octopus.Extensibility.Actions.ActionHandlers.Validation;
 using Octopus.Kubernetes.Resources;
-using Octopus.Kubernetes.Resources.ConfigMap;
+using Octopus.Kubernetes.Resources.Configmap;
 using Octopus.Kubernetes.Resources.Deployment;
-using Octopus.Kubernetes.Resources.Deployment.Affinity;
-using Octopus.Kubernetes.Resources.Deployment.Container;
 using Octopus.Kubernetes.Resources.Ingress;
-using Octopus.Kubernetes.Resources.Secret;
 using Octopus.Kubernetes.Resources.Service;
 
 namespace Octopus.Kubernetes
@@ -80,7 +77,7 @@ namespace Octopus.Kubernetes
             // The error is reported against the DeploymentLabels field, because that is where the
             // user enters these labels.
             validator.RuleFor(a => BuildDeployment(a.Properties))
-                .Must(a => a.Spec?.Template?.Labels == null || a.Spec.Template.Labels.All(l => !l.Key.StartsWith("Octopus.")))
+                .Must(a => a.Spec?.Template?.Metadata?.Labels == null || a.Spec.Template.Metadata.Labels.All(l => !l.Key.StartsWith("Octopus.")))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.DeploymentLabels")
                 .WithMessage("The label keys must not start with \"Octopus.\"")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -98,7 +95,7 @@ namespace Octopus.Kubernetes
             // is true. A null collection also passes through the explicit null test.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.LabelsValid))
+                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.Preference?.MatchExpressions?.All(p => p.KeyValid) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The preferred node affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -108,7 +105,7 @@ namespace Octopus.Kubernetes
             // ValuesValid.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.ValuesValid))
+                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.Preference?.MatchExpressions?.All(p => p.ValuesValid) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The preferred node affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -118,16 +115,16 @@ namespace Octopus.Kubernetes
             // with what each OperatorValid accepts if either set changes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.OperatorValid))
+                             a.Spec.Template.Spec.Affinity.NodeAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.Preference?.MatchExpressions?.All(p => p.OperatorValid) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The preferred node affinity operator must be set to In, NotIn, Exists, DoesNotExist, Gt or Lt.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
-            // The required node affinity is a single object rather than a collection, so its flags
-            // are read directly instead of through All. A null required section passes.
+            // The required node affinity is a single selector, so each of its terms is checked
+            // rather than a list of weighted terms. A null required section passes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.LabelsValid)
+                             (a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.NodeSelectorTerms?.All(t => t.MatchExpressions?.All(p => p.KeyValid) ?? true) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The required node affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -136,7 +133,7 @@ namespace Octopus.Kubernetes
             // pattern as the preferred terms.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.ValuesValid)
+                             (a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.NodeSelectorTerms?.All(t => t.MatchExpressions?.All(p => p.ValuesValid) ?? true) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The required node affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -145,7 +142,7 @@ namespace Octopus.Kubernetes
             // rules report against the single NodeAffinity field, so the user sees them together.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.OperatorValid)
+                             (a.Spec.Template.Spec.Affinity.NodeAffinity.RequiredDuringSchedulingIgnoredDuringExecution.NodeSelectorTerms?.All(t => t.MatchExpressions?.All(p => p.OperatorValid) ?? true) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.NodeAffinity")
                 .WithMessage("The required node affinity operator must be set to In, NotIn, Exists, DoesNotExist, Gt or Lt.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -164,7 +161,7 @@ namespace Octopus.Kubernetes
             // preferred terms.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.LabelsValid))
+                           a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.PodAffinityTerm?.LabelSelector?.MatchExpressions?.All(p => p.KeyValid) ?? true))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The preferred pod affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -172,7 +169,7 @@ namespace Octopus.Kubernetes
             // Value presence for each preferred pod affinity term. All over an empty list passes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.ValuesValid))
+                           a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(PodAffinityPreferredTermValuesValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The preferred pod affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -181,16 +178,16 @@ namespace Octopus.Kubernetes
             // set-based operators.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                    a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.OperatorValid))
+                    a.Spec.Template.Spec.Affinity.PodAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(PodAffinityPreferredTermOperatorsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The preferred pod affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
-            // The required pod affinity section is a single object like its node counterpart, so
-            // no All is needed.
+            // The required pod affinity terms are checked one by one through the term helpers,
+            // unlike the single required node selector.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.LabelsValid)
+                             a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAffinityRequiredTermKeysValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The required pod affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -198,7 +195,7 @@ namespace Octopus.Kubernetes
             // Value presence for the required pod affinity section. A null section passes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.ValuesValid)
+                             a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAffinityRequiredTermValuesValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The preferred pod affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -206,7 +203,7 @@ namespace Octopus.Kubernetes
             // Operator check for the required pod affinity section.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                    a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.OperatorValid)
+                    a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAffinityRequiredTermOperatorsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
                 .WithMessage("The preferred pod affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -223,7 +220,7 @@ namespace Octopus.Kubernetes
             // PodAntiAffinity field.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.LabelsValid))
+                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(PodAntiAffinityPreferredTermKeysValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The preferred pod anti-affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -231,7 +228,7 @@ namespace Octopus.Kubernetes
             // Value presence for each preferred anti-affinity term.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.ValuesValid))
+                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(PodAntiAffinityPreferredTermValuesValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The preferred pod anti-affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -239,7 +236,7 @@ namespace Octopus.Kubernetes
             // Operator check for each preferred anti-affinity term.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.PreferredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(affinity => affinity.OperatorValid))
+                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.PreferredDuringSchedulingIgnoredDuringExecution.All(PodAntiAffinityPreferredTermOperatorsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The preferred pod anti-affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -247,7 +244,7 @@ namespace Octopus.Kubernetes
             // Label check for the single required anti-affinity section.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                             a.Spec.Template.Spec.Affinity.PodAntiAffinity.RequiredDuringSchedulingIgnoredDuringExecution.LabelsValid)
+                             a.Spec.Template.Spec.Affinity.PodAntiAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAntiAffinityRequiredTermKeysValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The required pod anti-affinity labels must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -255,7 +252,7 @@ namespace Octopus.Kubernetes
             // Value presence for the required anti-affinity section.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.RequiredDuringSchedulingIgnoredDuringExecution.ValuesValid)
+                           ValidatePodAntiAffinityValues(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The preferred pod anti-affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -263,7 +260,7 @@ namespace Octopus.Kubernetes
             // Operator check for the required anti-affinity section.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
-                           a.Spec.Template.Spec.Affinity.PodAntiAffinity.RequiredDuringSchedulingIgnoredDuringExecution.OperatorValid)
+                           ValidatePodAntiAffinityOperators(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
                 .WithMessage("The preferred pod anti-affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -271,7 +268,7 @@ namespace Octopus.Kubernetes
             // container checks
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Volumes == null ||
-                           a.Spec.Template.Spec.Volumes.All(v => v.Name.IsValidDnsName()))
+                           ValidateNames(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container volume names must consist of lower case alphanumeric characters or '-', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -281,16 +278,16 @@ namespace Octopus.Kubernetes
             // configured at all. The rule is reported on the Containers field because volumes are
             // edited there.
             validator.RuleFor(a => new DeploymentConfigMapPair(BuildDeployment(a.Properties), BuildConfigMap(a.Properties)))
-                .Must(a => a.ConfigMapsRequired())
+                .Must(a => ValidateConfigMaps(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("The config map feature must not be left blank or disabled because a volume has been configured to reference it.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
             // Second config map check. Every item a volume selects must exist among the keys of
-            // the configured config map. Both checks live in DeploymentConfigMapPair, so a change
-            // to how volumes reference config maps must be made there, not here.
+            // the configured config map. Both checks live in ValidateConfigMaps and ValidateKeys,
+            // so a change to how volumes reference config maps must be made there, not here.
             validator.RuleFor(a => new DeploymentConfigMapPair(BuildDeployment(a.Properties), BuildConfigMap(a.Properties)))
-                .Must(a => a.ConfigMapItemsPresent())
+                .Must(a => ValidateKeys(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("A volume has been defined with items that are not defined in the associated config map.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -298,14 +295,14 @@ namespace Octopus.Kubernetes
             // Same pairing for secrets. A volume that references the secret fails when the secret
             // feature is blank or disabled.
             validator.RuleFor(a => new DeploymentSecretPair(BuildDeployment(a.Properties), BuildSecret(a.Properties)))
-                .Must(a => a.SecretsRequired())
+                .Must(a => ValidateSecrets(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("The secret feature must not be left blank or disabled because a volume has been configured to reference it.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
             // Each item a secret volume selects must be defined in the configured secret.
             validator.RuleFor(a => new DeploymentSecretPair(BuildDeployment(a.Properties), BuildSecret(a.Properties)))
-                .Must(a => a.SecretItemsPresent())
+                .Must(a => ValidateKeys(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("A volume has been defined with items that are not defined in the associated secret.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -316,7 +313,7 @@ namespace Octopus.Kubernetes
             // one handler.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.HandlerValid))
+                           ValidateProbeHasHandler(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness probes must include either command, Http or socket check.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -325,7 +322,7 @@ namespace Octopus.Kubernetes
             // that uses another handler skips this rule.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.Http == null || c.LivenessProbe.Http.PortValid))
+                           ValidateProbeHttpGetPortIsStringOrNonZero(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness Http probes must contain a port between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -333,15 +330,15 @@ namespace Octopus.Kubernetes
             // The scheme is limited to HTTP or HTTPS for the HTTP handler.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.Http == null || c.LivenessProbe.Http.SchemeValid))
+                           ValidateProbeHttpGetSchemeIsValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness Http probes must define a scheme that is either HTTP or HTTPS.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
-            // IsNullOrWhiteSpace rejects a path of only spaces as well as an empty or null path.
+            // A path of only spaces reads as null, so it is rejected like an empty or null path.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.Http == null || !string.IsNullOrWhiteSpace(c.LivenessProbe.Http.Path)))
+                           ValidateProbeHttpGetPathIsNonZeroLength(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness Http probes must contain a path.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -349,7 +346,7 @@ namespace Octopus.Kubernetes
             // Socket handler port check, using the same 1 to 65535 range as the HTTP handler.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.Socket == null || c.LivenessProbe.Socket.PortValid))
+                           ValidateProbeTcpSocketPortIsStringOrNonZero(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness socket probes must contain a port between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -374,7 +371,7 @@ namespace Octopus.Kubernetes
             // Initial delay check for the liveness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.InitialDelayValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.InitialDelaySecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness probe initial delay values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -382,7 +379,7 @@ namespace Octopus.Kubernetes
             // Period check for the liveness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.PeriodValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.PeriodSecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness probe period values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -390,7 +387,7 @@ namespace Octopus.Kubernetes
             // Timeout check for the liveness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.TimeoutValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.LivenessProbe == null || c.LivenessProbe.TimeoutSecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container liveness probe timeout values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -415,7 +412,7 @@ namespace Octopus.Kubernetes
             // Initial delay check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.InitialDelayValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.InitialDelaySecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness probe initial delay values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -423,7 +420,7 @@ namespace Octopus.Kubernetes
             // Period check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.PeriodValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.PeriodSecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness probe period values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -431,7 +428,7 @@ namespace Octopus.Kubernetes
             // Timeout check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.TimeoutValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.TimeoutSecondsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness probe timeout values must be numbers.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -440,7 +437,7 @@ namespace Octopus.Kubernetes
             // the order of the calls does not change the result.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.HandlerValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.Exec != null || c.ReadinessProbe.HttpGet != null || c.ReadinessProbe.TcpSocket != null))
                 .WithMessage("All container readiness probes must include either command, Http or socket check.")
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -448,7 +445,7 @@ namespace Octopus.Kubernetes
             // HTTP handler port check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.Http == null || c.ReadinessProbe.Http.PortValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.HttpGet == null || c.ReadinessProbe.HttpGet.PortValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness Http probes must contain a port between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -456,7 +453,7 @@ namespace Octopus.Kubernetes
             // HTTP handler scheme check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.Http == null || c.ReadinessProbe.Http.SchemeValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.HttpGet == null || c.ReadinessProbe.HttpGet.SchemeValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness Http probes must define a scheme that is either HTTP or HTTPS.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -464,7 +461,7 @@ namespace Octopus.Kubernetes
             // HTTP handler path check for the readiness probe. Whitespace-only paths fail.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.Http == null || !string.IsNullOrWhiteSpace(c.ReadinessProbe.Http.Path)))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.HttpGet == null || !string.IsNullOrWhiteSpace(c.ReadinessProbe.HttpGet.Path)))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness Http probes must contain a path.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -472,7 +469,7 @@ namespace Octopus.Kubernetes
             // Socket handler port check for the readiness probe.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.Socket == null || c.ReadinessProbe.Socket.PortValid))
+                           a.Spec.Template.Spec.Containers.All(c => c.ReadinessProbe == null || c.ReadinessProbe.TcpSocket == null || c.ReadinessProbe.TcpSocket.PortValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container readiness socket probes must contain a port between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -487,11 +484,11 @@ namespace Octopus.Kubernetes
                 .WithMessage(deployment => "The deployment must define one or more containers (in addition to any init containers).")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
-            // IsValidDnsName is applied to every container, and the message states that containers
+            // NameValid is applied to every container, and the message states that containers
             // must have names. That requirement is what this rule reports on.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Name.IsValidDnsName()))
+                           a.Spec.Template.Spec.Containers.All(c => c.NameValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("The deployment containers must all have names, and must consist of lower case alphanumeric characters or '-', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -500,7 +497,7 @@ namespace Octopus.Kubernetes
             // passes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Ports == null || c.Ports.All(p => p.PortValid)))
+                           a.Spec.Template.Spec.Containers.All(c => c.Ports == null || c.Ports.All(p => p.ContainerPortValueValid)))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("The deployment container ports must be numbers between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -535,17 +532,17 @@ namespace Octopus.Kubernetes
             // "0.1" has no suffix. A missing Resources object or missing limit passes.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.LimitsCpu == null || c.Resources.LimitsCpu.IsValidCpuValue()))
+                           ValidateDeploymentResourceLimitsCpu(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container CPU resource limits must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$' e.g. 200m, 0.1.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
-            // Memory and ephemeral storage share one validator,
-            // IsValidMemoryOrEphemeralStorageValue. "123Mi" is 123 with suffix Mi, and "1G" is 1
+            // Memory and ephemeral storage share one pattern,
+            // ResourceValidation.QuantityRegex. "123Mi" is 123 with suffix Mi, and "1G" is 1
             // with suffix G.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.LimitsMemory == null || c.Resources.LimitsMemory.IsValidMemoryOrEphemeralStorageValue()))
+                           ValidateDeploymentResourceLimitsMemory(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container memory resource limits must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$', e.g. 129M, 123Mi, 1G, 1Gi.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -553,7 +550,7 @@ namespace Octopus.Kubernetes
             // Ephemeral storage limit, using the same validator as memory.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.LimitsEphemeralStorage == null || c.Resources.LimitsEphemeralStorage.IsValidMemoryOrEphemeralStorageValue()))
+                           ValidateDeploymentResourceLimitsEphemeralStorage(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container ephemeral storage resource limits must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$', e.g. 129M, 123Mi, 1G, 1Gi.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -561,7 +558,7 @@ namespace Octopus.Kubernetes
             // The requests mirror the three limit rules for CPU, memory and ephemeral storage.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.RequestsCpu == null || c.Resources.RequestsCpu.IsValidCpuValue()))
+                           ValidateDeploymentResourceRequestsCpu(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container CPU resource requests must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$' e.g. 200m, 0.1.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -569,7 +566,7 @@ namespace Octopus.Kubernetes
             // Memory request check.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.RequestsMemory == null || c.Resources.RequestsMemory.IsValidMemoryOrEphemeralStorageValue()))
+                           ValidateDeploymentResourceRequestsMemory(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container memory resource requests must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$', e.g. 129M, 123Mi, 1G, 1Gi.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -577,7 +574,7 @@ namespace Octopus.Kubernetes
             // Ephemeral storage request check.
             validator.RuleFor(a => BuildDeployment(a.Properties))
                 .Must(a => a.Spec?.Template?.Spec?.Containers == null ||
-                           a.Spec.Template.Spec.Containers.All(c => c.Resources?.RequestsEphemeralStorage == null || c.Resources.RequestsEphemeralStorage.IsValidMemoryOrEphemeralStorageValue()))
+                           ValidateDeploymentResourceRequestsEphemeralStorage(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.Containers")
                 .WithMessage("All container ephemeral storage resource requests must match the regular expression '^([+-]?[0-9.]+)([eEinumkKMGTP]*[-+]?[0-9]*)$', e.g. 129M, 123Mi, 1G, 1Gi.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
@@ -717,7 +714,7 @@ namespace Octopus.Kubernetes
             // service feature is on and a service was built. A service must expose at least one
             // port, and a null port list is what fails here.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => a.Ports != null)
+                .Must(a => ServiceHasPorts(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("There must be at least one service port exposed.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -726,7 +723,7 @@ namespace Octopus.Kubernetes
             // Per-port rules pass on a null list, because the rule above already reports the
             // missing ports. This avoids reporting two errors for one problem.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => a.Ports == null || a.Ports.All(p => p.PortValid))
+                .Must(a => ValidateServicePorts(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("The service ports must all be numbers between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -734,7 +731,7 @@ namespace Octopus.Kubernetes
             
             // Port names must satisfy NameValid. The message gives DNS-label style characters.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => a.Ports == null || a.Ports.All(p => p.NameValid))
+                .Must(a => ValidateServicePortNames(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("The service ports must have names that consist of lower case alphanumeric characters or '-', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -742,7 +739,7 @@ namespace Octopus.Kubernetes
             
             // Node ports are checked with the same range as service ports.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => a.Ports == null || a.Ports.All(p => p.NodePortValid))
+                .Must(a => ValidateServiceNodePorts(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("The service node ports must all be numbers between 1 and 65535.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -751,7 +748,7 @@ namespace Octopus.Kubernetes
             // The target port accepts either a number in range or a port name, so "http" and
             // "8080" can both pass TargetPortValid.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => a.Ports == null || a.Ports.All(p => p.TargetPortValid))
+                .Must(a => new g().AllServicePortsHaveValidTargetPort(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("The service target ports must all be numbers between 1 and 65535, or a port name.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -807,7 +804,7 @@ namespace Octopus.Kubernetes
             
             // A rule path may be null, empty or start with "/". "api" fails and "/api" passes.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => a?.Spec?.Rules == null || a.Spec.Rules.All(r => string.IsNullOrEmpty(r.Path) || r.Path.StartsWith("/")))
+                .Must(a => new g().AllIngressPathsValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress paths must be empty, or start with a '/'.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesIngress")
@@ -815,7 +812,7 @@ namespace Octopus.Kubernetes
             
             // The service port of each rule accepts a number in range or a port name.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => a?.Spec?.Rules == null || a.Spec.Rules.All(r => r.ServicePortValid))
+                .Must(a => new g().AllIngressServicePortsValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress service ports must all be an integer between 1 and 65535, or a port name.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesIngress")
@@ -824,7 +821,7 @@ namespace Octopus.Kubernetes
             // The rule service names are checked only for the standalone ingress step. Container
             // steps do not run this check.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => a?.Spec?.Rules == null || a.Spec.Rules.All(r => r.ServiceNameValid))
+                .Must(a => new g().AllIngressServiceNamesValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress service name must consist of lower case alphanumeric characters, '-' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployIngress");

@@ -628,21 +628,21 @@ namespace Octopus.Kubernetes.TypeConverters
 				{
 					// Only lowercase true and false are taken as bool, so "True" or "yes" stay
 					// strings.
-					if (scalar.Style == ScalarStyle.Plain && string.IsNullOrWhiteSpace(nodeEvent.Tag) && Regex.IsMatch(scalar.Value, "^(true|false)$", RegexOptions.IgnorePatternWhitespace))
+					if (scalar.Style == ScalarStyle.Plain && nodeEvent.Tag.IsEmpty && Regex.IsMatch(scalar.Value, "^(true|false)$", RegexOptions.IgnorePatternWhitespace))
 					{
 						currentType = typeof(bool);
 						return true;
 					}
 					// Integers take no leading zeros, so "007" is not an int; it also fails the
 					// float pattern below and stays a string.
-					if (scalar.Style == ScalarStyle.Plain && string.IsNullOrWhiteSpace(nodeEvent.Tag) && Regex.IsMatch(scalar.Value, "^-? ( 0 | [1-9] [0-9]* )$", RegexOptions.IgnorePatternWhitespace))
+					if (scalar.Style == ScalarStyle.Plain && nodeEvent.Tag.IsEmpty && Regex.IsMatch(scalar.Value, "^-? ( 0 | [1-9] [0-9]* )$", RegexOptions.IgnorePatternWhitespace))
 					{
 						currentType = typeof(int);
 						return true;
 					}
 					// Tried after the int pattern, so "42" becomes int and only values such as
 					// "1.5" or "2e3" become float.
-					if (scalar.Style == ScalarStyle.Plain && string.IsNullOrWhiteSpace(nodeEvent.Tag) && Regex.IsMatch(scalar.Value, "^-? ( 0 | [1-9] [0-9]* ) ( \\. [0-9]* )? ( [eE] [-+]? [0-9]+ )?$", RegexOptions.IgnorePatternWhitespace))
+					if (scalar.Style == ScalarStyle.Plain && nodeEvent.Tag.IsEmpty && Regex.IsMatch(scalar.Value, "^-? ( 0 | [1-9] [0-9]* ) ( \\. [0-9]* )? ( [eE] [-+]? [0-9]+ )?$", RegexOptions.IgnorePatternWhitespace))
 					{
 						currentType = typeof(float);
 						return true;
@@ -691,6 +691,13 @@ namespace Octopus.Kubernetes.TypeConverters
 
 		public void WriteYaml(IEmitter emitter, object value, Type type)
 		{
+			// A serializer that keeps nulls hands a missing dictionary here; it is written as an
+			// empty value, the way the serializer writes its other nulls.
+			if (value == null)
+			{
+				emitter.Emit(new Scalar(null, "tag:yaml.org,2002:null", "", ScalarStyle.Plain, true, false));
+				return;
+			}
 			emitter.Emit(new MappingStart(null, null, false, MappingStyle.Block));
 			((StringDictionary)value).ForEach(delegate(KeyValuePair<string, string> pair)
 			{

@@ -8,8 +8,6 @@ using Octopus.Extensibility.Actions.ActionHandlers;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Extensions.SafeParameterParsing;
 using Octopus.Kubernetes.Resources;
-using Octopus.Kubernetes.Resources.Job;
-using Octopus.Kubernetes.Resources.Pod;
 using Octopus.Kubernetes.TypeConverters;
 using Octopus.Extensibility.Actions.Calamari;
 using Octopus.CoreUtilities.Extensions;
@@ -70,7 +68,7 @@ namespace Octopus.Kubernetes.ActionHandler
             }
         }
 
-        protected ISerializer GenerateSerializer(bool quoteAllString = false)
+        protected ISerializer GenerateSerializer(bool quoteAllString = false, bool omitNullsAndEmptyCollections = true)
         {
             var builder = new SerializerBuilder()
                 .WithNamingConvention(new YamlDotNet.Serialization.NamingConventions.CamelCaseNamingConvention())
@@ -80,6 +78,11 @@ namespace Octopus.Kubernetes.ActionHandler
             if (quoteAllString)
             {
                 builder = builder.WithTypeConverter(new QuoteAllStringsTypeConverter());
+            }
+
+            if (omitNullsAndEmptyCollections)
+            {
+                builder = builder.ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull | DefaultValuesHandling.OmitEmptyCollections);
             }
 
             return builder.Build();

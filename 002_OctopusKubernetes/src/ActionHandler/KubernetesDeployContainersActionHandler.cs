@@ -14,6 +14,7 @@ using Octopus.Kubernetes.Resources.Ingress;
 using Octopus.Kubernetes.Resources.Service;
 using Octopus.Server.Extensibility.HostServices.Infrastructure;
 using Octopus.CoreUtilities.Extensions;
+using KubernetesVariables = Octopus.Kubernetes.KubernetesSpecialVariables.Action.Kubernetes;
 
 namespace Octopus.Kubernetes.ActionHandler
 {
@@ -48,7 +49,7 @@ namespace Octopus.Kubernetes.ActionHandler
             // which case the container population step is skipped and no deployment file is
             // written.
             var deployment = Resources.Deployment.Deployment.BuildDeployment(
-                name: GetDeploymentName(context),
+                deploymentName: GetDeploymentName(context),
                 replicas: context.Variables.Get(KubernetesVariables.Replicas, "1"),
                 paused: context.Variables.Get(KubernetesVariables.DeploymentPaused),
                 progressDeadlineSeconds: context.Variables.Get(KubernetesVariables.ProgressDeadlineSeconds),
@@ -58,41 +59,42 @@ namespace Octopus.Kubernetes.ActionHandler
                 maxUnavailable: context.Variables.Get(KubernetesVariables.MaxUnavailable),
                 containers: context.Variables.Get(KubernetesVariables.Containers),
                 volumes: context.Variables.Get(KubernetesVariables.CombinedVolumes),
-                podSecurityFsGroup: context.Variables.Get(KubernetesVariables.PodSecurityFsGroup),
-                podSecurityRunAsGroup: context.Variables.Get(KubernetesVariables.PodSecurityRunAsGroup),
-                podSecurityRunAsUser: context.Variables.Get(KubernetesVariables.PodSecurityRunAsUser),
-                podSecurityRunAsNonRoot: context.Variables.Get(KubernetesVariables.PodSecurityRunAsNonRoot),
-                podSecuritySeLinuxLevel: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxLevel),
-                podSecuritySeLinuxRole: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxRole),
-                podSecuritySeLinuxType: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxType),
-                podSecuritySeLinuxUser: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxUser),
-                podSecuritySupplementalGroups: context.Variables.Get(KubernetesVariables.PodSecuritySupplementalGroups),
-                podSecuritySysctls: context.Variables.Get(KubernetesVariables.PodSecuritySysctls),
-                deploymentAnnotations: context.Variables.Get(KubernetesVariables.DeploymentAnnotations),
+                fsGroup: context.Variables.Get(KubernetesVariables.PodSecurityFsGroup),
+                runAsGroup: context.Variables.Get(KubernetesVariables.PodSecurityRunAsGroup),
+                runAsUser: context.Variables.Get(KubernetesVariables.PodSecurityRunAsUser),
+                runAsNonRoot: context.Variables.Get(KubernetesVariables.PodSecurityRunAsNonRoot),
+                seLinuxLevel: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxLevel),
+                seLinuxRole: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxRole),
+                seLinuxType: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxType),
+                seLinuxUser: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxUser),
+                supplementalGroups: context.Variables.Get(KubernetesVariables.PodSecuritySupplementalGroups),
+                sysctls: context.Variables.Get(KubernetesVariables.PodSecuritySysctls),
+                ingressAnnotations: context.Variables.Get(KubernetesVariables.DeploymentAnnotations),
                 podAnnotations: context.Variables.Get(KubernetesVariables.PodAnnotations),
                 podAffinity: context.Variables.Get(KubernetesVariables.PodAffinity),
                 podAntiAffinity: context.Variables.Get(KubernetesVariables.PodAntiAffinity),
                 nodeAffinity: context.Variables.Get(KubernetesVariables.NodeAffinity),
-                deploymentLabels: GetLabels(context),
-                selector: GetSelectorLabels(context)
+                labels: GetLabels(context),
+                matchLabels: GetSelectorLabels(context)
             )?.PopulateContainersFromPackages(context.Variables);
 
             var service = FeatureEnabled(context, KnownVariables.Features.KubernetesService) ? Resources.Service.Service.BuildService(
-                name: context.Variables.Get(KubernetesVariables.ServiceName),
+                serviceName: context.Variables.Get(KubernetesVariables.ServiceName),
                 serviceAnnotations: context.Variables.Get(KubernetesVariables.LoadBalancerAnnotations),
                 ports: context.Variables.Get(KubernetesVariables.ServicePorts),
-                serviceType: context.Variables.Get(KubernetesVariables.ServiceType),
+                type: context.Variables.Get(KubernetesVariables.ServiceType),
                 clusterIp: context.Variables.Get(KubernetesVariables.ServiceClusterIp),
                 loadBalancerIp: context.Variables.Get(KubernetesVariables.ServiceLoadBalancerIp),
-                deploymentLabels: GetLabels(context),
+                labels: GetLabels(context),
                 selector: GetSelectorLabels(context)) : default;
 
             var ingressEnabled = FeatureEnabled(context, KnownVariables.Features.KubernetesIngress);
             var ingress = ingressEnabled ? Resources.Ingress.Ingress.BuildIngress(
-                name: context.Variables.Get(KubernetesVariables.IngressName),
-                rules: context.Variables.Get(KubernetesVariables.IngressRules),
-                tlsCertificates: context.Variables.Get(KubernetesVariables.IngressTlsCertificates),
-                deploymentLabels: GetLabels(context),
+                ingressName: context.Variables.Get(KubernetesVariables.IngressName),
+                ingressRules: context.Variables.Get(KubernetesVariables.IngressRules),
+                ingressTls: context.Variables.Get(KubernetesVariables.IngressTlsCertificates),
+                defaultPort: null, defaultServiceName: null,
+                labels: GetLabels(context),
                 ingressAnnotations: context.Variables.Get(KubernetesVariables.IngressAnnotations))?.SetAllRulesToServiceName(context.Variables.Get(KubernetesVariables.ServiceName)) : default;
 
             // TLS certificate secrets exist only when the ingress feature is on. Otherwise this is
@@ -101,8 +103,8 @@ namespace Octopus.Kubernetes.ActionHandler
             var configMapData = context.Variables.GetRaw(KubernetesVariables.ConfigMapValues).DeserializeJsonDictionary(context.Variables);
             var feedSecrets = BuildFeedSecrets(context, deployment);
             var secret = FeatureEnabled(context, KnownVariables.Features.KubernetesSecret) ? Secret.BuildGenericSecret(
-                name: context.Variables.Get(KubernetesVariables.SecretName),
-                values: context.Variables.GetRaw(KubernetesVariables.SecretValues).DeserializeJsonDictionary(context.Variables)) : default;
+                secretName: context.Variables.Get(KubernetesVariables.SecretName),
+                data: context.Variables.GetRaw(KubernetesVariables.SecretValues).DeserializeJsonDictionary(context.Variables)) : default;
 
             // Each custom resource is labelled and given the "-" plus lower-cased deployment id
             // suffix, so names differ per deployment.

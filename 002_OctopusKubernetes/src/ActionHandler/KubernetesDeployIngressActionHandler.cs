@@ -40,9 +40,9 @@ namespace Octopus.Kubernetes.ActionHandler
                 ingressName: context.Variables.Get("Octopus.Action.KubernetesContainers.IngressName"),
                 ingressAnnotations: context.Variables.Get("Octopus.Action.KubernetesContainers.IngressAnnotations"),
                 ingressRules: context.Variables.Get("Octopus.Action.KubernetesContainers.IngressRules"),
-                ingressTlsCertificates: context.Variables.Get("Octopus.Action.KubernetesContainers.IngressTlsCertificates"),
-                defaultRulePort: context.Variables.Get("Octopus.Action.KubernetesContainers.DefaultRulePort"),
-                defaultRuleServiceName: context.Variables.Get("Octopus.Action.KubernetesContainers.DefaultRuleServiceName"),
+                ingressTls: context.Variables.Get("Octopus.Action.KubernetesContainers.IngressTlsCertificates"),
+                defaultPort: context.Variables.Get("Octopus.Action.KubernetesContainers.DefaultRulePort"),
+                defaultServiceName: context.Variables.Get("Octopus.Action.KubernetesContainers.DefaultRuleServiceName"),
                 labels: GetLabels(context));
             var secrets = BuildIngressTlsCertificateSecrets(context, ingress);
             return RunCommand(context, ingress, secrets.ToList());

@@ -35,12 +35,12 @@ namespace Octopus.Kubernetes.ActionHandler
             var service = Service.BuildService(
                 serviceName: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceName"),
                 serviceAnnotations: context.Variables.Get("Octopus.Action.KubernetesContainers.LoadBalancerAnnotations"),
-                servicePorts: context.Variables.Get("Octopus.Action.KubernetesContainers.ServicePorts"),
-                serviceType: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceType"),
-                serviceClusterIp: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceClusterIp"),
-                serviceLoadBalancerIp: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceLoadBalancerIp"),
+                ports: context.Variables.Get("Octopus.Action.KubernetesContainers.ServicePorts"),
+                type: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceType"),
+                clusterIp: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceClusterIp"),
+                loadBalancerIp: context.Variables.Get("Octopus.Action.KubernetesContainers.ServiceLoadBalancerIp"),
                 labels: GetLabels(context),
-                selectorLabels: JsonConvert.DeserializeObject<Dictionary<string, string>>(context.Variables.Get("Octopus.Action.KubernetesContainers.SelectorLabels").GetJsonObject()));
+                selector: JsonConvert.DeserializeObject<Dictionary<string, string>>(context.Variables.Get("Octopus.Action.KubernetesContainers.SelectorLabels").GetJsonObject()));
             
             return RunCommand(context, service);
         }

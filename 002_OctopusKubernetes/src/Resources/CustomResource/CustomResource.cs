@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.IO;
 using Octopus.Kubernetes.TypeConverters;
 using Octopus.Server.Extensibility.HostServices.Infrastructure;
+using YamlDotNet.Core;
+using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
 
 namespace Octopus.Kubernetes.Resources.CustomResource
@@ -11,6 +14,36 @@ namespace Octopus.Kubernetes.Resources.CustomResource
         const string Labels = "labels";
         const string Name = "name";
         const string Kind = "kind";
+        const string Namespace = "namespace";
+
+        /// <summary>
+        /// Reads every document of the YAML as one resource, skipping empty documents, then appends
+        /// the name suffix, adds the labels and, when given, sets metadata.namespace. Blank YAML
+        /// gives no resources; YAML that does not parse throws.
+        /// </summary>
+        public static IEnumerable<IDictionary<object, object>> BuildCustomResource(string yaml, IDictionary<string, string> labels = null, string nameSuffix = null, string namespaceOverride = null)
+        {
+            var resources = new List<IDictionary<object, object>>();
+            if (string.IsNullOrWhiteSpace(yaml))
+                return resources;
+
+            var deserializer = BuildDeserializer();
+            var parser = new Parser(new StringReader(yaml));
+            parser.Consume<StreamStart>();
+            while (parser.Accept<DocumentStart>(out _))
+            {
+                var resource = deserializer.Deserialize<Dictionary<object, object>>(parser);
+                if (resource == null)
+                    continue;
+
+                SetLabels(SetNameSuffix(resource, nameSuffix), labels);
+                if (namespaceOverride != null)
+                    ((IDictionary<object, object>)resource[Metadata])[Namespace] = namespaceOverride;
+                resources.Add(resource);
+            }
+
+            return resources;
+        }
 
         /// <summary>
         /// Build the appropriate deserializer for parsic YAML resource

@@ -115,7 +115,7 @@ namespace Octopus.Kubernetes.Resources.Deployment
                                 containers.GetJsonArray()),
                             Volumes = JsonConvert.DeserializeObject<List<Volume>>(
                                                      volumes.GetJsonArray())
-                                                 .Select(dv => dv.Type == "RawYaml" ? dv.RawObject : dv)
+                                                 .Select(dv => dv.Type == "RawYaml" ? (object)dv.RawObject : dv)
                                                  .Where(dv => dv != null),
                             SecurityContext = new PodSecurityContext
                             {
