@@ -172,7 +172,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
         T UpdateExistingDocument(ImportedDocument source, ImportContext context, ExistingDocumentAction action, Identity identity, T existing)
         {
-            if (action == ExistingDocumentAction.SkipOrDelete && ForceOverwrite == false)
+            if (action == ExistingDocumentAction.Skip && ForceOverwrite == false)
             {
                 Log.VerboseFormat("  Skipping {0} \"{1}\" ({2}) because no overwrites selected", source.DocumentType.Name, source.Name, source.SourceId);
                 context.Result.Increment(ReplaceStatus.SkippedNoOverwrite, source.DocumentType.Name);

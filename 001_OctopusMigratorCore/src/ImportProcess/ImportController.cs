@@ -221,13 +221,13 @@ namespace Octopus.Migrator.Core.ImportProcess
         }
 
         /// <summary>
-        /// Handles three modes. CommitIgnoreErrors always commits. Rollback never commits, so
+        /// Handles three modes. CommitDespiteValidationErrors always commits. Rollback never commits, so
         /// disposing the transaction discards it. Any other value commits only when there are no
         /// errors, and throws if there are.
         /// </summary>
         void CommitOperation(bool hasErrors, ImportContext context, IRelationalTransaction transaction)
         {
-            if (configuration.CommitBehavior == ImportCommitBehavior.CommitIgnoreErrors)
+            if (configuration.CommitBehavior == ImportCommitBehavior.CommitDespiteValidationErrors)
             {
                 ReportHeading(hasErrors
                     ? "Document import complete, committing transaction despite errors"

@@ -56,6 +56,14 @@ namespace Octopus.Migrator.Core.Pipeline
         }
     }
 
+    public static class PipelineExtensions
+    {
+        public static Pipeline<T> Start<T>(this IEnumerable<T> enumerable, int bufferSize, CancellationToken cancellationToken)
+        {
+            return Pipeline.Start(enumerable, bufferSize, cancellationToken);
+        }
+    }
+
     public class Pipeline<T> : Pipeline, IEnumerable<T>
     {
         readonly BlockingCollection<T> buffer;
