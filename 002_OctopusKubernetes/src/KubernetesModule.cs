@@ -1,6 +1,7 @@
 using System.Reflection;
 using Autofac;
 using Octopus.Extensibility.Actions.ActionHandlers;
+using Octopus.Extensibility.Actions.ActionHandlers.Validation;
 using Octopus.Extensibility.Actions.CloudTemplates;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using Octopus.Kubernetes.Provider;
@@ -26,6 +27,9 @@ namespace Octopus.Kubernetes
                 .As<IActionHandler>()
                 .AsSelf()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<KubernetesValidation>()
+                .As<IDeploymentActionValidator>()
+                .SingleInstance();
             builder.RegisterType<KubernetesTargetTypesProvider>()
                 .As<IDeploymentTargetTypesProvider>()
                 .SingleInstance();

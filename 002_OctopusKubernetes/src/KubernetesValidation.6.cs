@@ -27,8 +27,7 @@ namespace Octopus.Kubernetes
         protected bool ValidateNames(Resources.Deployment.Deployment deployment)
         {
             // Entries are either typed Volume objects or raw dictionaries; anything else, or a
-            // dictionary without "name", yields a null name, which is passed to NameRegex.IsMatch
-            // as is.
+            // dictionary without "name", yields a null name, which fails.
             return deployment.Spec?.Template?.Spec?.Volumes?.Where(v => v != null).Select(v =>
                     {
                         if (v is Volume volumeV1) return volumeV1.Name;
@@ -38,7 +37,7 @@ namespace Octopus.Kubernetes
 
                         return null;
                     })
-                    .All(c => ResourceValidation.NameRegex.IsMatch(c)) ??
+                    .All(c => c != null && ResourceValidation.NameRegex.IsMatch(c)) ??
                 true;
         }
 
@@ -66,7 +65,7 @@ namespace Octopus.Kubernetes
                        .Where(v => v != null)
                        .Where(c => c.Type == "ConfigMap")
                        .Where(c => c.ReferenceNameType == "LinkedResource")
-                       .SelectMany(c => c.Items).Select(i => i.Key).All(k =>
+                       .SelectMany(c => c.Items ?? Enumerable.Empty<KeyPath>()).Select(i => i.Key).All(k =>
                            a.ConfigMap?.Data?.ContainsKey(k) ?? false) ??
                    true;
         }
@@ -92,7 +91,7 @@ namespace Octopus.Kubernetes
                        .Where(v => v != null)
                        .Where(c => c.Type == "Secret")
                        .Where(c => c.ReferenceNameType == "LinkedResource")
-                       .SelectMany(c => c.Items).Select(i => i.Key).All(k =>
+                       .SelectMany(c => c.Items ?? Enumerable.Empty<KeyPath>()).Select(i => i.Key).All(k =>
                            a.Secret?.Data?.ContainsKey(k) ?? false) ??
                    true;
         }

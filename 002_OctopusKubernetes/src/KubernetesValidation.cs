@@ -197,7 +197,7 @@ namespace Octopus.Kubernetes
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
                              a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAffinityRequiredTermValuesValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
-                .WithMessage("The preferred pod affinity values must not be empty.")
+                .WithMessage("The required pod affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
             // Operator check for the required pod affinity section.
@@ -205,7 +205,7 @@ namespace Octopus.Kubernetes
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
                     a.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.All(PodAffinityRequiredTermOperatorsValid))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAffinity")
-                .WithMessage("The preferred pod affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
+                .WithMessage("The required pod affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
             // pod anti-affinity
@@ -254,7 +254,7 @@ namespace Octopus.Kubernetes
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
                            ValidatePodAntiAffinityValues(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
-                .WithMessage("The preferred pod anti-affinity values must not be empty.")
+                .WithMessage("The required pod anti-affinity values must not be empty.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
             
             // Operator check for the required anti-affinity section.
@@ -262,7 +262,7 @@ namespace Octopus.Kubernetes
                 .Must(a => a.Spec?.Template?.Spec?.Affinity?.PodAntiAffinity?.RequiredDuringSchedulingIgnoredDuringExecution == null || 
                            ValidatePodAntiAffinityOperators(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.PodAntiAffinity")
-                .WithMessage("The preferred pod anti-affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
+                .WithMessage("The required pod anti-affinity operators must be set to In, NotIn, Exists, DoesNotExist.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && BuildDeployment(a.Properties) != null);
                 
             // container checks
@@ -672,7 +672,7 @@ namespace Octopus.Kubernetes
                 .Must(a => a.Metadata?.NameValid ?? false)
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServiceName")
                 .WithMessage("The service resource name must consist of lower case alphanumeric characters, '-' or '.', and must start and end with an alphanumeric character.")
-                .When(a => a.ActionType == "Octopus.KubernetesDeployService");
+                .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null);
             
             // For the standalone service step, the When clause does not check that a service was
             // built, so the Must tests `a != null` itself. A step with no service therefore fails
@@ -700,14 +700,14 @@ namespace Octopus.Kubernetes
                 .When(a => a.ActionType == "Octopus.KubernetesDeployService");
             
             // `&&` binds tighter than `||`, so this applies when the step is a container
-            // deployment with the service feature on and a deployment built, or whenever the step
+            // deployment with the service feature on and a service built, or whenever the step
             // is a standalone service step. Adding a term without parentheses would change which
             // side it joins.
             validator.RuleFor(a => BuildService(a.Properties))
                 .Must(a => a?.Metadata?.AnnotationsValid ?? true)
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.LoadBalancerAnnotations")
                 .WithMessage("Service annotation names must consist of alphanumeric characters, '-', '_' or '.', and must start and end with an alphanumeric character")
-                .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildDeployment(a.Properties) != null ||
+                .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
                            a.ActionType == "Octopus.KubernetesDeployService");
             
             // The same precedence applies. For container steps, the rule runs only when the

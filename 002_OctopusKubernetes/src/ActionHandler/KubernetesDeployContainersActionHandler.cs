@@ -76,7 +76,7 @@ namespace Octopus.Kubernetes.ActionHandler
                 nodeAffinity: context.Variables.Get(KubernetesVariables.NodeAffinity),
                 labels: GetLabels(context),
                 matchLabels: GetSelectorLabels(context)
-            )?.PopulateContainersFromPackages(context.Variables);
+            );
 
             var service = FeatureEnabled(context, KnownVariables.Features.KubernetesService) ? Resources.Service.Service.BuildService(
                 serviceName: context.Variables.Get(KubernetesVariables.ServiceName),
@@ -101,7 +101,10 @@ namespace Octopus.Kubernetes.ActionHandler
             // an empty sequence, so the concat on the return line still works.
             var ingressTlsCertificateSecrets = ingressEnabled ? KubernetesDeployIngressActionHandler.BuildIngressTlsCertificateSecrets(context, ingress) : Enumerable.Empty<Secret>();
             var configMapData = context.Variables.GetRaw(KubernetesVariables.ConfigMapValues).DeserializeJsonDictionary(context.Variables);
-            var feedSecrets = BuildFeedSecrets(context, deployment);
+            // Feed credentials are keyed by the container names as entered, so they are read
+            // before the containers are populated, which rewrites the names.
+            var feedSecrets = BuildFeedSecrets(context, deployment).ToList();
+            deployment?.PopulateContainersFromPackages(context.Variables);
             var secret = FeatureEnabled(context, KnownVariables.Features.KubernetesSecret) ? Secret.BuildGenericSecret(
                 secretName: context.Variables.Get(KubernetesVariables.SecretName),
                 data: context.Variables.GetRaw(KubernetesVariables.SecretValues).DeserializeJsonDictionary(context.Variables)) : default;
@@ -193,10 +196,8 @@ namespace Octopus.Kubernetes.ActionHandler
                 var userName = variables.Get(KnownVariables.Action.Packages.FeedUserName(container.Name));
                 // Containers with no feed user name get no pull secret. A feed already handled is
                 // skipped, so each feed yields at most one docker secret.
-                if (string.IsNullOrEmpty(userName) || feedIds.Contains(feedId))
+                if (string.IsNullOrEmpty(userName) || !feedIds.Add(feedId))
                 {
-                    // The feed id is never added to feedIds in this loop, so the duplicate check
-                    // only matches ids placed there before the loop.
                     continue;
                 }
 

@@ -164,6 +164,10 @@ namespace Octopus.Kubernetes.Resources.Deployment
                                         ?.InitContainers ?? Enumerable.Empty<Container>())) ?? Enumerable.Empty<Container>())
                              .ToList();
 
+            // Feed variables are keyed by the container names as entered, so the pull secrets
+            // are added before the names are rewritten below.
+            AddImagePullSecrets(containers, variables);
+
             foreach (var container in containers)
             {
                 // The image comes from the package variable keyed by the container's original
@@ -174,10 +178,6 @@ namespace Octopus.Kubernetes.Resources.Deployment
                 // image lookup, which needs the unmodified name.
                 container.Name = KubernetesUtils.NotNameCharsRegex.Replace(container.Name, "-");
             }
-
-            // AddImagePullSecrets also looks up feed variables by container name, but by now the
-            // names have been rewritten in place, so it keys on the sanitised names.
-            AddImagePullSecrets(containers, variables);
 
             return this;
         }

@@ -1,0 +1,45 @@
+// Stand-in of the server core: the server's home folder, holding its store file, master key, attachments, task logs and logs.
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using Octopus.Core.Model.Artifacts;
+using Octopus.Core.RelationalStorage;
+using Octopus.Core.Security.MasterKey;
+using Octopus.Core.Tasks;
+using Octopus.Shared.Configuration;
+
+namespace Octopus.Core.Configuration
+{
+    /// <summary>
+    /// Every folder is created when missing; the master key is made once and kept in the home.
+    /// </summary>
+    public class ServerHome : IActivityLogConfigurationStore, ILoggingConfiguration
+    {
+        readonly string directory;
+
+        public ServerHome(string directory)
+        {
+            this.directory = Path.GetFullPath(directory);
+            Directory.CreateDirectory(GetLogDirectory());
+            Directory.CreateDirectory(LogsDirectory);
+            var keyFile = Path.Combine(this.directory, "masterkey");
+            if (!File.Exists(keyFile))
+            {
+                File.WriteAllText(keyFile, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+            }
+            MasterKey = new MasterKeyEncryption(Convert.FromBase64String(File.ReadAllText(keyFile)));
+            Store = new RawRelationalStore(Path.Combine(this.directory, "store.db"), MasterKey);
+            AttachmentStore = new AttachmentStore(Path.Combine(this.directory, "Attachments"));
+        }
+
+        public IMasterKeyEncryption MasterKey { get; }
+        public IRawRelationalStore Store { get; }
+        public IAttachmentStore AttachmentStore { get; }
+        public string LogsDirectory => Path.Combine(directory, "Logs");
+
+        public string GetLogDirectory()
+        {
+            return Path.Combine(directory, "TaskLogs");
+        }
+    }
+}
