@@ -146,7 +146,7 @@ namespace Octopus.Kubernetes
                                 context.Action.Deployment().Definition?.Spec?.Template?.Spec.Containers.Any(c => c?.Ports != null && c.Ports.Any(p => p == null)) == true,
                      "Port listing can't be empty or null if you have specified at least one port")
                  .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Containers != null &&
-                                context.Action.Deployment().Definition?.Spec?.Template?.Spec.Containers.Any(c => c?.Ports != null && c.Ports.Any(p => p?.ContainerPort == null)) == true,
+                                context.Action.Deployment().Definition?.Spec?.Template?.Spec.Containers.Any(c => c?.Ports != null && c.Ports.Any(p => p?.ContainerPortValue == null)) == true,
                      "When specifying ports, you need to at least have a container port definition under one of your declared ports")
 
                 .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.InitContainers?.Any(c => c?.VolumeMounts != null && c.VolumeMounts.Any(vm => vm == null)) == true,
@@ -161,22 +161,22 @@ namespace Octopus.Kubernetes
                                                                                                                   c.VolumeMounts.Any(vm => string.IsNullOrWhiteSpace(vm.Name) ||
                                                                                                                                            string.IsNullOrWhiteSpace(vm.MountPath))) == true,
                     "Your VolumeMounts Section should not be Empty if you have the section configured and Name / Mount path should be configured appropriately on all containers")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Volumes?.Any(c => string.IsNullOrWhiteSpace(c.Name)) == true,
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.VolumeDefinitions()?.Any(c => string.IsNullOrWhiteSpace(c.Name)) == true,
                     "Your Volume Section should not be Empty if you have the section configured. You must provide a name for any volumes you declare")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Volumes?.Any(c => c.DownwardAPI != null &&
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.VolumeDefinitions()?.Any(c => c.DownwardAPI != null &&
                                                                                                                c.DownwardAPI.Items != null &&
                                                                                                                c.DownwardAPI.Items.Any(di => string.IsNullOrWhiteSpace(di.Path))) == true,
                     "Your DownwardAPI parameters should not be Empty if you have the volume configured. You must provide a path for any objects or resource fields you have declared")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Volumes?.Any(c => c.EmptyDir != null &&
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.VolumeDefinitions()?.Any(c => c.EmptyDir != null &&
                                                                                                               !string.IsNullOrWhiteSpace(c.EmptyDir.SizeLimit) &&
                                                                                                               !Regex.IsMatch(c.EmptyDir.SizeLimit, @"^(?:\d+(?:\.\d+)?(Ei|Pi|Ti|Gi|Mi|Ki|k|M|G|T|P|E)?|null)$")) == true,
                     "EmptyDir SizeLimit needs to be of a certain format. Either 'null', or any of the following suffixes with a whole number, or a decimal value (eg. 128Mi, 1.2Gi, 20.2Ki, 368k, 512P, 1Ei, null")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Volumes?.Any(c => c.ConfigMap != null &&
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.VolumeDefinitions()?.Any(c => c.ConfigMap != null &&
                                                                                                                c.ConfigMap.Items != null &&
                                                                                                                c.ConfigMap.Items.Any(i => string.IsNullOrWhiteSpace(i.Path) ||
                                                                                                                                           string.IsNullOrWhiteSpace(i.Key))) == true,
                     "Your ConfigMap Items Keys and Paths should not be empty if you have the volume configured. You must provide keys as references to the keys in your ConfigMap, as well as the path to mount the volume against")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.Volumes?.Any(c => c.Secret != null &&
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec.VolumeDefinitions()?.Any(c => c.Secret != null &&
                                                                                                               c.Secret.Items != null &&
                                                                                                               c.Secret.Items.Any(i => string.IsNullOrWhiteSpace(i.Path) ||
                                                                                                                                       string.IsNullOrWhiteSpace(i.Key))) == true,
@@ -184,8 +184,8 @@ namespace Octopus.Kubernetes
                 .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec?.ImagePullSecrets != null &&
                                context.Action.Deployment().Definition.Spec.Template.Spec.ImagePullSecrets.Any(i => string.IsNullOrWhiteSpace(i.Name)),
                     "Your Image Pull Secrets Section should not be Empty if you have the section configured with values")
-                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec?.Tolerations != null &&
-                               context.Action.Deployment().Definition.Spec.Template.Spec.Tolerations.Any(t => t.TolerationSeconds < 0),
+                .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec?.Tolerations() != null &&
+                               context.Action.Deployment().Definition.Spec.Template.Spec.Tolerations().Any(t => t.TolerationSeconds < 0),
                     "Toleration Seconds must must be a positive integer")
                 .AndAlso(() => context.Action.Deployment().Definition?.Spec?.Template?.Spec?.Affinity?.PodAffinity?.RequiredDuringSchedulingIgnoredDuringExecution != null &&
                                context.Action.Deployment().Definition.Spec.Template.Spec.Affinity.PodAffinity.RequiredDuringSchedulingIgnoredDuringExecution.Any(
@@ -268,16 +268,16 @@ namespace Octopus.Kubernetes
         {
             // Each operand uses ?. on the container so a null entry in the list yields false here
             // instead of throwing; null entries are reported by their own rule.
-            return container?.LivenessProbe?.InitialDelaySeconds <= 0 ||
-            container?.LivenessProbe?.TimeoutSeconds <= 0 ||
-            container?.LivenessProbe?.PeriodSeconds <= 0 ||
-            container?.LivenessProbe?.SuccessThreshold <= 0 ||
-            container?.LivenessProbe?.FailureThreshold <= 0 ||
-            container?.ReadinessProbe?.InitialDelaySeconds <= 0 ||
-            container?.ReadinessProbe?.TimeoutSeconds <= 0 ||
-            container?.ReadinessProbe?.PeriodSeconds <= 0 ||
-            container?.ReadinessProbe?.SuccessThreshold <= 0 ||
-            container?.ReadinessProbe?.FailureThreshold <= 0;
+            return container?.LivenessProbe?.InitialDelaySeconds.AsNumber() <= 0 ||
+            container?.LivenessProbe?.TimeoutSeconds.AsNumber() <= 0 ||
+            container?.LivenessProbe?.PeriodSeconds.AsNumber() <= 0 ||
+            container?.LivenessProbe?.SuccessThreshold.AsNumber() <= 0 ||
+            container?.LivenessProbe?.FailureThreshold.AsNumber() <= 0 ||
+            container?.ReadinessProbe?.InitialDelaySeconds.AsNumber() <= 0 ||
+            container?.ReadinessProbe?.TimeoutSeconds.AsNumber() <= 0 ||
+            container?.ReadinessProbe?.PeriodSeconds.AsNumber() <= 0 ||
+            container?.ReadinessProbe?.SuccessThreshold.AsNumber() <= 0 ||
+            container?.ReadinessProbe?.FailureThreshold.AsNumber() <= 0;
         }
         
         /// <summary>

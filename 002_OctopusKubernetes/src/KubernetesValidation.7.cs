@@ -4,6 +4,7 @@ using Octopus.Extensibility.Actions.ActionHandlers.Validation;
 using Octopus.Extensibility.Validation;
 using Octopus.Kubernetes.ManifestFiles;
 using Octopus.Kubernetes.Resources.Deployment;
+using Ingress = Octopus.Kubernetes.ManifestFiles.Ingress;
 
 namespace Octopus.Kubernetes
 {
@@ -73,11 +74,11 @@ namespace Octopus.Kubernetes
             // not.
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.SuccessThresholdValid ?? true) ?? true,
-                res => Errors.DeploymentHasInvalidReadinessFailureThreshold(res.FileName));
+                res => Errors.DeploymentHasInvalidReadinessSuccessThreshold(res.FileName));
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.SuccessThresholdValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessFailureThreshold(initial.FileName, cont.Name));
+                (cont, initial) => Errors.DeploymentContainerReadinessSuccessThreshold(initial.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.FailureThresholdValid ?? true) ?? true,
@@ -184,11 +185,11 @@ namespace Octopus.Kubernetes
             // valid.
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.VolumeMounts?.All(v => v.NameValid) ?? true) ?? true,
-                res => Errors.DeploymentContainerPortValueIsInvalid(res.FileName));
+                res => Errors.DeploymentContainerVolumeMountNameIsInvalid(res.FileName));
 
             resource.AddValidation<Container>(
                 c => c.VolumeMounts?.All(v => v.NameValid) ?? true,
-                (cont, initial) => Errors.DeploymentContainerPortValueIsInvalid(initial.FileName));
+                (cont, initial) => Errors.DeploymentContainerVolumeMountNameIsInvalid(initial.FileName));
         }
 
         /// <summary>
@@ -233,11 +234,11 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.SuccessThresholdValid ?? true) ?? true,
-                res => Errors.PodHasInvalidReadinessFailureThreshold(res.FileName));
+                res => Errors.PodHasInvalidReadinessSuccessThreshold(res.FileName));
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.SuccessThresholdValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessFailureThreshold(initial.FileName, cont.Name));
+                (cont, initial) => Errors.PodContainerReadinessSuccessThreshold(initial.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.FailureThresholdValid ?? true) ?? true,
@@ -334,11 +335,11 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.VolumeMounts?.All(v => v.NameValid) ?? true) ?? true,
-                res => Errors.PodContainerPortValueIsInvalid(res.FileName));
+                res => Errors.PodContainerVolumeMountNameIsInvalid(res.FileName));
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.VolumeMounts?.All(v => v.NameValid) ?? true,
-                (cont, initial) => Errors.PodContainerPortValueIsInvalid(initial.FileName));
+                (cont, initial) => Errors.PodContainerVolumeMountNameIsInvalid(initial.FileName));
         }
 
         /// <summary>
@@ -373,7 +374,7 @@ namespace Octopus.Kubernetes
             // This fails only when the pod selector, ingress and egress are all reported empty. A
             // policy with any one of them non-empty passes.
             resource.AddValidation<NetworkPolicy.NetworkPolicy>(
-                n => n.Spec?.PodSelectorIsEmpty != true && n.Spec?.EgressIsEmpty != true && n.Spec?.IngressIsEmpty != true,
+                n => n.Spec?.PodSelectorIsEmpty != true || n.Spec?.EgressIsEmpty != true || n.Spec?.IngressIsEmpty != true,
                 r => Errors.NetworkPolicyAllEmpty(r.FileName));
 
             // Ingress passes when it is not reported empty, or when an ingress list object is
@@ -393,7 +394,7 @@ namespace Octopus.Kubernetes
                 r => Errors.NetworkPolicyIngressFromType(r.FileName));
 
             resource.AddValidation<NetworkPolicy.NetworkPolicy>(
-                n => n.Spec?.EgressIsEmpty != true || n.Spec?.Egress == null,
+                n => n.Spec?.EgressIsEmpty != true || n.Spec?.Egress != null,
                 r => Errors.NetworkPolicyEgressEmpty(r.FileName));
 
             // The protocol on each egress port must be valid.

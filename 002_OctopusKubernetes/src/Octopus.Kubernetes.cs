@@ -1021,7 +1021,7 @@ namespace Octopus.Kubernetes.Resources
 									}
 								}
 							}
-						}.Map<DockerConfig.DockerConfig, string>(JsonConvert.SerializeObject).Map<string, byte[]>(Encoding.UTF8.GetBytes).Map<byte[], string>(Convert.ToBase64String)
+						}.Map<DockerConfig.DockerConfig, string>(JsonConvert.SerializeObject).Map<string, byte[]>(Encoding.UTF8.GetBytes).Map<byte[], string>(System.Convert.ToBase64String)
 					}
 				},
 				Metadata = new ObjectMeta
@@ -1055,11 +1055,11 @@ namespace Octopus.Kubernetes.Resources
 				{
 					{
 						"tls.crt",
-						Convert.ToBase64String(Encoding.UTF8.GetBytes(text3))
+						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(text3))
 					},
 					{
 						"tls.key",
-						Convert.ToBase64String(Encoding.UTF8.GetBytes(text4))
+						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(text4))
 					}
 				},
 				Metadata = new ObjectMeta

@@ -1,4 +1,5 @@
 // Stand-in of the server's extension API: step validation, cloud templates and metadata.
+using System;
 using System.Collections.Generic;
 using FluentValidation;
 
@@ -19,6 +20,60 @@ namespace Octopus.Extensibility.Actions.ActionHandlers.Validation
 
         public string ActionType { get; set; }
         public IReadOnlyDictionary<string, string> Properties { get; set; }
+
+        /// <summary>
+        /// The step being validated, read from ActionType and Properties as they are now.
+        /// </summary>
+        public DeploymentAction Action => new DeploymentAction(ActionType, Properties);
+
+        /// <summary>
+        /// The messages the ValidateIf chains have recorded, in the order they were found.
+        /// </summary>
+        public IList<string> Errors { get; } = new List<string>();
+
+        /// <summary>
+        /// Starts a chain of checks, each a condition that is true when the step is invalid. The
+        /// chain stops at the first condition that holds and records its message, so later
+        /// conditions may rely on the earlier ones having been false.
+        /// </summary>
+        public DeploymentActionValidationChain ValidateIf(Func<bool> isInvalid, string message)
+        {
+            return new DeploymentActionValidationChain(this).AndAlso(isInvalid, message);
+        }
+    }
+
+    public class DeploymentAction
+    {
+        public DeploymentAction(string actionType, IReadOnlyDictionary<string, string> properties)
+        {
+            ActionType = actionType;
+            Properties = properties;
+        }
+
+        public string ActionType { get; }
+        public IReadOnlyDictionary<string, string> Properties { get; }
+    }
+
+    public class DeploymentActionValidationChain
+    {
+        readonly DeploymentActionValidationContext context;
+        bool failed;
+
+        public DeploymentActionValidationChain(DeploymentActionValidationContext context)
+        {
+            this.context = context;
+        }
+
+        public DeploymentActionValidationChain AndAlso(Func<bool> isInvalid, string message)
+        {
+            if (!failed && isInvalid())
+            {
+                failed = true;
+                context.Errors.Add(message);
+            }
+
+            return this;
+        }
     }
 }
 
