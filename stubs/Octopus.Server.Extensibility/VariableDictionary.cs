@@ -23,11 +23,7 @@ namespace Octopus.Extensibility.Actions.Variables
 
         public string Get(string name) => variables.TryGetValue(name, out var value) ? EvaluateIgnoringErrors(value) : null;
 
-        /// <summary>
-        /// The default is returned as written, as the server does, so a template default keeps its
-        /// references for the target to evaluate.
-        /// </summary>
-        public string Get(string name, string defaultValue) => variables.ContainsKey(name) ? Get(name) : defaultValue;
+        public string Get(string name, string defaultValue) => variables.ContainsKey(name) ? Get(name) : EvaluateIgnoringErrors(defaultValue);
 
         public string GetRaw(string name) => variables.TryGetValue(name, out var value) ? value : null;
 

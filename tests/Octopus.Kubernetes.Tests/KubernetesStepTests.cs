@@ -81,10 +81,10 @@ namespace Octopus.Kubernetes.Tests
         {
             var command = Run(Containers, FeaturesStep((K + "DeploymentStyle", "BlueGreen")));
 
-            const string name = "#{Octopus.Action.KubernetesContainers.DeploymentName}-#{Octopus.Deployment.Id | ToLower}";
+            const string name = "web-#{Octopus.Deployment.Id | ToLower}";
             Assert.Equal(name, command.Variable(K + "ComputedDeploymentName"));
-            Assert.Contains($"name: '{name}'", command.DataFiles["deployment.yml"]);
-            Assert.Contains($"selector:\n    Octopus.Kubernetes.DeploymentName: '{name}'\n", command.DataFiles["service.yml"]);
+            Assert.Contains($"name: {name}\n", command.DataFiles["deployment.yml"]);
+            Assert.Contains($"selector:\n    Octopus.Kubernetes.DeploymentName: {name}\n", command.DataFiles["service.yml"]);
             Assert.DoesNotContain("strategy:", command.DataFiles["deployment.yml"]);
         }
 
