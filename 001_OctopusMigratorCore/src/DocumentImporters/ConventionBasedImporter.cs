@@ -64,8 +64,9 @@ namespace Octopus.Migrator.Core.DocumentImporters
                 };
             }
 
+            // A controlled failure, so the document is reported and the others are still imported.
             if (string.IsNullOrEmpty(source.Name))
-                throw new ArgumentException($"Source.Name cannot be empty for {source.DocumentType} {source.SourceId}");
+                throw new ControlledFailureException($"Source.Name cannot be empty for {source.DocumentType} {source.SourceId}");
 
             return new KeyAndOwner
             {

@@ -214,7 +214,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
             foreach (var scriptProperty in scriptProperties)
             {
                 var scriptName = scriptProperty.Value.Value;
-                var scriptFilePath = Path.Combine(source.SourceFilePath, scriptName);
+                var scriptFilePath = Path.Combine(Path.GetDirectoryName(source.SourceFilePath), scriptName);
 
                 if (fileSystem.FileExists(scriptFilePath))
                 {

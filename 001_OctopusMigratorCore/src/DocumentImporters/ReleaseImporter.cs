@@ -64,20 +64,24 @@ namespace Octopus.Migrator.Core.DocumentImporters
         {
             var thing = base.GetExistingDestinationDocument(source, context, identity);
 
-            // Converting here also performs the id remapping, and it can insert a default channel
-            // as a side effect.
-            var converted = Convert(source, context, identity.DestinationId, null);
+            var release = source.As<Release>();
+            var projectId = context.IdentityMap.RemapOptional(source.SourceSpaceId, release.ProjectId);
 
-            if (thing == null && converted != null)
+            if (thing == null && projectId != null)
             {
-                // Falls back to matching on project and version, taking the newest; First throws
-                // if nothing matches.
+                // Falls back to matching on project and version, taking the newest; First gives
+                // null if nothing matches.
                 thing = context.Transaction.Query<Release>()
                                            .Where("[ProjectId] = @projectId AND [Version] = @version")
-                                           .Parameter("projectId", converted.ProjectId)
-                                           .Parameter("version", converted.Version)
+                                           .Parameter("projectId", projectId)
+                                           .Parameter("version", release.Version)
                                            .OrderByDescending("Assembled")
                                            .First();
+
+                // The release found is the one to update, and the one references to this release
+                // now name.
+                if (thing != null)
+                    identity.DestinationId = thing.Id;
             }
 
             return thing;
@@ -124,7 +128,10 @@ namespace Octopus.Migrator.Core.DocumentImporters
             //In an attempt to weight loss the old Release entity, SelectedPackages was completely removed
             //Now releases will only have ProjectDeploymentProcessId which maps to a snapshotted ReleasedProjectDeploymentProcess
             //As SelectedPackages are part of the saved Release document, we need to extract them from the json and put them back in the new doc model
-            var packages = source.Json.Value<JArray>("SelectedPackages").ToObject<List<Octopus.Core.Resources.SelectedPackage>>();
+            var selectedPackages = source.Json.Value<JArray>("SelectedPackages");
+            if (selectedPackages == null)
+                return;
+            var packages = selectedPackages.ToObject<List<Octopus.Core.Resources.SelectedPackage>>();
             // Clears first so that packages from an existing document are not duplicated.
             release.SelectedPackages.Clear(); 
             foreach (var package in packages)

@@ -19,6 +19,14 @@ namespace Octopus.Migrator.Core.DocumentImporters
             };
         }
 
+        /// <summary>
+        /// Matched by id, as the source key is the source id.
+        /// </summary>
+        public override string GetKeyForDestination(Nevermore.IRelationalTransaction transaction, ScopedUserRole destination)
+        {
+            return destination.Id;
+        }
+
         protected override ScopedUserRole Convert(ImportedDocument source, ImportContext context, string destinationId, ScopedUserRole existing)
         {
             var sourceSpaceId = source.SourceSpaceId;

@@ -20,6 +20,14 @@ namespace Octopus.Migrator.Core.DocumentImporters
         }
 
         /// <summary>
+        /// Matched by id, as the source key is the source id.
+        /// </summary>
+        public override string GetKeyForDestination(Nevermore.IRelationalTransaction transaction, Space destination)
+        {
+            return destination.Id;
+        }
+
+        /// <summary>
         /// An existing logo key is remapped directly. Otherwise the conventional path
         /// "attachments/&lt;lowercased source id&gt;/logo" is tried, and the JPEG MIME type is set
         /// only when that path maps.

@@ -261,7 +261,7 @@ namespace Octopus.Migrator.Core.ExportProcess
                     var scriptExtension = "." + syntax.Extension;
                     if (action.Properties.TryGetValue(SpecialVariables.Action.Script.ScriptBody, out var mainScript))
                     {
-                        var scriptFileName = baseFileName + " - Script" + scriptExtension;
+                        var scriptFileName = PathSegmentValidator.MakeValid(baseFileName + " - Script" + scriptExtension);
                         WriteScript(directoryPath, scriptFileName, mainScript.Value);
                         if (inlineScriptHandling == ExporterConfiguration.InlineScriptBehaviour.ExtractToFiles)
                         {
@@ -281,7 +281,7 @@ namespace Octopus.Migrator.Core.ExportProcess
                         // The custom script file name is the key with the prefix removed, appended
                         // to the base name. No extension is added, unlike the main script.
                         var scriptName = customScript.Key.Replace(SpecialVariables.Action.CustomScripts.Prefix, "");
-                        var scriptFileName = $"{baseFileName} - {scriptName}";
+                        var scriptFileName = PathSegmentValidator.MakeValid($"{baseFileName} - {scriptName}");
                         WriteScript(directoryPath, scriptFileName, customScript.Value.Value);
                         if (inlineScriptHandling == ExporterConfiguration.InlineScriptBehaviour.ExtractToFiles)
                         {
@@ -427,8 +427,8 @@ namespace Octopus.Migrator.Core.ExportProcess
             // This climbs two levels from the release folder to the project folder. Example:
             // Releases\Spaces-1.Web\Default\1.2.0 gives
             // Releases\Spaces-1.Web\LibraryVariableSetSnapshots, so every release of a project
-            // shares this folder. The separator is a literal backslash.
-            var libraryDirectoryName = Path.Combine(directoryPath, @"..\..\LibraryVariableSetSnapshots");
+            // shares this folder.
+            var libraryDirectoryName = Path.Combine(directoryPath, "..", "..", "LibraryVariableSetSnapshots");
             foreach (var snapshot in release.LibraryVariableSetSnapshots)
             {
                 try
@@ -767,7 +767,7 @@ namespace Octopus.Migrator.Core.ExportProcess
                 }
                 else
                 {
-                    fileNameBuilder.Append(document.Id);
+                    fileNameBuilder.Append(document?.Id);
                 }
 
                 fileNameBuilder.Append(".json");

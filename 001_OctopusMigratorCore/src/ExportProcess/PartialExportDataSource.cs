@@ -524,16 +524,17 @@ namespace Octopus.Migrator.Core.ExportProcess
             var defaults = new List<Feed>();
 
             // The built-in package feed and built-in release feed are added per space, each only
-            // when the space has no exported feed of that name. All of them share the id Feeds-0.
+            // when the space has no exported feed of that name. Feed ids are kept on import, so each
+            // gets its own id with the space's id in it.
             foreach (var s in spaces.Value.Where(s => s.Id != DefaultIdentifiers.DefaultSpaceId))
             {
-                var packageFeed = BuiltInPackageRepository.FeedConfiguration(s.Id).WithId("Feeds-0");
+                var packageFeed = BuiltInPackageRepository.FeedConfiguration(s.Id).WithId(Feed.BuiltIn + "-" + s.Id);
                 if (!feeds.Any(x => x.SpaceId == s.Id && x.Name == packageFeed.Name))
                 {
                     defaults.Add(packageFeed);
                 }
 
-                var releaseFeed = BuiltInReleaseRepository.FeedConfiguration(s.Id).WithId("Feeds-0");
+                var releaseFeed = BuiltInReleaseRepository.FeedConfiguration(s.Id).WithId(Feed.BuiltInReleases + "-" + s.Id);
                 if (!feeds.Any(x => x.SpaceId == s.Id && x.Name == releaseFeed.Name))
                 {
                     defaults.Add(releaseFeed);

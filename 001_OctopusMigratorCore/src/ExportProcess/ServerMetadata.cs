@@ -14,10 +14,11 @@ namespace Octopus.Migrator.Core.ExportProcess
 
         /// <summary>
         /// Used when reading back, where the database version arrives as a string such as "3.4.1".
+        /// The parameters are named after the JSON properties they are read from.
         /// </summary>
         [JsonConstructor]
-        public ServerMetadata(string serverName, string databaseVersion, DateTimeOffset createdDateTimeOffset)
-            : this(serverName, new Version(databaseVersion), createdDateTimeOffset)
+        public ServerMetadata(string name, string databaseVersion, DateTimeOffset created)
+            : this(name, new Version(databaseVersion), created)
         {
         }
 

@@ -69,7 +69,7 @@ namespace Octopus.Migrator.Core.ImportProcess
         private readonly IActivityLogConfigurationStore activityLogConfigurationStore;
         private readonly IEventStore eventStore;
         private readonly ImportOrder importOrder;
-        private List<string> convertCache;
+        private List<(string Json, string SourceFilePath)> convertCache;
 
         public ImportController(
             ImporterConfiguration configuration,
@@ -340,6 +340,7 @@ namespace Octopus.Migrator.Core.ImportProcess
                 total += AddTable<ActionTemplate>(context);
                 total += AddTable<ApiKey>(context);
                 total += AddTable<Artifact>(context);
+                total += AddTable<Certificate>(context);
                 total += AddTable<Channel>(context);
                 total += AddTable<CommunityActionTemplate>(context);
                 total += AddTable<ActionTemplateVersion>(context);
@@ -457,13 +458,13 @@ namespace Octopus.Migrator.Core.ImportProcess
                           group item by importOrder.For(item.importer) into g
                           select g;
 
-            // Saves each document's JSON in import order so ConvertDocuments can replay the same
-            // sequence. Under OnlyLogs it also caches documents that are not identified.
-            convertCache = new List<string>();
+            // Saves each document's JSON and source file in import order so ConvertDocuments can
+            // replay the same sequence. Under OnlyLogs it also caches documents that are not identified.
+            convertCache = new List<(string Json, string SourceFilePath)>();
             foreach (var group in grouped.SelectMany(g => g))
             {
                 var json = group.document.JsonString;
-                convertCache.Add(json);
+                convertCache.Add((json, group.document.SourceFilePath));
                 if (configuration.RawLogImportBehaviour != RawLogImportBehaviour.OnlyLogs ||
                     group.document.DocumentType == typeof(ServerTask))
                     AddToContext(context, group.importer, group.document);
@@ -532,9 +533,9 @@ namespace Octopus.Migrator.Core.ImportProcess
 
         void ConvertDocuments(ImportContext context)
         {
-            var typedDocuments = convertCache.Select(json =>
+            var typedDocuments = convertCache.Select(cached =>
             {
-                var doc = context.Backup.CreateDocument(json);
+                var doc = context.Backup.CreateDocument(cached.Json).FromSourceFile(cached.SourceFilePath);
                 return new
                 {
                     document = doc,

@@ -86,10 +86,11 @@ namespace Octopus.Migrator.Core.ImportProcess
                     .Sum();
             }
 
-            catch (ControlledFailureException ex)
+            catch (Exception ex) when (AsControlledFailure(ex) != null)
             {
-                log.ErrorFormat("  Error importing task log: {0}", ex.Message);
-                context.Result.Increment(ReplaceStatus.Error, ex.Message);
+                var failure = AsControlledFailure(ex);
+                log.ErrorFormat("  Error importing task log: {0}", failure.Message);
+                context.Result.Increment(ReplaceStatus.Error, failure.Message);
             }
 
             catch (Exception ex)
@@ -97,6 +98,23 @@ namespace Octopus.Migrator.Core.ImportProcess
                 log.ErrorFormat(ex, "  An unexpected error occurred when importing task logs: {0}", ex.Message);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The lines are split and written on the pipeline's own threads, so a controlled failure
+        /// there (a line that names no task) reaches the caller wrapped in an AggregateException,
+        /// beside the steps it cancelled. Null when anything else went wrong.
+        /// </summary>
+        static ControlledFailureException AsControlledFailure(Exception ex)
+        {
+            if (!(ex is AggregateException aggregate))
+                return ex as ControlledFailureException;
+
+            var inner = aggregate.Flatten().InnerExceptions;
+            if (inner.Any(e => !(e is ControlledFailureException) && !(e is OperationCanceledException)))
+                return null;
+
+            return inner.OfType<ControlledFailureException>().FirstOrDefault();
         }
     }
 }

@@ -7,10 +7,16 @@ using Newtonsoft.Json.Linq;
 
 namespace Octopus.Core.Model.ServerTasks
 {
-    /// <summary>A task run by the server, such as "Deploy"; its log is the file named by its id.</summary>
-    public class ServerTask : IId
+    /// <summary>
+    /// A task run by the server, such as "Deploy"; its log is the file named by its id. A task of
+    /// a space (a deployment) carries the space's id; a task of the whole server (a health check,
+    /// a backup) carries none.
+    /// </summary>
+    [CanBeInSystemPartition]
+    public class ServerTask : IId, IHaveSpace
     {
         public string Id { get; set; }
+        public string SpaceId { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
         public string ProjectId { get; set; }

@@ -13,7 +13,9 @@ namespace Octopus.Core.Model.Tenants
         public string Id { get; set; }
         public string Name { get; set; }
         public string SpaceId { get; set; }
-        public ReferenceCollection ProjectIds { get; } = new ReferenceCollection();
+        /// <summary>The connected projects, the keys of ProjectEnvironments (a copy: changing it changes nothing).</summary>
+        [JsonIgnore]
+        public ReferenceCollection ProjectIds => new ReferenceCollection(ProjectEnvironments.Keys);
 
         /// <summary>For each connected project, the environments the tenant is deployed to.</summary>
         public IDictionary<string, ReferenceCollection> ProjectEnvironments { get; set; } = new Dictionary<string, ReferenceCollection>();

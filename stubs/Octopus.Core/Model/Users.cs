@@ -55,7 +55,7 @@ namespace Octopus.Core.Model.Users
 
     /// <summary>A role granted to a team, in a space (or the system when SpaceId is null), limited by the scope lists.</summary>
     [CanBeInSystemPartition]
-    public class ScopedUserRole : IDocument, INamed, IHaveSpace
+    public class ScopedUserRole : IId, IHaveSpace
     {
         public const string OctopusAdministratorsSystem = "scopeduserroles-administrators-system";
         public const string OctopusAdministratorsDefault = "scopeduserroles-administrators-default";
@@ -71,9 +71,6 @@ namespace Octopus.Core.Model.Users
         public ReferenceCollection ProjectIds { get; } = new ReferenceCollection();
         public ReferenceCollection EnvironmentIds { get; } = new ReferenceCollection();
         public ReferenceCollection TenantIds { get; } = new ReferenceCollection();
-
-        /// <summary>A scoped role has no name of its own; its id stands for it.</summary>
-        public string Name => Id;
     }
 
     public class ApiKey : IId

@@ -41,7 +41,8 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
         {
             var serializer = JsonSerializer.Create(jsonSerializerSettings);
 
-            return new ImportedDocument((JObject) JToken.Parse(json), serializer, encryption);
+            using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                return new ImportedDocument((JObject) JToken.ReadFrom(reader), serializer, encryption);
         }
 
         public IEnumerable<ImportedDocument> ReadDocuments()
@@ -59,8 +60,11 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
 
                 log.TraceFormat("Processing {0}", path);
 
+                // Strings that look like dates are kept as written. Parsed as dates they would be
+                // written back in local time, changing string values and offsets, so a document
+                // imported again would no longer equal the one stored.
                 using (var file = File.OpenText(path))
-                using (var reader = new JsonTextReader(file))
+                using (var reader = new JsonTextReader(file) { DateParseHandling = DateParseHandling.None })
                 {
                     // Files whose first token is not an object, such as a top-level array, are
                     // skipped without a warning.
@@ -100,7 +104,9 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
 
                 // The whole attachment is loaded into memory.
                 var data = File.ReadAllBytes(filePath);
-                var fileName = Path.GetFileName(filePath);
+                // The key is the path below Attachments/, as a key holding "/" was written to
+                // nested folders, e.g. "Spaces-1.attachments/projects-1/logo".
+                var fileName = Path.GetRelativePath(path, filePath).Replace(Path.DirectorySeparatorChar, '/');
 
                 string spaceId = null;
 
@@ -124,9 +130,10 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
             if (!fileSystem.DirectoryExists(path))
                 yield break;
 
-            // Only the top level of TaskLogs is read, unlike documents and attachments, which are
-            // read recursively.
-            var filePaths = fileSystem.EnumerateFiles(path);
+            // Read recursively, like documents and attachments: the export copies the server's
+            // log folder with its subfolders, and each line names its own task, whatever file it
+            // is in.
+            var filePaths = fileSystem.EnumerateFilesRecursively(path);
 
             foreach (var filePath in filePaths)
             {

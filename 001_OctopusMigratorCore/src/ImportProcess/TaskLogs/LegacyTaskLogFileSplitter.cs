@@ -12,12 +12,14 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
     public class LegacyTaskLogFileSplitter : ITaskLogFileSplitter
     {
         readonly ImportContext context;
+        readonly ServerTaskIdMap serverTaskIds;
         string remappedId;
         string originalId;
 
         public LegacyTaskLogFileSplitter(ImportContext context)
         {
             this.context = context;
+            serverTaskIds = new ServerTaskIdMap(context);
         }
 
         public TaskLogLine Split(string currentLine)
@@ -72,7 +74,7 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
                 return;
             }
 
-            remappedId = context.IdentityMap.RemapOptional(null, originalId);
+            remappedId = serverTaskIds.RemapOptional(originalId);
             if (remappedId == null)
             {
                 context.Result.Increment(ReplaceStatus.SkippedIncomplete, "TaskLog file");

@@ -13,10 +13,12 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
     public class TaskLogFileSplitter : ITaskLogFileSplitter
     {
         readonly ImportContext context;
+        readonly ServerTaskIdMap serverTaskIds;
 
         public TaskLogFileSplitter(ImportContext context)
         {
             this.context = context;
+            serverTaskIds = new ServerTaskIdMap(context);
         }
 
         public TaskLogLine Split(string currentLine)
@@ -41,7 +43,7 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
                 throw new ControlledFailureException("Failed to find 'original id' for task log line.");
             }
 
-            var remappedId = context.IdentityMap.RemapOptional(null, originalId);
+            var remappedId = serverTaskIds.RemapOptional(originalId);
             if (string.IsNullOrEmpty(remappedId))
             {
                 context.Result.Increment(ReplaceStatus.SkippedIncomplete, "TaskLog file");

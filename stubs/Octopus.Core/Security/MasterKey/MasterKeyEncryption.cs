@@ -46,7 +46,7 @@ namespace Octopus.Core.Security.MasterKey
             ciphertext.ReadExactly(iv);
             var aes = CreateAes();
             aes.IV = iv;
-            return new CryptoStream(ciphertext, aes.CreateDecryptor(), CryptoStreamMode.Read);
+            return new CryptoStream(new ReadOnlyStream(ciphertext), aes.CreateDecryptor(), CryptoStreamMode.Read);
         }
 
         Aes CreateAes()
@@ -56,6 +56,43 @@ namespace Octopus.Core.Security.MasterKey
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
             return aes;
+        }
+
+        /// <summary>
+        /// The ciphertext as the decrypting stream reads it. A CryptoStream disposed before its
+        /// last block (as when a wrong key fails on the padding) flushes the stream under it, which
+        /// a read-only stream such as a package part refuses; read-only, there is nothing to flush.
+        /// </summary>
+        class ReadOnlyStream : Stream
+        {
+            readonly Stream inner;
+
+            public ReadOnlyStream(Stream inner)
+            {
+                this.inner = inner;
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+            public override void Flush()
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    inner.Dispose();
+                base.Dispose(disposing);
+            }
         }
     }
 }

@@ -1,0 +1,1 @@
+curl -fsS -H "Authorization: $ApiToken" https://web.example/health
