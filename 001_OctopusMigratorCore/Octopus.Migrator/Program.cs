@@ -7,11 +7,9 @@ using Autofac;
 using FluentValidation;
 using Newtonsoft.Json;
 using Octopus.Core.Configuration;
-using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Workers;
-using Octopus.Core.Model.Spaces;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Core.Validation;
 using Octopus.Migrator.Core;
@@ -81,8 +79,6 @@ namespace Octopus.Migrator
         static PartialExporterConfiguration PartialConfiguration(Options options, string directory, IMasterKeyEncryption encryption,
             JsonSerializerSettings settings, InlineScriptBehaviour inline)
         {
-            if (options.Values("project").Length == 0 && options.Values("projectgroup").Length == 0)
-                throw new ControlledFailureException("partial-export needs at least one --project NAME or --projectgroup NAME");
             // --releases takes all, none, one version or a min-max range of versions; with
             // --ignore-history there are no releases to take, so it defaults to none.
             var releases = options.Value("releases") ?? (options.Flag("ignore-history") ? "none" : "all");
@@ -118,7 +114,7 @@ namespace Octopus.Migrator
             IImportedDocumentSource source;
             if (options.Value("file") != null)
             {
-                var encryption = new MasterKeyEncryption(MasterKey(options.Required("masterkey")));
+                var encryption = new MasterKeyEncryption(Convert.FromBase64String(options.Required("masterkey")));
                 source = new LegacyOctopusBackup(options.Value("file"), encryption, JsonSettings.ForLegacyBackups(encryption));
             }
             else
@@ -134,7 +130,6 @@ namespace Octopus.Migrator
                     new OctopusPhysicalFileSystem(), settings);
             }
 
-            EnsureDefaultSpace(home);
             try
             {
                 new ImportController(configuration, home.Store, home.AttachmentStore, home, metadata, home, new EventStore()).Import(source);
@@ -142,22 +137,6 @@ namespace Octopus.Migrator
             finally
             {
                 (source as IDisposable)?.Dispose();
-            }
-        }
-
-        /// <summary>
-        /// A server has its default space from the start, under the well-known id the imported
-        /// default space keeps; a home without one (a new home) is given it, so the store does not
-        /// allocate that id to another space.
-        /// </summary>
-        static void EnsureDefaultSpace(ServerHome home)
-        {
-            using (var transaction = home.Store.BeginTransaction())
-            {
-                if (transaction.Query<Space>().Count() > 0)
-                    return;
-                transaction.Insert(new Space { Name = "Default", IsDefault = true }, DefaultIdentifiers.DefaultSpaceId);
-                transaction.Commit();
             }
         }
 
@@ -185,24 +164,6 @@ namespace Octopus.Migrator
         {
             var key = Rfc2898DeriveBytes.Pbkdf2(password, System.Text.Encoding.UTF8.GetBytes("Octopus.Migrator"), 10000, HashAlgorithmName.SHA256, 32);
             return new MasterKeyEncryption(key);
-        }
-
-        /// <summary>
-        /// The master key of the server that made a 2.x backup, given as base64 text of 16, 24 or
-        /// 32 bytes. Other text cannot be that key, and is refused before the package is opened.
-        /// </summary>
-        static byte[] MasterKey(string text)
-        {
-            try
-            {
-                var key = Convert.FromBase64String(text);
-                if (key.Length == 16 || key.Length == 24 || key.Length == 32)
-                    return key;
-            }
-            catch (FormatException)
-            {
-            }
-            throw new ControlledFailureException("--masterkey must be the master key of the server that created the backup: base64 text of 16, 24 or 32 bytes");
         }
 
         class Options

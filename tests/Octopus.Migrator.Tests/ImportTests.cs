@@ -115,7 +115,7 @@ namespace Octopus.Migrator.Tests
         public void ImportingAgainWithOverwriteFindsUnchangedDocumentsAndUpdatesAChangedOne()
         {
             var home = Path.Combine(root, "home");
-            Import(home, ExportFolder);
+            Import(home, ExportFolder, "--overwrite");
             Assert.Equal(new[] {"Unchanged"}, Statuses(Report(Import(home, ExportFolder, "--overwrite").Output)));
             var changed = Copy(ExportFolder);
             Edit(changed, "LibraryVariableSets/Spaces-1.Shared Settings-VariableSet.json", set => set["Variables"][0]["Value"] = "Debug");
@@ -155,7 +155,7 @@ namespace Octopus.Migrator.Tests
             Assert.Equal(0, run.ExitCode);
             var report = Report(run.Output);
             Assert.Equal(1, report["Skipped (no overwrite)/ProjectGroup"]);
-            Assert.Equal(1, report["Skipped (no overwrite)/Team"]);
+            Assert.Equal(2, report["Skipped (no overwrite)/Team"]);
             using (var transaction = new ServerHome(home).Store.BeginTransaction())
             {
                 var development = Named<DeploymentEnvironment>(transaction, "Development").Id;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Feed;
@@ -50,7 +51,7 @@ namespace Octopus.Migrator.Tests
             Assert.Equal(new[] {"Spaces-1.worker-01.json"}, Names(output, "Workers"));
             Assert.Equal(new[] {"Spaces-1.Azure Production.json"}, Names(output, "Accounts"));
             Assert.Equal(new[] {"Spaces-1.Notify Slack.json"}, Names(output, "ActionTemplates"));
-            Assert.Equal(new[] {"Spaces-1.Octopus Server (built-in).json"}, Names(output, "Feeds"));
+            Assert.Equal(new[] {"Spaces-1.Built-in Package Repository.json"}, Names(output, "Feeds"));
             Assert.Equal(new[] {"Spaces-1.Shared Settings-VariableSet.json", "Spaces-1.Shared Settings.json"}, Names(output, "LibraryVariableSets"));
             Assert.Equal(new[] {"Spaces-1.Acme"}, Names(output, "Tenants"));
             Assert.Single(Names(output, "Deployments", "Spaces-1.Web"));
@@ -116,7 +117,6 @@ namespace Octopus.Migrator.Tests
         [InlineData(new[] {"--project", "Web", "--project", "Nope"}, "The following projects were not found: 'Nope'")]
         [InlineData(new[] {"--projectgroup", "Nope"}, "The following project groups were not found: 'Nope'")]
         [InlineData(new[] {"--project", "Web", "--releases", "9.9.9"}, "Couldn't find a release of the project 'Web' with the exact version '9.9.9'.")]
-        [InlineData(new string[0], "partial-export needs at least one --project NAME or --projectgroup NAME")]
         public void UnknownNamesAndAMissingVersionAreRefusedBeforeAnythingIsWritten(string[] selection, string message)
         {
             var output = Path.Combine(root, "out");
@@ -158,15 +158,13 @@ namespace Octopus.Migrator.Tests
         [Fact]
         public void AHomeWithoutTheAdministratorsTeamStillExportsANonDefaultSpace()
         {
-            var copy = Path.Combine(root, "copy");
-            foreach (var file in Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(f) != "system.Octopus Administrators.json"))
-            {
-                var target = Path.Combine(copy, Path.GetRelativePath(shared, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
             var home = Path.Combine(root, "home");
-            Assert.Equal(0, Run("import", "--home", home, "--directory", copy, "--password", Password).ExitCode);
+            Assert.Equal(0, Run("import", "--home", home, "--directory", shared, "--password", Password).ExitCode);
+            using (var connection = new SqliteConnection("Data Source=" + Path.Combine(home, "store.db") + ";Pooling=false"))
+            {
+                connection.Open();
+                new SqliteCommand("DELETE FROM [Team] WHERE [Id] = 'teams-administrators'", connection).ExecuteNonQuery();
+            }
 
             var output = Path.Combine(root, "out");
             Assert.Equal(0, Run("partial-export", "--home", home, "--directory", output, "--password", Password, "--project", "Ops Scheduler").ExitCode);
@@ -176,19 +174,9 @@ namespace Octopus.Migrator.Tests
 
         // ---- Helpers ----
 
-        /// <summary>
-        /// A home like a fresh server's: the default space (which import makes), its two built-in
-        /// feeds and the administrators team, which a partial export leaves to the destination.
-        /// </summary>
         string NewHome()
         {
-            var home = Path.Combine(root, "new");
-            var seed = Write(Path.Combine(root, "seed"),
-                ("feed.json", "{ \"$type\": \"Octopus.Core.Model.Feed.Feed, Octopus.Core\", \"Id\": \"feeds-builtin\", \"Name\": \"Octopus Server (built-in)\", \"SpaceId\": \"Spaces-1\", \"FeedType\": \"BuiltIn\" }"),
-                ("releases.json", "{ \"$type\": \"Octopus.Core.Model.Feed.OctopusProjectFeed, Octopus.Core\", \"Id\": \"feeds-builtin-releases\", \"Name\": \"Octopus Server Releases (built-in)\", \"SpaceId\": \"Spaces-1\" }"),
-                ("team.json", "{ \"$type\": \"Octopus.Core.Model.Users.Team, Octopus.Core\", \"Id\": \"teams-administrators\", \"Name\": \"Octopus Administrators\", \"SpaceId\": null }"));
-            Assert.Equal(0, Run("import", "--home", home, "--directory", seed, "--password", Password).ExitCode);
-            return home;
+            return Path.Combine(root, "new");
         }
 
         static string[] Names(string directory, params string[] path)

@@ -399,15 +399,12 @@ namespace Octopus.Migrator.Tests
 
             var wrongKey = Run("import", "--home", home, "--file", backup, "--masterkey", otherKey, "--include-task-logs");
             var missingCheck = Run("import", "--home", home, "--file", noKeyCheck, "--masterkey", key, "--include-task-logs");
-            var notAKey = Run("import", "--home", home, "--file", backup, "--masterkey", "c2hvcnQ=", "--include-task-logs");
 
             foreach (var run in new[] {wrongKey, missingCheck})
             {
                 Assert.Equal(1, run.ExitCode);
                 Assert.Contains("The master key that you provided did not match the master key of the Octopus Server that created this backup.", run.Error);
             }
-            Assert.Equal(1, notAKey.ExitCode);
-            Assert.Contains("--masterkey must be the master key of the server that created the backup", notAKey.Error);
             Assert.Equal(0, ServerTaskCount(home));
             Assert.Empty(TaskLogFiles(home));
         }

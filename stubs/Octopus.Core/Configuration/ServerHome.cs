@@ -2,7 +2,13 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using Octopus.Core.BuiltInFeed;
+using Octopus.Core.BuiltInReleaseFeed;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
+using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Spaces;
+using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Core.Tasks;
@@ -11,7 +17,9 @@ using Octopus.Shared.Configuration;
 namespace Octopus.Core.Configuration
 {
     /// <summary>
-    /// Every folder is created when missing; the master key is made once and kept in the home.
+    /// Every folder is created when missing; the master key is made once and kept in the home. A new
+    /// home's store starts as a new server's does: with the default space, its built-in feeds and
+    /// the administrators team.
     /// </summary>
     public class ServerHome : IActivityLogConfigurationStore, ILoggingConfiguration
     {
@@ -28,7 +36,20 @@ namespace Octopus.Core.Configuration
                 File.WriteAllText(keyFile, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
             }
             MasterKey = new MasterKeyEncryption(Convert.FromBase64String(File.ReadAllText(keyFile)));
-            Store = new RawRelationalStore(Path.Combine(this.directory, "store.db"), MasterKey);
+            var storeFile = Path.Combine(this.directory, "store.db");
+            var newStore = !File.Exists(storeFile);
+            Store = new RawRelationalStore(storeFile, MasterKey);
+            if (newStore)
+            {
+                using (var transaction = Store.BeginTransaction())
+                {
+                    transaction.Insert(new Space { Name = "Default", IsDefault = true }, DefaultIdentifiers.DefaultSpaceId);
+                    transaction.Insert(BuiltInPackageRepository.FeedConfiguration(DefaultIdentifiers.DefaultSpaceId), Feed.BuiltIn);
+                    transaction.Insert(BuiltInReleaseRepository.FeedConfiguration(DefaultIdentifiers.DefaultSpaceId), Feed.BuiltInReleases);
+                    transaction.Insert(new Team(null, "Octopus Administrators"), Team.OctopusAdministratorsTeamId);
+                    transaction.Commit();
+                }
+            }
             AttachmentStore = new AttachmentStore(Path.Combine(this.directory, "Attachments"));
         }
 
