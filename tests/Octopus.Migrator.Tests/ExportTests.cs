@@ -20,6 +20,8 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Variables;
 using Xunit;
 
+using static Octopus.Migrator.Tests.MigratorConsole;
+
 namespace Octopus.Migrator.Tests
 {
     /// <summary>
@@ -193,25 +195,6 @@ namespace Octopus.Migrator.Tests
         static IEnumerable<string> Attachments(string home)
         {
             return Directory.GetFiles(Path.Combine(home, "Attachments"), "*", SearchOption.AllDirectories).Select(File.ReadAllText).OrderBy(t => t);
-        }
-
-        static (int ExitCode, string Output, string Error) Run(params string[] args)
-        {
-            var output = new StringWriter();
-            var error = new StringWriter();
-            var previousOutput = Console.Out;
-            var previousError = Console.Error;
-            Console.SetOut(output);
-            Console.SetError(error);
-            try
-            {
-                return (Program.Main(args), output.ToString(), error.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previousOutput);
-                Console.SetError(previousError);
-            }
         }
     }
 }

@@ -28,6 +28,8 @@ using Octopus.Migrator.Core;
 using Octopus.Migrator.Core.ExportProcess;
 using Xunit;
 
+using static Octopus.Migrator.Tests.MigratorConsole;
+
 namespace Octopus.Migrator.Tests
 {
     /// <summary>
@@ -344,26 +346,6 @@ namespace Octopus.Migrator.Tests
             return Run(new[] {"import", "--home", home, "--directory", folder, "--password", Password}.Concat(options).ToArray());
         }
 
-        static RunResult Run(params string[] args)
-        {
-            var output = new StringWriter();
-            var error = new StringWriter();
-            var previousOutput = Console.Out;
-            var previousError = Console.Error;
-            Console.SetOut(output);
-            Console.SetError(error);
-            try
-            {
-                var exitCode = Program.Main(args);
-                return new RunResult {ExitCode = exitCode, Output = output.ToString(), Error = error.ToString()};
-            }
-            finally
-            {
-                Console.SetOut(previousOutput);
-                Console.SetError(previousError);
-            }
-        }
-
         /// <summary>
         /// The counts of the import's summary, by status ("Created") and by status and type
         /// ("Created/Project").
@@ -428,13 +410,6 @@ namespace Octopus.Migrator.Tests
             while (!File.Exists(Path.Combine(directory.FullName, "Octopus.Migrator.Tests.csproj")))
                 directory = directory.Parent;
             return Path.Combine(directory.FullName, "ExportFolder");
-        }
-
-        class RunResult
-        {
-            public int ExitCode;
-            public string Output;
-            public string Error;
         }
     }
 }

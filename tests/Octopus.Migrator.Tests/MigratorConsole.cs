@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace Octopus.Migrator.Tests
@@ -9,5 +11,34 @@ namespace Octopus.Migrator.Tests
     [CollectionDefinition(nameof(MigratorConsole), DisableParallelization = true)]
     public class MigratorConsole
     {
+        public class RunResult
+        {
+            public int ExitCode;
+            public string Output;
+            public string Error;
+        }
+
+        /// <summary>
+        /// Runs the start with these arguments, as the command line does, and keeps what it wrote.
+        /// </summary>
+        public static RunResult Run(params string[] args)
+        {
+            var output = new StringWriter();
+            var error = new StringWriter();
+            var previousOutput = Console.Out;
+            var previousError = Console.Error;
+            Console.SetOut(output);
+            Console.SetError(error);
+            try
+            {
+                var exitCode = Program.Main(args);
+                return new RunResult {ExitCode = exitCode, Output = output.ToString(), Error = error.ToString()};
+            }
+            finally
+            {
+                Console.SetOut(previousOutput);
+                Console.SetError(previousError);
+            }
+        }
     }
 }

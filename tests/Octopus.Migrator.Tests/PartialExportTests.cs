@@ -10,6 +10,8 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Tenants;
 using Xunit;
 
+using static Octopus.Migrator.Tests.MigratorConsole;
+
 namespace Octopus.Migrator.Tests
 {
     /// <summary>
@@ -198,24 +200,6 @@ namespace Octopus.Migrator.Tests
             foreach (var file in files)
                 File.WriteAllText(Path.Combine(directory, file.Name), file.Json);
             return directory;
-        }
-
-        static (int ExitCode, string Error) Run(params string[] args)
-        {
-            var error = new StringWriter();
-            var previousOutput = Console.Out;
-            var previousError = Console.Error;
-            Console.SetOut(TextWriter.Null);
-            Console.SetError(error);
-            try
-            {
-                return (Program.Main(args), error.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previousOutput);
-                Console.SetError(previousError);
-            }
         }
 
         /// <summary>

@@ -18,6 +18,8 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Security.MasterKey;
 using Xunit;
 
+using static Octopus.Migrator.Tests.MigratorConsole;
+
 namespace Octopus.Migrator.Tests
 {
     /// <summary>
@@ -695,35 +697,6 @@ namespace Octopus.Migrator.Tests
                     gzip.Write(bytes, 0, bytes.Length);
                 }
                 return buffer.ToArray();
-            }
-        }
-
-        // ---- The start ----
-
-        class RunResult
-        {
-            public int ExitCode;
-            public string Output;
-            public string Error;
-        }
-
-        static RunResult Run(params string[] args)
-        {
-            var output = new StringWriter();
-            var error = new StringWriter();
-            var previousOutput = Console.Out;
-            var previousError = Console.Error;
-            Console.SetOut(output);
-            Console.SetError(error);
-            try
-            {
-                var exitCode = Program.Main(args);
-                return new RunResult {ExitCode = exitCode, Output = output.ToString(), Error = error.ToString()};
-            }
-            finally
-            {
-                Console.SetOut(previousOutput);
-                Console.SetError(previousError);
             }
         }
     }
