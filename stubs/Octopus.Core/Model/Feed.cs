@@ -1,6 +1,7 @@
 // Stand-in of the server core: package feeds (one table for every kind, told apart by "$type").
 using Nevermore.Contracts;
 using Nevermore.Mapping;
+using Octopus.Shared.Model;
 
 namespace Octopus.Core.Model.Feed
 {
@@ -22,6 +23,8 @@ namespace Octopus.Core.Model.Feed
         public string SpaceId { get; set; }
         public FeedType FeedType { get; set; }
         public string Username { get; set; }
+
+        [Encrypted]
         public string Password { get; set; }
     }
 
