@@ -56,7 +56,7 @@ namespace Octopus.Migrator
                         return 2;
                 }
             }
-            catch (ControlledFailureException ex)
+            catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
                 return 1;
