@@ -287,11 +287,14 @@ namespace Octopus.Migrator.Tests
         }
 
         [Fact]
-        public void AnErrorRollsTheImportBackAndForceCommitsTheRest()
+        public void AWrongPasswordFailsAndAnErrorRollsTheImportBackAndForceCommitsTheRest()
         {
             var folder = Copy(ExportFolder);
             Edit(folder, "Channels/Spaces-1.Web/Hotfix.json", channel => channel["LifecycleId"] = "Lifecycles-99");
             var home = Path.Combine(root, "home");
+            var wrongPassword = Run("import", "--home", home, "--directory", folder, "--password", "wrong");
+            Assert.Equal(1, wrongPassword.ExitCode);
+            Assert.Equal("Padding is invalid and cannot be removed.", wrongPassword.Error.Trim());
 
             var run = Import(home, folder);
 

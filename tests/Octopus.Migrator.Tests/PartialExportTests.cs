@@ -16,7 +16,7 @@ namespace Octopus.Migrator.Tests
 {
     /// <summary>
     /// partial-export through the migrator's start, from a home filled from the shared ExportFolder
-    /// plus two more releases of Web (1.2.0, 2.0.0) and the built-in space manager role.
+    /// plus two more releases of Web (1.2.0, 2.0.0).
     /// </summary>
     [Collection(nameof(MigratorConsole))]
     public class PartialExportTests : IClassFixture<PartialExportTests.SourceHome>, IDisposable
@@ -204,7 +204,7 @@ namespace Octopus.Migrator.Tests
 
         /// <summary>
         /// The source home, filled once: the shared ExportFolder, then a small folder with two more
-        /// releases of Web (matched to Web and its channel by name) and the space manager role.
+        /// releases of Web (matched to Web and its channel by name).
         /// </summary>
         public class SourceHome : IDisposable
         {
@@ -223,8 +223,7 @@ namespace Octopus.Migrator.Tests
                     ("web.json", "{ \"$type\": \"Octopus.Core.Model.Projects.Project, Octopus.Core\", \"Id\": \"Projects-1\", \"Name\": \"Web\", \"SpaceId\": \"Spaces-1\" }"),
                     ("channel.json", "{ \"$type\": \"Octopus.Core.Model.Projects.Channel, Octopus.Core\", \"Id\": \"Channels-1\", \"Name\": \"Default\", \"SpaceId\": \"Spaces-1\", \"ProjectId\": \"Projects-1\" }"),
                     ("release-1.2.0.json", Release("Releases-12", "1.2.0", "2024-06-01")),
-                    ("release-2.0.0.json", Release("Releases-20", "2.0.0", "2024-07-01")),
-                    ("spacemanager.json", "{ \"$type\": \"Octopus.Core.Model.Users.UserRole, Octopus.Core\", \"Id\": \"userroles-spacemanager\", \"Name\": \"Space manager\" }"));
+                    ("release-2.0.0.json", Release("Releases-20", "2.0.0", "2024-07-01")));
                 Assert.Equal(0, Run("import", "--home", Home, "--directory", extra, "--password", Password).ExitCode);
             }
 

@@ -18,11 +18,17 @@ namespace Octopus.Core.Configuration
 {
     /// <summary>
     /// Every folder is created when missing; the master key is made once and kept in the home. A new
-    /// home's store starts as a new server's does: with the default space, its built-in feeds and
-    /// the administrators team.
+    /// home's store starts as a new server's does: with the default space, its built-in feeds, the
+    /// administrators team and the built-in user roles (ids made from their names).
     /// </summary>
     public class ServerHome : IActivityLogConfigurationStore, ILoggingConfiguration
     {
+        static readonly string[] BuiltInUserRoles =
+        {
+            "System administrator", "System manager", "Space manager", "Project viewer", "Project contributor", "Project lead",
+            "Project deployer", "Project initiator", "Environment viewer", "Environment manager", "Package publisher", "Tenant manager"
+        };
+
         readonly string directory;
 
         public ServerHome(string directory)
@@ -47,6 +53,10 @@ namespace Octopus.Core.Configuration
                     transaction.Insert(BuiltInPackageRepository.FeedConfiguration(DefaultIdentifiers.DefaultSpaceId), Feed.BuiltIn);
                     transaction.Insert(BuiltInReleaseRepository.FeedConfiguration(DefaultIdentifiers.DefaultSpaceId), Feed.BuiltInReleases);
                     transaction.Insert(new Team(null, "Octopus Administrators"), Team.OctopusAdministratorsTeamId);
+                    foreach (var role in BuiltInUserRoles)
+                    {
+                        transaction.Insert(new UserRole { Name = role }, "userroles-" + role.Replace(" ", "").ToLowerInvariant());
+                    }
                     transaction.Commit();
                 }
             }
