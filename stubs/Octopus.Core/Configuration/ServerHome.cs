@@ -12,14 +12,16 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Core.Tasks;
+using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
 
 namespace Octopus.Core.Configuration
 {
     /// <summary>
-    /// Every folder is created when missing; the master key is made once and kept in the home. A new
-    /// home's store starts as a new server's does: with the default space, its built-in feeds, the
-    /// administrators team and the built-in user roles (ids made from their names).
+    /// Every folder is created when missing, and the log also writes to Migrator.log in the Logs
+    /// folder; the master key is made once and kept in the home. A new home's store starts as a new
+    /// server's does: with the default space, its built-in feeds, the administrators team and the
+    /// built-in user roles (ids made from their names).
     /// </summary>
     public class ServerHome : IActivityLogConfigurationStore, ILoggingConfiguration
     {
@@ -36,6 +38,7 @@ namespace Octopus.Core.Configuration
             this.directory = Path.GetFullPath(directory);
             Directory.CreateDirectory(GetLogDirectory());
             Directory.CreateDirectory(LogsDirectory);
+            ConsoleLog.LogFile = Path.Combine(LogsDirectory, "Migrator.log");
             var keyFile = Path.Combine(this.directory, "masterkey");
             if (!File.Exists(keyFile))
             {

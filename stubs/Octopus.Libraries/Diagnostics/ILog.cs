@@ -1,5 +1,6 @@
-// Replacement of Octopus.Diagnostics: the log interface the parts call, and a log that writes to the console.
+// Replacement of Octopus.Diagnostics: the log interface the parts call, and a log that writes to the console (and to a file once one is set).
 using System;
+using System.IO;
 
 namespace Octopus.Diagnostics
 {
@@ -22,7 +23,7 @@ namespace Octopus.Diagnostics
 
     /// <summary>
     /// Writes each message on its own line, prefixed with its level; errors and warnings go to the
-    /// standard error stream.
+    /// standard error stream. Once LogFile is set, every line is also appended to that file.
     /// </summary>
     public class ConsoleLog : ILog
     {
@@ -51,12 +52,16 @@ namespace Octopus.Diagnostics
             return args == null || args.Length == 0 ? messageFormat : string.Format(messageFormat, args);
         }
 
+        public static string LogFile { get; set; }
+
         static void Write(string level, string message)
         {
             lock (Sync)
             {
                 var writer = level == "ERROR" || level == "WARN" ? Console.Error : Console.Out;
                 writer.WriteLine(level.PadRight(8) + message);
+                if (LogFile != null)
+                    File.AppendAllText(LogFile, level.PadRight(8) + message + Environment.NewLine);
             }
         }
     }

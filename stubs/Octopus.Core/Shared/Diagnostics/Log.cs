@@ -1,4 +1,4 @@
-// Stand-in of the server core: the server's logs, which write to the console.
+// Stand-in of the server core: the server's logs, which write to the console and to the home's Logs folder (ServerHome).
 using Octopus.Diagnostics;
 
 namespace Octopus.Shared.Diagnostics
