@@ -75,7 +75,7 @@ namespace Octopus.Kubernetes.Example
             {
                 command = (RunCalamariCommand)handler.Execute(context);
             }
-            catch (Exception e) when (e is KnownDeploymentFailureException || e is InvalidOperationException)
+            catch (Exception e) when (e is KnownDeploymentFailureException || e is InvalidOperationException || e.GetType() == typeof(Exception))
             {
                 return Fail(e.Message);
             }

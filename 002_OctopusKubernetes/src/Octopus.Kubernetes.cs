@@ -252,11 +252,11 @@ namespace Octopus.Kubernetes
 						}
 						else
 						{
-							// Backend is dereferenced without a null check, so every path reaching
-							// this point must carry a backend.
+							// A path with neither a service port nor a service name has no backend,
+							// and so no valid port.
 							flag = new bool?(System.Linq.Enumerable.All<HTTPIngressPath>(paths, new Func<HTTPIngressPath, bool>((HTTPIngressPath p) =>
 							{
-								return p.Backend.ServicePortValid;
+								return p.Backend?.ServicePortValid == true;
 							})));
 						}
 					}
@@ -347,7 +347,7 @@ namespace Octopus.Kubernetes
 						{
 							flag = new bool?(System.Linq.Enumerable.All<HTTPIngressPath>(paths, new Func<HTTPIngressPath, bool>((HTTPIngressPath p) =>
 							{
-								return p.Backend.ServiceNameValid;
+								return p.Backend?.ServiceNameValid == true;
 							})));
 						}
 					}

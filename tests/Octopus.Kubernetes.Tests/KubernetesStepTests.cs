@@ -254,6 +254,9 @@ namespace Octopus.Kubernetes.Tests
                 new[] { $"{K}IngressName: The ingress resource name {names}, '-' or '.', and must start and end with an alphanumeric character.", $"{K}DefaultRulePort: The ingress default service port must be an integer between 1 and 65535, or a port name.",
                     $"{K}IngressRules: The ingress paths must be empty, or start with a '/'.", $"{K}IngressRules: The ingress service ports must all be an integer between 1 and 65535, or a port name.",
                     $"{K}IngressRules: The ingress service name {names}, '-' or '.', and must start and end with an alphanumeric character." } };
+            yield return new object[] { "Octopus.KubernetesDeployIngress", Step((K + "IngressName", "shop"), (K + "DefaultRulePort", "80"), (K + "DefaultRuleServiceName", "shop"),
+                    (K + "IngressRules", new[] { new { host = "shop.example.com", http = new { paths = new[] { new { key = "/" } } } } })),
+                new[] { $"{K}IngressRules: The ingress service ports must all be an integer between 1 and 65535, or a port name.", $"{K}IngressRules: The ingress service name {names}, '-' or '.', and must start and end with an alphanumeric character." } };
             yield return new object[] { "Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: ConfigMap\nmetadata:\n  labels:\n    a: b\n")),
                 new[] { $"{K}CustomResourceYaml: All custom resources must have a kind and metadata.name field." } };
             yield return new object[] { "Octopus.KubernetesDeployRawYaml", Step(("Octopus.Action.Script.ScriptSource", "Package")),
