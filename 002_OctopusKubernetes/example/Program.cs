@@ -13,12 +13,14 @@ using Octopus.Extensibility.Actions.CloudTemplates;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using Octopus.Extensibility.Actions.Variables;
+using Octopus.Server.Extensibility.Extensions.Conventions;
 
 namespace Octopus.Kubernetes.Example
 {
     /// <summary>
-    /// Does the server's part for one step file: validates the step, runs its handler (or the
-    /// target's health check when the step has no action type) and prints the command it built.
+    /// Does the server's part for one step file: validates the step, prepares the deployment and
+    /// checks its manifest files, runs its handler (or the target's health check when the step has
+    /// no action type) and prints the command it built.
     /// </summary>
     public static class Program
     {
@@ -55,11 +57,27 @@ namespace Octopus.Kubernetes.Example
             }
             else
             {
+                var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
                 var validator = new InlineValidator<DeploymentActionValidationContext>();
-                container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList().ForEach(v => v.AddDeploymentValidationRule(validator));
-                var failures = validator.Validate(new DeploymentActionValidationContext(step.ActionType, step.Variables)).Errors;
-                failures.ForEach(f => Console.WriteLine($"{f.PropertyName}: {f.ErrorMessage}"));
+                validators.ForEach(v => v.AddDeploymentValidationRule(validator));
+                var validation = new DeploymentActionValidationContext(step.ActionType, step.Variables);
+                var failures = validator.Validate(validation).Errors.Select(f => $"{f.PropertyName}: {f.ErrorMessage}").ToList();
+                var yaml = RawYaml(step);
+                if (yaml != null)
+                    validators.ForEach(v => v.Validate(validation));
+                failures.AddRange(validation.Errors);
+                failures.ForEach(Console.WriteLine);
                 if (failures.Any())
+                    return 1;
+
+                // The deployment is prepared, then the step's manifest files are checked, before the handler runs.
+                var prepared = new DeploymentValidationResult();
+                validators.ForEach(v => v.Validate(new DeploymentPreparation(step.Variables), prepared));
+                var errors = prepared.Errors.ToList();
+                if (yaml != null)
+                    validators.ForEach(v => errors.AddRange(v.Validate(new ManifestFileContent(new Dictionary<string, string> { { "customresource.yml", yaml } }))));
+                errors.ForEach(Console.WriteLine);
+                if (errors.Any())
                     return 1;
 
                 handler = container.Resolve<IEnumerable<IActionHandler>>().FirstOrDefault(h => h.Id == step.ActionType);
@@ -94,6 +112,15 @@ namespace Octopus.Kubernetes.Example
 
             return 0;
         }
+
+        /// <summary>
+        /// The YAML of a raw YAML step that carries it (not one that deploys a package's files): the
+        /// resources that step validation reads, and the step's one manifest file.
+        /// </summary>
+        static string RawYaml(Step step) =>
+            step.ActionType == "Octopus.KubernetesDeployRawYaml" && step.Variables.GetValueOrDefault(KnownVariables.Action.Script.ScriptSource) != KnownVariableValues.Action.Script.ScriptSource.Package
+                ? step.Variables.GetValueOrDefault(KnownVariables.Actions.KubernetesContainers.CustomResourceYaml) ?? ""
+                : null;
 
         static int Fail(string message)
         {

@@ -2,12 +2,30 @@
 using System;
 using System.Collections.Generic;
 using FluentValidation;
+using Octopus.Extensibility.Validation;
+using Octopus.Server.Extensibility.Extensions.Conventions;
 
 namespace Octopus.Extensibility.Actions.ActionHandlers.Validation
 {
     public interface IDeploymentActionValidator
     {
         void AddDeploymentValidationRule(AbstractValidator<DeploymentActionValidationContext> validator);
+        void Validate(DeploymentActionValidationContext context);
+        bool Validate(IDeploymentPreparation context, IDeploymentValidationResult actionValidation);
+        IEnumerable<ValidationError> Validate(ManifestFileContent content);
+    }
+
+    /// <summary>
+    /// Manifest files by name, each holding one or more YAML documents.
+    /// </summary>
+    public class ManifestFileContent
+    {
+        public ManifestFileContent(IDictionary<string, string> files)
+        {
+            Files = files;
+        }
+
+        public IDictionary<string, string> Files { get; }
     }
 
     public class DeploymentActionValidationContext

@@ -102,11 +102,13 @@ namespace Octopus.Kubernetes.Tests
         [Fact]
         public void DeployRawYamlInlineLabelsEachResource()
         {
-            var command = Run("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: Namespace\nmetadata:\n  name: shop\n---\nkind: ServiceAccount\nmetadata:\n  name: runner\n")));
+            var command = Run("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: Deployment\nmetadata: {name: web, namespace: shop}\nspec:\n  selector: {matchLabels: {app: web}}\n" +
+                "  template: {metadata: {labels: {app: web}}, spec: {containers: [{name: web, ports: [{containerPort: 80}]}]}}\n---\nkind: Service\nmetadata: {name: web-svc, namespace: shop}\n" +
+                "---\nkind: Ingress\nmetadata: {name: web, namespace: shop}\n")));
 
             Assert.Equal("customresource.yml", command.Variable(K + "CustomResourceYamlFileName"));
-            Assert.Equal(2, command.DataFiles["customresource.yml"].Split("\"Octopus.Action.Id\": \"actions-3\"").Length - 1);
-            Assert.Contains("\"name\": \"runner\"", command.DataFiles["customresource.yml"]);
+            Assert.Equal(3, command.DataFiles["customresource.yml"].Split("\"Octopus.Action.Id\": \"actions-3\"").Length - 1);
+            Assert.Contains("\"name\": \"web-svc\"", command.DataFiles["customresource.yml"]);
             Assert.False(command.StagedPackage);
         }
 
@@ -258,7 +260,8 @@ namespace Octopus.Kubernetes.Tests
                     (K + "IngressRules", new[] { new { host = "shop.example.com", http = new { paths = new[] { new { key = "/" } } } } })),
                 new[] { $"{K}IngressRules: The ingress service ports must all be an integer between 1 and 65535, or a port name.", $"{K}IngressRules: The ingress service name {names}, '-' or '.', and must start and end with an alphanumeric character." } };
             yield return new object[] { "Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: ConfigMap\nmetadata:\n  labels:\n    a: b\n")),
-                new[] { $"{K}CustomResourceYaml: All custom resources must have a kind and metadata.name field." } };
+                new[] { $"{K}CustomResourceYaml: All custom resources must have a kind and metadata.name field.", "Deployment resource definition was empty", "ConfigMap name is required",
+                    "Service resource definition was empty", "Ingress resource definition was empty" } };
             yield return new object[] { "Octopus.KubernetesDeployRawYaml", Step(("Octopus.Action.Script.ScriptSource", "Package")),
                 new[] { $"{K}CustomResourceYamlFileName: A filename must be specified when deploying resources from a package." } };
         }

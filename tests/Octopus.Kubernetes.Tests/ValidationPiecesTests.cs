@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using Octopus.Extensibility.Actions.ActionHandlers.Validation;
-using Octopus.Kubernetes.ManifestFiles;
-using Octopus.Server.Extensibility.Extensions.Conventions;
+using Octopus.Extensibility.Validation;
 using Xunit;
+using static Octopus.Kubernetes.Tests.StepRunner;
 
 namespace Octopus.Kubernetes.Tests
 {
@@ -274,49 +273,27 @@ spec: {SPEC}
             Assert.Equal(codes, ValidateManifests(successThreshold, mountKey, "80", policy));
         }
 
-        static IList<string> ValidateStep(string deployment)
+        static string[] ValidateStep(string deployment)
         {
-            var context = new DeploymentActionValidationContext("Octopus.KubernetesDeployRawYaml", new Dictionary<string, string>
-            {
-                { "Octopus.Action.KubernetesContainers.CustomResourceYaml", deployment + StepResources }
-            });
-
-            new KubernetesValidation().Validate(context);
-
-            return context.Errors;
+            return Validate("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", deployment + StepResources)));
         }
 
-        static IList<Extensibility.Validation.ValidationError> ValidatePrepared(string label, string nodeWeight, string nodeKey, string nodeOperator, string podWeight, string podKey)
+        static List<ValidationError> ValidatePrepared(string label, string nodeWeight, string nodeKey, string nodeOperator, string podWeight, string podKey)
         {
             var deployment = PreparedDeployment.Replace("LABEL", label).Replace("NODE_WEIGHT", nodeWeight).Replace("NODE_KEY", nodeKey)
                 .Replace("NODE_OPERATOR", nodeOperator).Replace("POD_WEIGHT", podWeight).Replace("POD_KEY", podKey);
-            var preparation = new DeploymentPreparation(new Dictionary<string, string>
-            {
-                { "Octopus.Kubernetes.Objects[web]", deployment },
-                { "Octopus.Kubernetes.Objects[web].Kind", "Deployment" },
-                { "Octopus.Kubernetes.Objects[blank]", "{}" },
-                { "Octopus.Kubernetes.Objects[blank].Kind", "Deployment" },
-                { "Octopus.Kubernetes.Objects[service]", "kind: Service\nmetadata:\n  labels:\n    Octopus.Project: shop" },
-                { "Octopus.Kubernetes.Objects[service].Kind", "Service" }
-            });
-            var result = new DeploymentValidationResult();
-
-            Assert.True(new KubernetesValidation().Validate(preparation, result));
-
-            return result.Errors;
+            return Prepare("Octopus.KubernetesDeployContainers", Step(
+                ("Octopus.Kubernetes.Objects[web]", deployment), ("Octopus.Kubernetes.Objects[web].Kind", "Deployment"),
+                ("Octopus.Kubernetes.Objects[blank]", "{}"), ("Octopus.Kubernetes.Objects[blank].Kind", "Deployment"),
+                ("Octopus.Kubernetes.Objects[service]", "kind: Service\nmetadata:\n  labels:\n    Octopus.Project: shop"), ("Octopus.Kubernetes.Objects[service].Kind", "Service")));
         }
 
         static IEnumerable<string> ValidateManifests(string successThreshold, string mountKey, string backendPort, string policy)
         {
-            var content = new ManifestFileContent(new Dictionary<string, string>
-            {
-                { "deployment.yml", ManifestDeployment.Replace("SUCCESS", successThreshold).Replace("MOUNT", mountKey) },
-                { "pod.yml", ManifestPod.Replace("SUCCESS", successThreshold).Replace("MOUNT", mountKey) },
-                { "ingress.yml", ManifestIngress.Replace("BACKEND_PORT", backendPort) },
-                { "network-policy.yml", ManifestNetworkPolicy.Replace("SPEC", policy) }
-            });
+            var yaml = ManifestDeployment.Replace("SUCCESS", successThreshold).Replace("MOUNT", mountKey) + "---" + ManifestPod.Replace("SUCCESS", successThreshold).Replace("MOUNT", mountKey) +
+                       "---" + ManifestIngress.Replace("BACKEND_PORT", backendPort) + "---" + ManifestNetworkPolicy.Replace("SPEC", policy);
 
-            return new KubernetesValidation().Validate(content).Select(e => e.Code).ToList();
+            return Prepare("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", yaml))).Select(e => e.Code).ToList();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Octopus.Extensibility.Actions.ActionHandlers.Validation;
 using Octopus.Extensibility.Validation;
 using Octopus.Kubernetes.Resources.Deployment;
 using Octopus.Kubernetes.Serialization;
