@@ -33,13 +33,7 @@ namespace Nevermore
 
     public enum UnarySqlOperand
     {
-        Eq,
-        NotEq,
-        GreaterThan,
-        GreaterThanOrEqual,
-        LessThan,
-        LessThanOrEqual,
-        Like
+        Eq
     }
 
     public enum ArraySqlOperand

@@ -30,10 +30,8 @@ namespace Nevermore
 
         public RelationalStore(string filePath, IEnumerable<DocumentMap> maps, JsonSerializerSettings serializerSettings)
         {
-            if (string.IsNullOrWhiteSpace(filePath))
-                throw new ArgumentException("A file path is required", nameof(filePath));
-            this.maps = (maps ?? throw new ArgumentNullException(nameof(maps))).ToList();
-            this.serializerSettings = serializerSettings ?? new JsonSerializerSettings();
+            this.maps = maps.ToList();
+            this.serializerSettings = serializerSettings;
 
             var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
             if (!string.IsNullOrEmpty(directory))
@@ -49,8 +47,6 @@ namespace Nevermore
 
             CreateTables();
         }
-
-        public string FilePath => new SqliteConnectionStringBuilder(connectionString).DataSource;
 
         public IRelationalTransaction BeginTransaction(RetriableOperation retriableOperation = RetriableOperation.None)
         {
@@ -97,22 +93,6 @@ namespace Nevermore
                         .Concat(columns.Select(c => "[" + c + "] TEXT COLLATE NOCASE"))
                         .Concat(new[] { "[JSON] TEXT NOT NULL" });
                     Execute(connection, transaction, "CREATE TABLE IF NOT EXISTS [" + table.Key + "] (" + string.Join(", ", definitions) + ")");
-
-                    // A table made by an earlier version of the maps gets the columns added since.
-                    var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.Transaction = transaction;
-                        command.CommandText = "SELECT [name] FROM pragma_table_info(@table)";
-                        command.Parameters.AddWithValue("@table", table.Key);
-                        using (var reader = command.ExecuteReader())
-                        {
-                            while (reader.Read())
-                                existing.Add(reader.GetString(0));
-                        }
-                    }
-                    foreach (var column in columns.Where(c => !existing.Contains(c)))
-                        Execute(connection, transaction, "ALTER TABLE [" + table.Key + "] ADD COLUMN [" + column + "] TEXT COLLATE NOCASE");
                 }
                 transaction.Commit();
             }
@@ -166,7 +146,7 @@ namespace Nevermore
 
         public IEnumerable<T> Load<T>(string[] ids) where T : class, IId
         {
-            var wanted = (ids ?? new string[0]).Where(i => i != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var wanted = ids.Where(i => i != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (wanted.Count == 0)
                 return new List<T>();
             return Query<T>().Where("Id", ArraySqlOperand.In, wanted).ToList();
@@ -187,8 +167,6 @@ namespace Nevermore
 
         public void Insert<T>(T document, string customAssignedId) where T : class, IId
         {
-            if (document == null)
-                throw new ArgumentNullException(nameof(document));
             var map = store.GetMap(document.GetType());
             lock (sync)
             {
@@ -214,8 +192,6 @@ namespace Nevermore
 
         public void Update<T>(T document) where T : class, IId
         {
-            if (document == null)
-                throw new ArgumentNullException(nameof(document));
             var map = store.GetMap(document.GetType());
             var columns = RelationalStore.DataColumns(map).ToList();
             var sql = "UPDATE [" + map.TableName + "] SET " + string.Concat(columns.Select((c, i) => "[" + c + "] = @c" + i + ", ")) + "[JSON] = @JSON WHERE [Id] = @Id";
@@ -318,8 +294,6 @@ namespace Nevermore
 
         Dictionary<string, object> BindDocument(IId document, List<string> columns)
         {
-            if (string.IsNullOrEmpty(document.Id))
-                throw new ArgumentException("The " + document.GetType().Name + " document has no Id");
             var parameters = new Dictionary<string, object>
             {
                 ["Id"] = document.Id,
