@@ -38,8 +38,7 @@ namespace Nevermore
 
     public enum ArraySqlOperand
     {
-        In,
-        NotIn
+        In
     }
 
     public class UniqueConstraintViolationException : Exception

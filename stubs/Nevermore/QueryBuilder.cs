@@ -45,14 +45,14 @@ namespace Nevermore
 
         public IQueryBuilder<T> Where(string fieldName, ArraySqlOperand operand, IEnumerable values)
         {
-            var items = (values ?? new object[0]).Cast<object>().Where(v => v != null).ToList();
+            var items = values.Cast<object>().Where(v => v != null).ToList();
             if (items.Count == 0)
             {
-                whereClauses.Add(operand == ArraySqlOperand.In ? "(0 = 1)" : "(1 = 1)");
+                whereClauses.Add("(0 = 1)");
                 return this;
             }
             var names = items.Select(item => "@" + AddGeneratedParameter(item));
-            whereClauses.Add("(" + Quote(fieldName) + (operand == ArraySqlOperand.In ? " IN (" : " NOT IN (") + string.Join(", ", names) + "))");
+            whereClauses.Add("(" + Quote(fieldName) + " IN (" + string.Join(", ", names) + "))");
             return this;
         }
 

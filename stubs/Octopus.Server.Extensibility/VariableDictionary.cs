@@ -19,8 +19,6 @@ namespace Octopus.Extensibility.Actions.Variables
             }
         }
 
-        public void Set(string name, string value) => variables[name] = value;
-
         public string Get(string name) => variables.TryGetValue(name, out var value) ? EvaluateIgnoringErrors(value) : null;
 
         public string Get(string name, string defaultValue) => variables.ContainsKey(name) ? Get(name) : EvaluateIgnoringErrors(defaultValue);

@@ -12,7 +12,6 @@ namespace Octopus.Shared.Util
         void EnsureDirectoryExists(string path);
         void PurgeDirectory(string path, DeletionOptions options);
         void CopyDirectory(string sourcePath, string targetPath);
-        IEnumerable<string> EnumerateFiles(string parentDirectoryPath, params string[] searchPatterns);
         IEnumerable<string> EnumerateFilesRecursively(string parentDirectoryPath, params string[] searchPatterns);
         Stream OpenFile(string path, FileMode mode, FileAccess access, FileShare share);
         string ReadAllText(string path);

@@ -68,20 +68,10 @@ namespace Octopus.Shared.Util
                 CopyDirectory(directory, Path.Combine(targetPath, Path.GetFileName(directory)));
         }
 
-        public IEnumerable<string> EnumerateFiles(string parentDirectoryPath, params string[] searchPatterns)
-        {
-            return Enumerate(parentDirectoryPath, SearchOption.TopDirectoryOnly, searchPatterns);
-        }
-
         public IEnumerable<string> EnumerateFilesRecursively(string parentDirectoryPath, params string[] searchPatterns)
         {
-            return Enumerate(parentDirectoryPath, SearchOption.AllDirectories, searchPatterns);
-        }
-
-        static IEnumerable<string> Enumerate(string path, SearchOption option, string[] searchPatterns)
-        {
             var patterns = searchPatterns.Length == 0 ? new[] {"*"} : searchPatterns;
-            return patterns.SelectMany(pattern => Directory.EnumerateFiles(path, pattern, option)).Distinct();
+            return patterns.SelectMany(pattern => Directory.EnumerateFiles(parentDirectoryPath, pattern, SearchOption.AllDirectories)).Distinct();
         }
 
         public Stream OpenFile(string path, FileMode mode, FileAccess access, FileShare share)
