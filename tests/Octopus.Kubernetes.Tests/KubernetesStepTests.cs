@@ -201,11 +201,19 @@ namespace Octopus.Kubernetes.Tests
         [Fact]
         public void TheTargetTypesProviderGivesTheKubectlHealthCheck()
         {
-            var command = HealthCheck(Step(("Octopus.Account.AccountType", "AmazonWebServicesAccount")));
+            var command = HealthCheck(Step(("Octopus.Account.AccountType", "AzureServicePrincipal")));
 
-            Assert.Equal(new[] { new KeyValuePair<string, string>("extensions", CalamariExtensions.Aws) }, command.Arguments);
-            Assert.EndsWith("kubectl version --short", command.Variable("Octopus.Action.Script.ScriptBody[Bash]"));
-            Assert.Empty(command.Tools);
+            Assert.Equal(CalamariFlavour.CalamariAzure, command.Flavour);
+            Assert.Equal(KnownCalamariCommands.RunScript, command.Command);
+            Assert.Equal(new[]
+            {
+                new CommandVariable("Octopus.Action.Script.ScriptBody[PowerShell]", "Write-Host kubectl version to test connectivity\r\nkubectl version --short", false),
+                new CommandVariable("Octopus.Action.Script.ScriptBody[Bash]", "#!/bin/bash\necho kubectl version to test connectivity\nkubectl version --short", false)
+            }, command.Variables);
+            Assert.Equal(new[] { "Octopus.Dependencies.AzureCLI", "Octopus.Dependencies.AzureCmdlets" }, command.Tools.Select(t => t.Id));
+            Assert.Equal(new[] { new KeyValuePair<string, string>("extensions", CalamariExtensions.Azure) }, command.Arguments);
+            Assert.Empty(command.DataFiles);
+            Assert.False(command.StagedPackage);
         }
 
         [Theory]

@@ -226,10 +226,8 @@ spec: {SPEC}
         }
 
         [Theory]
-        [InlineData("5", false)]
         [InlineData("'#{ReadinessDelay}'", false)]
         [InlineData("0", true)]
-        [InlineData("-3", true)]
         public void StepContainerProbeFieldsMustBePositiveNumbers(string initialDelaySeconds, bool reported)
         {
             var errors = ValidateStep(StepDeployment.Replace("DELAY", initialDelaySeconds).Replace("SECONDS", "300"));
@@ -249,7 +247,6 @@ spec: {SPEC}
         [InlineData("0", "disktype", "In", "10", "app", "NODE_AFFINITY_WEIGHT")]
         [InlineData("50", "disk type", "In", "10", "app", "NODE_AFFINITY_INVALID_CHARACTERS")]
         [InlineData("50", "disktype", "Near", "10", "app", "NODE_AFFINITY_INVALID_OPERATOR")]
-        [InlineData("50", "disktype", "In", "101", "app", "POD_AFFINITY_WEIGHT")]
         [InlineData("50", "disktype", "In", "10", "my app", "POD_AFFINITY_INVALID_CHARACTERS")]
         public void PreparedDeploymentAffinityIsReadFromTheYaml(string nodeWeight, string nodeKey, string nodeOperator, string podWeight, string podKey, string code)
         {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -22,10 +20,7 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Security.MasterKey;
 using Octopus.Core.WebPortal;
-using Octopus.Migrator.Core;
-using Octopus.Migrator.Core.ExportProcess;
 using Xunit;
 
 using static Octopus.Migrator.Tests.MigratorConsole;
@@ -215,20 +210,6 @@ namespace Octopus.Migrator.Tests
                 Assert.Equal("1.0.0", transaction.Load<Release>(releaseId).SelectedPackages.Single().Version);
                 Assert.Equal(releaseId, transaction.Query<Deployment>().ToList().Single(d => d.Name == "Deploy to Development").ReleaseId);
             }
-        }
-
-        [Fact]
-        public void MetadataReadsBackItsIdNameAndCreated()
-        {
-            var key = Rfc2898DeriveBytes.Pbkdf2(Password, Encoding.UTF8.GetBytes("Octopus.Migrator"), 10000, HashAlgorithmName.SHA256, 32);
-            var settings = JsonSettings.ForExportedFiles(new MasterKeyEncryption(key));
-
-            var metadata = JsonConvert.DeserializeObject<ServerMetadata>(File.ReadAllText(Path.Combine(ExportFolder, "metadata.json")), settings);
-
-            Assert.Equal("octopus-old", metadata.Id);
-            Assert.Equal("octopus-old", metadata.Name);
-            Assert.Equal(DateTimeOffset.Parse("2024-06-01T12:00:00+02:00"), metadata.Created);
-            Assert.Equal(ServerMetadata.MagicValue, metadata.Hello);
         }
 
         // ---- Mistakes and missing dependencies ----

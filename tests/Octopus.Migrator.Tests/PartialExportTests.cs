@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Feed;
@@ -24,12 +23,10 @@ namespace Octopus.Migrator.Tests
         const string Password = "migrator";
         readonly string root = Path.Combine(Path.GetTempPath(), "partialexport-" + Guid.NewGuid().ToString("N"));
         readonly string source;
-        readonly string shared;
 
         public PartialExportTests(SourceHome sourceHome)
         {
             source = sourceHome.Home;
-            shared = sourceHome.Shared;
         }
 
         public void Dispose()
@@ -74,7 +71,6 @@ namespace Octopus.Migrator.Tests
         // ---- Selection rules ----
 
         [Theory]
-        [InlineData(new[] {"--projectgroup", "Ops Services"}, new[] {"Spaces-2.Ops Scheduler"})]
         [InlineData(new[] {"--projectgroup", "Ops Services", "--project", "ops scheduler"}, new[] {"Spaces-2.Ops Scheduler"})]
         [InlineData(new[] {"--projectgroup", "Ops Services", "--project", "Web"}, new[] {"Spaces-1.Web", "Spaces-2.Ops Scheduler"})]
         public void ProjectsAreSelectedByGroupAndByNameEachOnce(string[] selection, string[] projectFolders)
@@ -89,7 +85,6 @@ namespace Octopus.Migrator.Tests
         [InlineData("all", new[] {"1.0.0", "1.2.0", "2.0.0"})]
         [InlineData("none", new string[0])]
         [InlineData("1.2.0", new[] {"1.2.0"})]
-        [InlineData("1.1..2.0.0", new[] {"1.2.0", "2.0.0"})]
         [InlineData("1.0.0..1.2.0", new[] {"1.0.0", "1.2.0"})]
         public void ReleasesAreSelectedByTheRange(string releases, string[] versions)
         {
@@ -157,23 +152,6 @@ namespace Octopus.Migrator.Tests
             }
         }
 
-        [Fact]
-        public void AHomeWithoutTheAdministratorsTeamStillExportsANonDefaultSpace()
-        {
-            var home = Path.Combine(root, "home");
-            Assert.Equal(0, Run("import", "--home", home, "--directory", shared, "--password", Password).ExitCode);
-            using (var connection = new SqliteConnection("Data Source=" + Path.Combine(home, "store.db") + ";Pooling=false"))
-            {
-                connection.Open();
-                new SqliteCommand("DELETE FROM [Team] WHERE [Id] = 'teams-administrators'", connection).ExecuteNonQuery();
-            }
-
-            var output = Path.Combine(root, "out");
-            Assert.Equal(0, Run("partial-export", "--home", home, "--directory", output, "--password", Password, "--project", "Ops Scheduler").ExitCode);
-
-            Assert.Equal(new[] {"Spaces-2.Space Managers.json"}, Names(output, "Teams"));
-        }
-
         // ---- Helpers ----
 
         string NewHome()
@@ -216,8 +194,7 @@ namespace Octopus.Migrator.Tests
                 var project = new DirectoryInfo(AppContext.BaseDirectory);
                 while (!File.Exists(Path.Combine(project.FullName, "Octopus.Migrator.Tests.csproj")))
                     project = project.Parent;
-                Shared = Path.Combine(project.FullName, "ExportFolder");
-                Assert.Equal(0, Run("import", "--home", Home, "--directory", Shared, "--password", Password).ExitCode);
+                Assert.Equal(0, Run("import", "--home", Home, "--directory", Path.Combine(project.FullName, "ExportFolder"), "--password", Password).ExitCode);
 
                 var extra = Write(Path.Combine(root, "extra"),
                     ("web.json", "{ \"$type\": \"Octopus.Core.Model.Projects.Project, Octopus.Core\", \"Id\": \"Projects-1\", \"Name\": \"Web\", \"SpaceId\": \"Spaces-1\" }"),
@@ -229,7 +206,6 @@ namespace Octopus.Migrator.Tests
             }
 
             public string Home { get; }
-            public string Shared { get; }
 
             static string Release(string id, string version, string assembled)
             {

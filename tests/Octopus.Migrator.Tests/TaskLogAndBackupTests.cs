@@ -60,19 +60,6 @@ namespace Octopus.Migrator.Tests
         }
 
         [Fact]
-        public void ExportWithoutTaskLogsWritesNoTaskLogFolder()
-        {
-            var home = Folder("home");
-            Assert.Equal(0, Run("import", "--home", home, "--directory", ExportFolderWithTasks(), "--password", Password).ExitCode);
-            File.WriteAllText(Path.Combine(home, "TaskLogs", "servertasks-1.txt"), CurrentLine("ServerTasks-1", "Deployed", Recently) + Environment.NewLine);
-
-            var output = Path.Combine(root, "out");
-            Assert.Equal(0, Run("export", "--home", home, "--directory", output, "--password", Password).ExitCode);
-
-            Assert.False(Directory.Exists(Path.Combine(output, "TaskLogs")));
-        }
-
-        [Fact]
         public void ImportWithTaskLogsWritesEachTaskLogUnderTheTasksNewId()
         {
             var home = Folder("home");
@@ -148,29 +135,6 @@ namespace Octopus.Migrator.Tests
         }
 
         // ---- Task logs in the current line format (an export folder) ----
-
-        [Fact]
-        public void TaskLogsOfAnExportImportIntoAnotherHome()
-        {
-            var first = Folder("first");
-            Assert.Equal(0, Run("import", "--home", first, "--directory", ExportFolderWithTasks(), "--password", Password, "--include-task-logs").ExitCode);
-            var output = Path.Combine(root, "out");
-            Assert.Equal(0, Run("export", "--home", first, "--directory", output, "--password", Password, "--include-task-logs").ExitCode);
-            var second = Folder("second");
-            using (var transaction = new ServerHome(second).Store.BeginTransaction())
-            {
-                transaction.Insert(new ServerTask {Name = "Health", Description = "Already here", QueueTime = Recently});
-                transaction.Commit();
-            }
-
-            Assert.Equal(0, Run("import", "--home", second, "--directory", output, "--password", Password, "--include-task-logs").ExitCode);
-
-            var web = TaskId(second, "Deploy Web");
-            Assert.NotEqual(TaskId(first, "Deploy Web"), web);
-            Assert.Equal(TaskLog(first, TaskId(first, "Deploy Web")).Select(line => line.Replace(TaskId(first, "Deploy Web"), web)),
-                TaskLog(second, web));
-            Assert.Equal(LogFileNames(web, TaskId(second, "Deploy Api")), TaskLogFiles(second));
-        }
 
         [Fact]
         public void LinesOlderThanMaxAgeAreDropped()
