@@ -33,19 +33,12 @@ namespace Nevermore
 
     public enum UnarySqlOperand
     {
-        Eq,
-        NotEq,
-        GreaterThan,
-        GreaterThanOrEqual,
-        LessThan,
-        LessThanOrEqual,
-        Like
+        Eq
     }
 
     public enum ArraySqlOperand
     {
-        In,
-        NotIn
+        In
     }
 
     public class UniqueConstraintViolationException : Exception
