@@ -13,6 +13,7 @@ using Octopus.Extensibility.Actions.CloudTemplates;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using Octopus.Extensibility.Actions.Variables;
+using Octopus.Extensibility.Validation;
 using Octopus.Server.Extensibility.Extensions.Conventions;
 
 namespace Octopus.Kubernetes.Example
@@ -57,25 +58,13 @@ namespace Octopus.Kubernetes.Example
             }
             else
             {
-                var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
-                var validator = new InlineValidator<DeploymentActionValidationContext>();
-                validators.ForEach(v => v.AddDeploymentValidationRule(validator));
-                var validation = new DeploymentActionValidationContext(step.ActionType, step.Variables);
-                var failures = validator.Validate(validation).Errors.Select(f => $"{f.PropertyName}: {f.ErrorMessage}").ToList();
-                var yaml = RawYaml(step);
-                if (yaml != null)
-                    validators.ForEach(v => v.Validate(validation));
-                failures.AddRange(validation.Errors);
+                var failures = Validate(container, step.ActionType, step.Variables);
                 failures.ForEach(Console.WriteLine);
                 if (failures.Any())
                     return 1;
 
                 // The deployment is prepared, then the step's manifest files are checked, before the handler runs.
-                var prepared = new DeploymentValidationResult();
-                validators.ForEach(v => v.Validate(new DeploymentPreparation(step.Variables), prepared));
-                var errors = prepared.Errors.ToList();
-                if (yaml != null)
-                    validators.ForEach(v => errors.AddRange(v.Validate(new ManifestFileContent(new Dictionary<string, string> { { "customresource.yml", yaml } }))));
+                var errors = Prepare(container, step.ActionType, step.Variables);
                 errors.ForEach(Console.WriteLine);
                 if (errors.Any())
                     return 1;
@@ -114,12 +103,44 @@ namespace Octopus.Kubernetes.Example
         }
 
         /// <summary>
+        /// Step validation: the rules' failures as "Property: message", then the messages the
+        /// validators record on a raw YAML step.
+        /// </summary>
+        public static List<string> Validate(IContainer container, string actionType, Dictionary<string, string> variables)
+        {
+            var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
+            var validator = new InlineValidator<DeploymentActionValidationContext>();
+            validators.ForEach(v => v.AddDeploymentValidationRule(validator));
+            var validation = new DeploymentActionValidationContext(actionType, variables);
+            var failures = validator.Validate(validation).Errors.Select(f => $"{f.PropertyName}: {f.ErrorMessage}").ToList();
+            if (RawYaml(actionType, variables) != null)
+                validators.ForEach(v => v.Validate(validation));
+            failures.AddRange(validation.Errors);
+            return failures;
+        }
+
+        /// <summary>
+        /// Deployment preparation, then the raw YAML step's manifest file: the errors recorded.
+        /// </summary>
+        public static List<ValidationError> Prepare(IContainer container, string actionType, Dictionary<string, string> variables)
+        {
+            var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
+            var prepared = new DeploymentValidationResult();
+            validators.ForEach(v => v.Validate(new DeploymentPreparation(variables), prepared));
+            var errors = prepared.Errors.ToList();
+            var yaml = RawYaml(actionType, variables);
+            if (yaml != null)
+                validators.ForEach(v => errors.AddRange(v.Validate(new ManifestFileContent(new Dictionary<string, string> { { "customresource.yml", yaml } }))));
+            return errors;
+        }
+
+        /// <summary>
         /// The YAML of a raw YAML step that carries it (not one that deploys a package's files): the
         /// resources that step validation reads, and the step's one manifest file.
         /// </summary>
-        static string RawYaml(Step step) =>
-            step.ActionType == "Octopus.KubernetesDeployRawYaml" && step.Variables.GetValueOrDefault(KnownVariables.Action.Script.ScriptSource) != KnownVariableValues.Action.Script.ScriptSource.Package
-                ? step.Variables.GetValueOrDefault(KnownVariables.Actions.KubernetesContainers.CustomResourceYaml) ?? ""
+        static string RawYaml(string actionType, Dictionary<string, string> variables) =>
+            actionType == "Octopus.KubernetesDeployRawYaml" && variables.GetValueOrDefault(KnownVariables.Action.Script.ScriptSource) != KnownVariableValues.Action.Script.ScriptSource.Package
+                ? variables.GetValueOrDefault(KnownVariables.Actions.KubernetesContainers.CustomResourceYaml) ?? ""
                 : null;
 
         static int Fail(string message)

@@ -1,17 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autofac;
-using FluentValidation;
 using Newtonsoft.Json;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
 using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.ActionHandlers.Validation;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using Octopus.Extensibility.Actions.Variables;
 using Octopus.Extensibility.Validation;
-using Octopus.Server.Extensibility.Extensions.Conventions;
+using Octopus.Kubernetes.Example;
 using Xunit;
 
 namespace Octopus.Kubernetes.Tests
@@ -46,43 +44,16 @@ namespace Octopus.Kubernetes.Tests
             return step;
         }
 
-        /// <summary>
-        /// The raw YAML step's own YAML, as the host reads it; null for any other step.
-        /// </summary>
-        static string RawYaml(string actionType, Dictionary<string, string> variables) =>
-            actionType == "Octopus.KubernetesDeployRawYaml" && variables.GetValueOrDefault("Octopus.Action.Script.ScriptSource") != "Package" ? variables.GetValueOrDefault(K + "CustomResourceYaml") ?? "" : null;
-
-        /// <summary>
-        /// Step validation: the rules' failures as "Property: message", then the messages the
-        /// validators record on a raw YAML step.
-        /// </summary>
         public static string[] Validate(string actionType, Dictionary<string, string> variables)
         {
             using var container = Container();
-            var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
-            var validator = new InlineValidator<DeploymentActionValidationContext>();
-            validators.ForEach(v => v.AddDeploymentValidationRule(validator));
-            var context = new DeploymentActionValidationContext(actionType, variables);
-            var failures = validator.Validate(context).Errors.Select(e => $"{e.PropertyName}: {e.ErrorMessage}").ToList();
-            if (RawYaml(actionType, variables) != null)
-                validators.ForEach(v => v.Validate(context));
-            return failures.Concat(context.Errors).ToArray();
+            return Program.Validate(container, actionType, variables).ToArray();
         }
 
-        /// <summary>
-        /// Deployment preparation, then the raw YAML step's manifest file: the errors recorded.
-        /// </summary>
         public static List<ValidationError> Prepare(string actionType, Dictionary<string, string> variables)
         {
             using var container = Container();
-            var validators = container.Resolve<IEnumerable<IDeploymentActionValidator>>().ToList();
-            var prepared = new DeploymentValidationResult();
-            validators.ForEach(v => v.Validate(new DeploymentPreparation(variables), prepared));
-            var errors = prepared.Errors.ToList();
-            var yaml = RawYaml(actionType, variables);
-            if (yaml != null)
-                validators.ForEach(v => errors.AddRange(v.Validate(new ManifestFileContent(new Dictionary<string, string> { { "customresource.yml", yaml } }))));
-            return errors;
+            return Program.Prepare(container, actionType, variables);
         }
 
         public static RunCalamariCommand Execute(string actionType, Dictionary<string, string> variables, string targetType = "Kubernetes")
