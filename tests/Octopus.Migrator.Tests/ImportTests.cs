@@ -11,6 +11,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Events;
+using Octopus.Core.Model.Feed;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;
@@ -212,6 +213,89 @@ namespace Octopus.Migrator.Tests
             }
         }
 
+        [Fact]
+        public void AnExistingAccountAndCertificateAreUpdatedAndKeepTheirDestinationOnlyScopes()
+        {
+            var home = Path.Combine(root, "home");
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
+                transaction.Insert(new DeploymentEnvironment {Name = "QA", SpaceId = "Spaces-1"}, "Environments-1");
+                var account = new Account {Name = "Azure Production", SpaceId = "Spaces-1"};
+                var certificate = new Certificate {Name = "Web TLS", SpaceId = "Spaces-1"};
+                account.EnvironmentIds.Add("Environments-1");
+                account.TenantIds.Add("Tenants-9");
+                certificate.EnvironmentIds.Add("Environments-1");
+                certificate.TenantIds.Add("Tenants-9");
+                transaction.Insert(account, "Accounts-1");
+                transaction.Insert(certificate, "Certificates-1");
+                transaction.Commit();
+            }
+
+            var run = Import(home, ExportFolder, "--overwrite");
+
+            Assert.Equal(0, run.ExitCode);
+            var report = Report(run.Output);
+            Assert.Equal(1, report["Updated/Account"]);
+            Assert.Equal(1, report["Updated/Certificate"]);
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
+                var production = Named<DeploymentEnvironment>(transaction, "Production").Id;
+                var acme = Named<Tenant>(transaction, "Acme").Id;
+                var account = transaction.Load<Account>("Accounts-1");
+                var certificate = transaction.Load<Certificate>("Certificates-1");
+                Assert.Equal(new[] {"Environments-1", production}.OrderBy(id => id), account.EnvironmentIds.OrderBy(id => id));
+                Assert.Equal(new[] {"Tenants-9", acme}.OrderBy(id => id), account.TenantIds.OrderBy(id => id));
+                Assert.Equal(new[] {"Environments-1", production}.OrderBy(id => id), certificate.EnvironmentIds.OrderBy(id => id));
+                Assert.Equal(new[] {"Tenants-9", acme}.OrderBy(id => id), certificate.TenantIds.OrderBy(id => id));
+            }
+        }
+
+        [Fact]
+        public void StepTemplateReferencesAreRemappedInTheSpaceTheyWereExportedFrom()
+        {
+            var folder = Copy(ExportFolder);
+            foreach (var file in Directory.EnumerateFiles(folder, "*.json", SearchOption.AllDirectories))
+                File.WriteAllText(file, File.ReadAllText(file).Replace("Spaces-2", "Spaces-5"));
+            Edit(folder, "ActionTemplates/Spaces-2.Rotate Logs.json",
+                template => template["Properties"]["Octopus.Action.Manual.ResponsibleTeamIds"] = "Teams-2");
+            var home = Path.Combine(root, "home");
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
+                transaction.Insert(new Team("Spaces-1", "Marketing"), "Teams-2");
+                transaction.Commit();
+            }
+
+            var run = Import(home, folder);
+
+            Assert.Equal(0, run.ExitCode);
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
+                var template = Named<ActionTemplate>(transaction, "Rotate Logs");
+                Assert.Equal(Named<Space>(transaction, "Operations").Id, template.SpaceId);
+                Assert.NotEqual("Spaces-5", template.SpaceId);
+                Assert.Equal(Named<Team>(transaction, "Ops Team").Id, template.Properties["Octopus.Action.Manual.ResponsibleTeamIds"].Value);
+            }
+        }
+
+        [Fact]
+        public void StepTemplatesFallBackToAReleasesFeedStoredAtSystemLevel()
+        {
+            var home = Path.Combine(root, "home");
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
+                var releases = transaction.Load<Feed>(Feed.BuiltInReleases);
+                releases.SpaceId = null;
+                transaction.Update(releases);
+                transaction.Commit();
+            }
+
+            var run = Import(home, ExportFolder);
+
+            Assert.Equal(0, run.ExitCode);
+            using (var transaction = new ServerHome(home).Store.BeginTransaction())
+                Assert.Equal("Spaces-1", Named<ActionTemplate>(transaction, "Notify Slack").SpaceId);
+        }
+
         // ---- Mistakes and missing dependencies ----
 
         [Fact]
@@ -229,6 +313,19 @@ namespace Octopus.Migrator.Tests
             Assert.Equal(1, Report(run.Output)["Skipped (key collision)/DeploymentEnvironment"]);
             using (var transaction = new ServerHome(home).Store.BeginTransaction())
                 Assert.Equal(3, transaction.Query<DeploymentEnvironment>().Count());
+        }
+
+        [Fact]
+        public void TwoDocumentsOfASpaceWithTheSameNameAreReportedAsAClash()
+        {
+            var folder = Copy(ExportFolder);
+            File.WriteAllText(Path.Combine(folder, "Environments", "Spaces-1.Environments-8.json"),
+                "{ \"$type\": \"Octopus.Core.Model.Environments.DeploymentEnvironment, Octopus.Core\", \"Id\": \"Environments-8\", \"Name\": \"Development\", \"SpaceId\": \"Spaces-1\" }");
+
+            var run = Import(Path.Combine(root, "home"), folder);
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("Two source objects have same key", run.Error);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
+using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
@@ -135,6 +136,25 @@ namespace Octopus.Migrator.Tests
         }
 
         // ---- Task logs in the current line format (an export folder) ----
+
+        [Fact]
+        public void MoreTaskLogsThanTheBuffersHoldAreAllWritten()
+        {
+            var folder = Folder("export");
+            var ids = Enumerable.Range(401, 40).Select(n => "ServerTasks-" + n).ToArray();
+            foreach (var id in ids)
+            {
+                WriteServerTask(folder, id, "Spaces-1", "Deploy " + id);
+                WriteLines(Path.Combine(folder, "TaskLogs", id.ToLowerInvariant() + ".txt"), CurrentLine(id, "Deployed", Recently));
+            }
+            var home = Folder("home");
+
+            var import = System.Threading.Tasks.Task.Run(() => Run("import", "--home", home, "--directory", folder, "--password", Password, "--include-task-logs"));
+
+            Assert.True(import.Wait(TimeSpan.FromMinutes(2)), "The import did not finish");
+            Assert.Equal(0, import.Result.ExitCode);
+            Assert.Equal(ids.Length, TaskLogFiles(home).Length);
+        }
 
         [Fact]
         public void LinesOlderThanMaxAgeAreDropped()
@@ -336,7 +356,7 @@ namespace Octopus.Migrator.Tests
         }
 
         [Fact]
-        public void DeletedAndUntypedDocumentsOfABackupAreSkipped()
+        public void DeletedAndUntypedDocumentsOfABackupAreSkippedAndWorkersAreImported()
         {
             var home = Folder("home");
             var key = NewMasterKey();
@@ -345,11 +365,15 @@ namespace Octopus.Migrator.Tests
             deleted["@metadata"]["Deleted"] = true;
             documents.Add(deleted);
             documents.Add(LegacyDocument("BackupConfigurations", "Octopus.Core.Model.Backups.BackupConfiguration", "backupconfigurations-1", new {Name = "Nightly"}));
+            documents.Add(LegacyDocument("Workers", "Octopus.Core.Model.Machines.Workers.Worker", "workers-1", new {Name = "build-01"}));
 
             Assert.Equal(0, Run("import", "--home", home, "--file", Backup(key, documents, LegacyAttachments(key), null), "--masterkey", key).ExitCode);
 
             using (var transaction = new ServerHome(home).Store.BeginTransaction())
+            {
                 Assert.Equal(new[] {"Development", "Production"}, transaction.Query<DeploymentEnvironment>().ToList().Select(e => e.Name).OrderBy(n => n));
+                Assert.Equal("build-01", transaction.Query<Worker>().ToList().Single().Name);
+            }
         }
 
         // ---- Refusals ----

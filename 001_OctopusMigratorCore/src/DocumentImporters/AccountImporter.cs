@@ -31,14 +31,12 @@ namespace Octopus.Migrator.Core.DocumentImporters
             {
                 // Update existing but respect the exclusion logic
                 var existingEnvironmentIdsNotImportedWhileExportingSpaceExists = existing.EnvironmentIds
-                    .Where(environmentId => !context.IdentityMap.ExistsInSource(environmentId));
-                // The lazy filter above must run before this replace, so its ids are listed in a
-                // later step.
+                    .Where(environmentId => !context.IdentityMap.ExistsInSource(environmentId)).ToList();
                 existing.EnvironmentIds.ReplaceAll(account.EnvironmentIds);
                 existing.EnvironmentIds.AddRange(existingEnvironmentIdsNotImportedWhileExportingSpaceExists);
 
                 var existingTenantIdsNotImportedWhileExportingSpaceExists = existing.TenantIds
-                    .Where(tenantId => !context.IdentityMap.ExistsInSource(tenantId));
+                    .Where(tenantId => !context.IdentityMap.ExistsInSource(tenantId)).ToList();
                 existing.TenantIds.ReplaceAll(account.TenantIds);
                 existing.TenantIds.AddRange(existingTenantIdsNotImportedWhileExportingSpaceExists);
                 

@@ -30,7 +30,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
             // Finds the space's project feed, or the built-in releases feed, which package
             // references are converted against.
             var builtInFeed = context.Transaction.Query<Feed>()
-                              .Where("(([FeedType]=@feedType OR [Id]='feeds-builtin-releases') AND [SpaceId]=@spaceId) OR ([Id]='feeds-builtin-releases' AND [SpaceId]=null)")
+                              .Where("(([FeedType]=@feedType OR [Id]='feeds-builtin-releases') AND [SpaceId]=@spaceId) OR ([Id]='feeds-builtin-releases' AND [SpaceId] IS NULL)")
                               .Parameter("feedType", FeedType.OctopusProject)
                               .Parameter("spaceId", spaceId)
                               .First() as OctopusProjectFeed;
@@ -43,7 +43,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
             ConvertPackageReferences(builtInFeed, actionTemplate);
 
-            ReplaceTemplateReferences(actionTemplate, context);
+            ReplaceTemplateReferences(source.SourceSpaceId, actionTemplate, context);
 
             EnsureTemplateParameterIdsArePopulated(actionTemplate);
 
@@ -85,12 +85,12 @@ namespace Octopus.Migrator.Core.DocumentImporters
             }
         }
 
-        static void ReplaceTemplateReferences(ActionTemplate action, ImportContext context)
+        static void ReplaceTemplateReferences(string spaceId, ActionTemplate action, ImportContext context)
         {
-            ReplaceReference(action.SpaceId, action.Properties, SpecialVariables.Action.Package.FeedId, context);
-            ReplaceReference(action.SpaceId, action.Properties, SpecialVariables.Action.Template.Id, context);
-            ReplaceReference(action.SpaceId, action.Properties, SpecialVariables.Action.Azure.SubscriptionId, context);
-            ReplaceReference(action.SpaceId, action.Properties, SpecialVariables.Action.Manual.ResponsibleTeamIds, context);
+            ReplaceReference(spaceId, action.Properties, SpecialVariables.Action.Package.FeedId, context);
+            ReplaceReference(spaceId, action.Properties, SpecialVariables.Action.Template.Id, context);
+            ReplaceReference(spaceId, action.Properties, SpecialVariables.Action.Azure.SubscriptionId, context);
+            ReplaceReference(spaceId, action.Properties, SpecialVariables.Action.Manual.ResponsibleTeamIds, context);
         }
 
         /// <summary>

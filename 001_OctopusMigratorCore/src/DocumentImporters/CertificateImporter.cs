@@ -35,11 +35,11 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
             if (existing != null)
             {
-                var environmentsNotInBackup = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExistsInSource(environmentId));
+                var environmentsNotInBackup = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExistsInSource(environmentId)).ToList();
                 existing.EnvironmentIds.ReplaceAll(converted.EnvironmentIds);
                 existing.EnvironmentIds.AddRange(environmentsNotInBackup);
 
-                var tenantsNotInBackup = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExistsInSource(tenantId));
+                var tenantsNotInBackup = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExistsInSource(tenantId)).ToList();
                 existing.TenantIds.ReplaceAll(converted.TenantIds);
                 existing.TenantIds.AddRange(tenantsNotInBackup);
 

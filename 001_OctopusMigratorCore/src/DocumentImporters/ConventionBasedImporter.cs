@@ -180,10 +180,11 @@ namespace Octopus.Migrator.Core.DocumentImporters
                 return null;
             }
 
+            // Taken before conversion, as an importer may update the existing document in place.
+            var existingJObject = JObject.FromObject(existing, DeepObjectComparer.Serializer.Value);
             var converted = Convert(source, context, identity.DestinationId, existing);
             if (converted != null)
             {
-                var existingJObject = JObject.FromObject(existing, DeepObjectComparer.Serializer.Value);
                 var convertedJObject = JObject.FromObject(converted, DeepObjectComparer.Serializer.Value);
                 string differences;
                 if (DeepObjectComparer.ObjectsAreEquivalent(existingJObject, convertedJObject, out differences))

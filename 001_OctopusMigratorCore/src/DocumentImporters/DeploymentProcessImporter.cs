@@ -83,7 +83,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
             // Get the feedProject for this space
             var feedProject = context.Transaction.Query<Feed>()
-                      .Where("(([FeedType]=@feedType OR [Id]='feeds-builtin-releases') AND [SpaceId]=@spaceId) OR ([Id]='feeds-builtin-releases' AND [SpaceId]=null)")
+                      .Where("(([FeedType]=@feedType OR [Id]='feeds-builtin-releases') AND [SpaceId]=@spaceId) OR ([Id]='feeds-builtin-releases' AND [SpaceId] IS NULL)")
                       .Parameter("feedType", FeedType.OctopusProject)
                       .Parameter("spaceId", deploymentProcess.SpaceId)
                       .First() as OctopusProjectFeed;

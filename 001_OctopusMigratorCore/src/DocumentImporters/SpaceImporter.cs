@@ -37,14 +37,12 @@ namespace Octopus.Migrator.Core.DocumentImporters
             var space = base.Convert(source, context, id, existing);
             if (space.LogoAttachmentKey != null)
             {
-                // This remaps by the converted space's Id, whereas the tenant importer remaps by
-                // the source space Id.
-                space.LogoAttachmentKey = context.IdentityMap.Remap(space.Id, space.LogoAttachmentKey);
+                space.LogoAttachmentKey = context.IdentityMap.Remap(source.SourceSpaceId, space.LogoAttachmentKey);
             }
             else
             {
                 var attachmentId = "attachments/" + source.SourceId.ToLowerInvariant() + "/logo";
-                space.LogoAttachmentKey = context.IdentityMap.RemapOptional(space.Id, attachmentId);
+                space.LogoAttachmentKey = context.IdentityMap.RemapOptional(source.SourceSpaceId, attachmentId);
 
                 if (space.LogoAttachmentKey != null)
                 {

@@ -52,8 +52,6 @@ namespace Octopus.Migrator.Core.DocumentImporters
             context.IdentityMap.Remap(sourceSpaceId, destination.EventNotificationSubscription.Filter.Projects);
             context.IdentityMap.Remap(sourceSpaceId, destination.EventNotificationSubscription.Filter.Environments);
             context.IdentityMap.Remap(sourceSpaceId, destination.EventNotificationSubscription.Filter.Tenants);
-            // Tags are remapped but, unlike the other filters, no destination-only tags are merged
-            // back from an existing subscription.
             context.IdentityMap.Remap(sourceSpaceId, destination.EventNotificationSubscription.Filter.Tags);
 
             if (existing != null)
@@ -69,6 +67,9 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
                 var missingTenants = existing.EventNotificationSubscription.Filter.Tenants.Where(tenantId => !context.IdentityMap.ExistsInSource(tenantId));
                 destination.EventNotificationSubscription.Filter.Tenants.AddRange(missingTenants);
+
+                var missingTags = existing.EventNotificationSubscription.Filter.Tags.Where(tag => !context.IdentityMap.ExistsInSource(tag));
+                destination.EventNotificationSubscription.Filter.Tags.AddRange(missingTags);
             }
         }
     }

@@ -138,7 +138,7 @@ namespace Octopus.Migrator.Core.ImportProcess
                 case "Invitations" :
                     return typeof(Invitation);
                 case "Worker":
-                case "worker":
+                case "Workers":
                     return typeof(Worker);
                 case "WorkerPool":
                 case "WorkerPools":

@@ -86,6 +86,8 @@ namespace Octopus.Migrator.Core.ImportProcess
                     AssignSourceToIdentity(identity.SourceId, identity.SourceSpaceId, existing);
                     log.VerboseFormat("  And abandoning {0}", identity);
                     identities[identity.Key].Remove(identity);
+                    sourceIdLookup = null;
+                    sourceIdRemap = null;
                 }
                 else
                 {
@@ -214,9 +216,8 @@ namespace Octopus.Migrator.Core.ImportProcess
                 return true;
             }
 
-            // Both the id and the space must differ to count as a clash; a differing id in the
-            // same space is still accepted.
-            if (identity.SourceId != sourceId && identity.SourceSpaceId != sourceSpaceId)
+            // A differing id or space counts as a clash.
+            if (identity.SourceId != sourceId || identity.SourceSpaceId != sourceSpaceId)
             {
                 return false;
             }

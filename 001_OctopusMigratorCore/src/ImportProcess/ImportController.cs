@@ -527,7 +527,7 @@ namespace Octopus.Migrator.Core.ImportProcess
                 // mapping keeps its current value.
                 sourceId = context.IdentityMap.RemapOrCurrent(group.SpaceId, sourceId);
                 log.VerboseFormat("  Mapped attachment key '{0}' to '{1}'", group.Key, sourceId);
-                context.IdentityMap.MapAttachment(group.SpaceId, sourceId, typeof(AttachmentReference), sourceId);
+                context.IdentityMap.MapAttachment(group.SpaceId, group.Key, typeof(AttachmentReference), sourceId);
             }
         }
 

@@ -40,8 +40,8 @@ namespace Octopus.Migrator.Core.ImportProcess
 
         public void Increment(ReplaceStatus status)
         {
-            // This overload takes no lock, unlike the others that change currentSummary.
-            currentSummary = currentSummary.Increment(status.Description);
+            lock (this)
+                currentSummary = currentSummary.Increment(status.Description);
         }
 
         public void Increment(ReplaceStatus status, string type)

@@ -126,12 +126,12 @@ namespace Octopus.Migrator.Core.ImportProcess
         {
             if (limit == 0) return "";
             // Skip drops the top levels from the output while still walking into them. The limit
-            // is passed through unchanged, so it only stops output when given as zero.
+            // counts the levels written.
             if (skip > 0) return string.Join("", children.OrderBy(c => c.Key).Select(c => c.Value.ToStringRecursive(skip - 1, limit, indent + 2)));
 
             // Key text is padded with dots so counts line up; indent grows by two per level, and
             // the dot padding shrinks to match.
-            return string.Join("", children.OrderBy(c => c.Key).Select(c => new string(' ', indent) + c.Key.ToString().PadRight(PaddingWidth - indent, '.') + c.Value.accumulator + Environment.NewLine + c.Value.ToStringRecursive(skip - 1, limit, indent + 2)));
+            return string.Join("", children.OrderBy(c => c.Key).Select(c => new string(' ', indent) + c.Key.ToString().PadRight(PaddingWidth - indent, '.') + c.Value.accumulator + Environment.NewLine + c.Value.ToStringRecursive(skip - 1, limit - 1, indent + 2)));
         }
 
         public bool Equals(SummaryNode<T> other)
@@ -164,7 +164,7 @@ namespace Octopus.Migrator.Core.ImportProcess
             var otherMeaningfulChildren = other.children.Where(c => c.Value.accumulator != 0).ToList();
 
             if (children.Any(childA => childA.Value.accumulator == 0 && otherMeaningfulChildren.Exists(child => child.Key.Equals(childA.Key)))
-                || otherMeaningfulChildren.Any(childA => childA.Value.accumulator == 0 && children.ToList().Exists(child => child.Key.Equals(childA.Key))))
+                || other.children.Any(childA => childA.Value.accumulator == 0 && meaningfulChildren.Exists(child => child.Key.Equals(childA.Key))))
             {
                 return false;
             }

@@ -69,9 +69,10 @@ namespace Octopus.Migrator.Core.ImportProcess
                         // report is made per interval.
                         if (milli <= nextReportMilliseconds) return count;
 
-                        var newNextReportMilliseconds = nextReportMilliseconds + SqlMaximumActivityIntervalSeconds * 1000;
-                        if (Interlocked.CompareExchange(ref nextReportMilliseconds, newNextReportMilliseconds, milli)
-                            != milli) return count;
+                        var reportMilliseconds = nextReportMilliseconds;
+                        var newNextReportMilliseconds = reportMilliseconds + SqlMaximumActivityIntervalSeconds * 1000;
+                        if (Interlocked.CompareExchange(ref nextReportMilliseconds, newNextReportMilliseconds, reportMilliseconds)
+                            != reportMilliseconds) return count;
 
                         // Refresh non-critical stuff in SQL periodically
                         context.Transaction.LoadRequired<ActivityLogStorageConfiguration>(

@@ -117,10 +117,20 @@ namespace Octopus.Migrator.Core.Pipeline
             Task = nextTask;
         }
 
+        /// <summary>
+        /// A segment: it has no tasks of its own and waits for none upstream, which go on
+        /// filling the segments that follow it.
+        /// </summary>
+        Pipeline(TaskFactory taskFactory, CancellationTokenSource cancellationTokenSource, BlockingCollection<T> buffer)
+            : base(taskFactory, cancellationTokenSource)
+        {
+            this.buffer = buffer;
+        }
+
         public Pipeline<U> Then<U>(IPipelineConsumerProducer<T, U> step, int bufferSize)
         {
             //NOTE: passing BufferSize implies backpressure
-            var outputBuffer = new BlockingCollection<U>();
+            var outputBuffer = new BlockingCollection<U>(bufferSize);
             var nextTask = step.Start(TaskFactory, buffer, outputBuffer, CancellationTokenSource.Token);
 
             return new Pipeline<U>(this, outputBuffer, nextTask);
@@ -129,7 +139,7 @@ namespace Octopus.Migrator.Core.Pipeline
         public Pipeline<U> Then<U>(Func<T, U> step, int bufferSize)
         {
             var token = CancellationTokenSource.Token;
-            var outputBuffer = new BlockingCollection<U>();
+            var outputBuffer = new BlockingCollection<U>(bufferSize);
 
             var nextTask = TaskFactory.StartNew(() =>
             {
@@ -205,7 +215,7 @@ namespace Octopus.Migrator.Core.Pipeline
                             lastValue = value;
 
                             currentBuffer = new BlockingCollection<T>(innerBufferSize);
-                            Pipeline<T> nextPipeline = new Pipeline<T>(this, currentBuffer, null);
+                            Pipeline<T> nextPipeline = new Pipeline<T>(TaskFactory, CancellationTokenSource, currentBuffer);
                             outputBuffer.Add(nextPipeline, token);
                         }
                         currentBuffer.Add(item, token);

@@ -63,6 +63,8 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
             var reader = new JsonTextReader(new StringReader(currentLine));
             reader.Read(); // Enter array
             var path = reader.ReadAsString();
+            if (path == null)
+                return null;
             // Text before the first "/" names the file; with no slash the whole path is used. For
             // example, "ServerTasks-1_x/abc" gives "ServerTasks-1_x", and the id is then
             // "ServerTasks-1".
