@@ -62,10 +62,10 @@ namespace Octopus.Kubernetes
                   .AndAlso(() => context.Action.Service()?.Name is null,
                 "Services name is required")
                   .AndAlso(() => context.Action.Ingress().Definition?.Spec?.Rules != null && 
-                                 context.Action.Ingress().Definition?.Spec?.Rules.Any(r => r?.Http?.Paths.Any(p => p.Backend == null) == true) == true,
+                                 context.Action.Ingress().Definition?.Spec?.Rules.Any(r => r?.Http?.Paths?.Any(p => p.Backend == null) == true) == true,
                       "Backend is required for ingress")
                   .AndAlso(() => context.Action.Ingress().Definition?.Spec?.Rules != null && 
-                                 context.Action.Ingress().Definition?.Spec?.Rules.Any(r => r?.Http?.Paths.Any(p => p.Backend?.ServicePort == null) == true) == true,
+                                 context.Action.Ingress().Definition?.Spec?.Rules.Any(r => r?.Http?.Paths?.Any(p => p.Backend?.ServicePort == null) == true) == true,
                       "Service port is required to create ingress routes");
         }
 

@@ -353,9 +353,9 @@ namespace Octopus.Kubernetes
                 i => i.Spec?.Backend?.PortValueValid ?? true,
                 r => Errors.IngressBackendHasInvalidPort(r.FileName));
             // Every path backend of every rule must have a valid port, and a path with no backend
-            // passes.
+            // passes, as does a rule with no paths, which the next rule reports.
             resource.AddValidation<Ingress.Ingress>(
-                i => i.Spec?.Rules?.All(v => v.HttpRule.Paths.All(h => h.Backend?.PortValueValid ?? true)) ?? true,
+                i => i.Spec?.Rules?.All(v => v.HttpRule?.Paths?.All(h => h.Backend?.PortValueValid ?? true) ?? true) ?? true,
                 r => Errors.IngressRuleBackendHasInvalidPort(r.FileName));
 
             // Each rule's http section must be valid on its own, separately from the backend port

@@ -261,6 +261,18 @@ spec: {SPEC}
         }
 
         [Theory]
+        [InlineData("http:")]
+        [InlineData("http: {}")]
+        public void AnIngressRuleWithoutPathsIsReportedNotThrown(string http)
+        {
+            var step = Step((K + "CustomResourceYaml", StepDeployment.Replace("DELAY", "5").Replace("SECONDS", "300") +
+                StepResources.Replace("    http:\n      paths:\n      - path: /\n        backend:\n          serviceName: web\n          servicePort: 80\n", $"    {http}\n")));
+
+            Assert.Empty(Validate("Octopus.KubernetesDeployRawYaml", step));
+            Assert.Equal(new[] { "INGRESS_RULE_HTTP_VALUE_IS_INVALID" }, Prepare("Octopus.KubernetesDeployRawYaml", step).Select(e => e.Code));
+        }
+
+        [Theory]
         [InlineData("abc", "name", Policy + ", egress: []", "DEPLOYMENT_HAS_INVALID_READINESS_SUCCESS_THRESHOLD", "DEPLOYMENT_CONTAINER_READINESS_SUCCESS_THRESHOLD", "POD_HAS_INVALID_READINESS_SUCCESS_THRESHOLD", "POD_CONTAINER_READINESS_SUCCESS_THRESHOLD")]
         [InlineData("1", "volume", Policy + ", egress: []", "DEPLOYMENT_CONTAINER_VOLUME_MOUNT_NAME_IS_INVALID", "DEPLOYMENT_CONTAINER_VOLUME_MOUNT_NAME_IS_INVALID", "POD_CONTAINER_VOLUME_MOUNT_NAME_IS_INVALID", "POD_CONTAINER_VOLUME_MOUNT_NAME_IS_INVALID")]
         [InlineData("1", "name", Policy, "NETWORK_POLICY_EGRESS_EMPTY")]
