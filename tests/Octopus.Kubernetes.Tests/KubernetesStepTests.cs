@@ -100,6 +100,14 @@ namespace Octopus.Kubernetes.Tests
         }
 
         [Fact]
+        public void DeployContainersKeepsASecuritySettingGivenAlone()
+        {
+            var command = Run(Containers, ContainersStep((K + "PodSecuritySupplementalGroups", "1000,2000")));
+
+            Assert.Contains("securityContext:\n        supplementalGroups: [!!int 1000, !!int 2000]\n", command.DataFiles["deployment.yml"]);
+        }
+
+        [Fact]
         public void DeployRawYamlInlineLabelsEachResource()
         {
             var command = Run("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: Deployment\nmetadata: {name: web, namespace: shop}\nspec:\n  selector: {matchLabels: {app: web}}\n" +

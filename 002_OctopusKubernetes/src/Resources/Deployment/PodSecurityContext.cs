@@ -92,7 +92,7 @@ namespace Octopus.Kubernetes.Resources.Deployment
         public IEnumerable<Sysctl> Sysctls { get => sysctls.NullCollectionWithNoValues(); set => sysctls = value; }
 
         /// <summary>
-        /// SupplementalGroups is not checked here, so groups alone do not make the section emit.
+        /// Supplemental groups alone also make the section emit.
         /// </summary>
         public bool HasValues()
         {
@@ -100,6 +100,7 @@ namespace Octopus.Kubernetes.Resources.Deployment
                      string.IsNullOrWhiteSpace(RunAsGroup) &&
                      string.IsNullOrWhiteSpace(RunAsUser) &&
                      string.IsNullOrWhiteSpace(RunAsNonRoot) &&
+                     !SupplementalGroups.Any() &&
                      (SeLinuxOptions?.HasValues() != true) &&
                      Sysctls == null);
         }
