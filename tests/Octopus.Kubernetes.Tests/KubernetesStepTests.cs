@@ -102,9 +102,11 @@ namespace Octopus.Kubernetes.Tests
         [Fact]
         public void DeployContainersKeepsASecuritySettingGivenAlone()
         {
-            var command = Run(Containers, ContainersStep((K + "PodSecuritySupplementalGroups", "1000,2000")));
+            var command = Run(Containers, ContainersStep((K + "PodSecuritySupplementalGroups", "1000,2000"), (K + "Containers", new[]
+                { new { Name = "web", SecurityContext = new { AllowPrivilegeEscalation = "False", Privileged = "False", RunAsNonRoot = "False", ReadOnlyRootFilesystem = "True" } } })));
 
             Assert.Contains("securityContext:\n        supplementalGroups: [!!int 1000, !!int 2000]\n", command.DataFiles["deployment.yml"]);
+            Assert.Contains("readOnlyRootFilesystem: \"True\"\n", command.DataFiles["deployment.yml"]);
         }
 
         [Fact]

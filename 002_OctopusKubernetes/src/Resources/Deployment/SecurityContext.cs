@@ -76,13 +76,15 @@ namespace Octopus.Kubernetes.Resources.Deployment
 
         /// <summary>
         /// Explicit "False" booleans and blank ids count as empty; a null boolean differs from
-        /// "False", so a context with unset booleans still reports values.
+        /// "False", so a context with unset booleans still reports values. The read-only root
+        /// filesystem flag counts only when set to something other than "False".
         /// </summary>
         public bool HasValues()
         {
             return !("False".Equals(AllowPrivilegeEscalation, System.StringComparison.OrdinalIgnoreCase) &&
                      "False".Equals(Privileged, System.StringComparison.OrdinalIgnoreCase) &&
                      "False".Equals(RunAsNonRoot, System.StringComparison.OrdinalIgnoreCase) &&
+                     (string.IsNullOrWhiteSpace(ReadOnlyRootFilesystem) || "False".Equals(ReadOnlyRootFilesystem, System.StringComparison.OrdinalIgnoreCase)) &&
                      string.IsNullOrWhiteSpace(RunAsUser) &&
                      string.IsNullOrWhiteSpace(RunAsGroup) &&
                      (SeLinuxOptions?.HasValues() != true) &&
