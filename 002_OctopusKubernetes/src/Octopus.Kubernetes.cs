@@ -1066,7 +1066,7 @@ namespace Octopus.Kubernetes.Resources
 				{
 					Name = CertificateSecretName(text)
 				},
-				Type = "Opaque"
+				Type = "kubernetes.io/tls"
 			};
 		}
 

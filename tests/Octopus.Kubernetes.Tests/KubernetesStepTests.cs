@@ -153,6 +153,7 @@ namespace Octopus.Kubernetes.Tests
 
             Assert.Contains("serviceName: shop-api\n          servicePort: 8080\n  backend:\n    serviceName: shop\n", command.DataFiles["ingress.yml"]);
             Assert.Contains("\"tls.key\": \"S0VZLTI=\"", command.DataFiles["secret.yml"]);
+            Assert.Equal(2, command.DataFiles["secret.yml"].Split("\"type\": \"kubernetes.io/tls\"").Length - 1);
             Assert.Equal("octopus-certificate-Certificates-1,octopus-certificate-Certificates-2", command.Variable(K + "SecretNames"));
             Assert.Equal(4, command.Variables.Count(v => v.Name.StartsWith("Octopus.Kubernetes.Secrets[") && v.Sensitive));
         }
