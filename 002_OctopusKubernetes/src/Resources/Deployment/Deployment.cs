@@ -864,10 +864,12 @@ namespace Octopus.Kubernetes.Resources.Deployment
 
         public StringList Values
         {
-            // Unlike label selector requirements, values are kept whatever the operator, including
-            // Exists and DoesNotExist.
-            get => values.NullTrimmedCollectionWithWhitespace()
-                         ?.Map(v => new StringList(v));
+            // As for label selector requirements, Exists and DoesNotExist take no values, so any
+            // entered values are suppressed for those operators.
+            get => Operator == "Exists" || Operator == "DoesNotExist"
+                ? null
+                : values.NullTrimmedCollectionWithWhitespace()
+                        ?.Map(v => new StringList(v));
             set => values = value;
         }
 
