@@ -100,6 +100,16 @@ namespace Octopus.Kubernetes.Tests
         }
 
         [Fact]
+        public void DeployContainersKeepsASecuritySettingGivenAlone()
+        {
+            var command = Run(Containers, ContainersStep((K + "PodSecuritySupplementalGroups", "1000,2000"), (K + "Containers", new[]
+                { new { Name = "web", SecurityContext = new { AllowPrivilegeEscalation = "False", Privileged = "False", RunAsNonRoot = "False", ReadOnlyRootFilesystem = "True" } } })));
+
+            Assert.Contains("securityContext:\n        supplementalGroups: [!!int 1000, !!int 2000]\n", command.DataFiles["deployment.yml"]);
+            Assert.Contains("readOnlyRootFilesystem: \"True\"\n", command.DataFiles["deployment.yml"]);
+        }
+
+        [Fact]
         public void DeployRawYamlInlineLabelsEachResource()
         {
             var command = Run("Octopus.KubernetesDeployRawYaml", Step((K + "CustomResourceYaml", "kind: Deployment\nmetadata: {name: web, namespace: shop}\nspec:\n  selector: {matchLabels: {app: web}}\n" +
@@ -143,6 +153,7 @@ namespace Octopus.Kubernetes.Tests
 
             Assert.Contains("serviceName: shop-api\n          servicePort: 8080\n  backend:\n    serviceName: shop\n", command.DataFiles["ingress.yml"]);
             Assert.Contains("\"tls.key\": \"S0VZLTI=\"", command.DataFiles["secret.yml"]);
+            Assert.Equal(2, command.DataFiles["secret.yml"].Split("\"type\": \"kubernetes.io/tls\"").Length - 1);
             Assert.Equal("octopus-certificate-Certificates-1,octopus-certificate-Certificates-2", command.Variable(K + "SecretNames"));
             Assert.Equal(4, command.Variables.Count(v => v.Name.StartsWith("Octopus.Kubernetes.Secrets[") && v.Sensitive));
         }
