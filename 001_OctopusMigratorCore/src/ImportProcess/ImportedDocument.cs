@@ -78,11 +78,11 @@ namespace Octopus.Migrator.Core.ImportProcess
                 var dollarType = instance.Value<string>("$type");
                 string assemblyName;
                 string typeName;
-                ReflectionUtils.SplitFullyQualifiedTypeName(dollarType, out assemblyName, out typeName);
+                ReflectionUtils.SplitFullyQualifiedTypeName(dollarType, out typeName, out assemblyName);
 
                 // A $type that can't be bound fails the whole document instead of leaving
                 // DocumentType null.
-                DocumentType = TypeConversionBinder.Instance.BindToType(typeName, assemblyName);
+                DocumentType = TypeConversionBinder.Instance.BindToType(assemblyName, typeName);
                 if (DocumentType == null)
                     throw new ArgumentException("$type contained " + dollarType);
 
