@@ -37,10 +37,10 @@ namespace Octopus.Migrator.Core.DocumentImporters
         public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
         {
             var owner = source.Json.Value<string>("OwnerId") ?? IdManipulation.OwnerFromDeploymentProcessId(source.SourceId);
-            var sourceId = "$" + source.SourceId;
+            var key = IdentityMap.ToBeMatchedPrefix + source.SourceId;
             return new KeyAndOwner
             {
-                Key = new IdentityKey(source.SourceSpaceId, sourceId),
+                Key = new IdentityKey(source.SourceSpaceId, key),
                 OwnerId = owner
             };
         }

@@ -37,7 +37,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
             var ownerId = source.Json.Value<string>("OwnerId") ?? IdManipulation.OwnerFromVariableSetId(source.SourceId);
             // The "$" prefix keeps the identity key for a variable set apart from the plain source
             // id of its owner, which shares the same space.
-            var key = "$" + source.SourceId;
+            var key = IdentityMap.ToBeMatchedPrefix + source.SourceId;
             return new KeyAndOwner {Key = new IdentityKey(source.SourceSpaceId, key), OwnerId = ownerId};
         }
 
@@ -155,11 +155,11 @@ namespace Octopus.Migrator.Core.DocumentImporters
                     case ScopeField.Role:
                     {
                         //these ids can be null, or we might ignore them
-                        var remappedsIds = variableScopeParameter.Value.ToReferenceCollection();
+                        var remappedIds = variableScopeParameter.Value.ToReferenceCollection();
                         // Unresolvable ids are dropped rather than failing; an emptied scope then
                         // triggers the drop warning in ConvertVariables.
-                        map.RemapOptional(spaceId, remappedsIds);
-                        builder.Scope[variableScopeParameter.Key] = new ScopeValue(remappedsIds);
+                        map.RemapOptional(spaceId, remappedIds);
+                        builder.Scope[variableScopeParameter.Key] = new ScopeValue(remappedIds);
                     }
                         break;
                 }

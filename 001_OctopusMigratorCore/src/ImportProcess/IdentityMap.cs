@@ -137,15 +137,15 @@ namespace Octopus.Migrator.Core.ImportProcess
             }
             //the documenttype might be the base-type, so the document we are trying to import might be a derived type
             //then we are okay, because the import handles the subtle cases
-            using (var identity = identityMatches.Where(i => i.DocumentType.IsAssignableFrom(sourceType)).GetEnumerator())
+            using (var matches = identityMatches.Where(i => i.DocumentType.IsAssignableFrom(sourceType)).GetEnumerator())
             {
                 Identity matchedIdentity;
-                if (!identity.MoveNext())
+                if (!matches.MoveNext())
                 {
                     string destinationId;
 
                     //keys that begin with '$' are imported documents that don't have a matching doc in the destination, and we want to keep that $ prefixed id
-                    if (result.Key.Key.StartsWith("$", StringComparison.InvariantCultureIgnoreCase))
+                    if (result.Key.Key.StartsWith(ToBeMatchedPrefix, StringComparison.InvariantCultureIgnoreCase))
                     {
                         destinationId = result.Key.Key;
                     }
@@ -161,10 +161,10 @@ namespace Octopus.Migrator.Core.ImportProcess
                 }
                 else
                 {
-                    var i2 = identity.Current;
-                    matchedIdentity = i2;
+                    var existingIdentity = matches.Current;
+                    matchedIdentity = existingIdentity;
                     // Extra matches are only logged; the first one wins.
-                    if (identity.MoveNext())
+                    if (matches.MoveNext())
                     {
                         log.ErrorFormat("  Matched more than one key '{0}' in database for {1}",
                             result.Key.Key.LimitWithEllipses(42), source.SourceId);
@@ -172,18 +172,18 @@ namespace Octopus.Migrator.Core.ImportProcess
 
                     // False means the existing identity is already claimed by another source
                     // document with the same key, so this document is reported and not imported.
-                    if (!AssignSourceToIdentity(source.SourceId, source.SourceSpaceId, i2))
+                    if (!AssignSourceToIdentity(source.SourceId, source.SourceSpaceId, existingIdentity))
                     {
-                        context.Result.AddError($"Two source objects have same key '{i2.Key}' {i2.SourceId} {source.SourceId}, only the first one will be imported");
+                        context.Result.AddError($"Two source objects have same key '{existingIdentity.Key}' {existingIdentity.SourceId} {source.SourceId}, only the first one will be imported");
                         context.Result.AddExplanation("'Two source objects have the same key' typically happens when two artifacts or events wth the same name occur at exactly the same time. For the purposes of matching imported documents against existing documents Migrator needs a unique key but could not get one. This problem typically occurs in historical data and can safely be ignored.");
                     }
                     else
                     {
-                        if (i2.Name != source.Name)
-                            log.VerboseFormat("  Identify:Match {0} {1}", i2,
-                                $" (now named '{source.Name}' was '{i2.Name}')");
+                        if (existingIdentity.Name != source.Name)
+                            log.VerboseFormat("  Identify:Match {0} {1}", existingIdentity,
+                                $" (now named '{source.Name}' was '{existingIdentity.Name}')");
                         else
-                            log.VerboseFormat("  Identify:Match {0} {1}", i2, "");
+                            log.VerboseFormat("  Identify:Match {0} {1}", existingIdentity, "");
                     }
                 }
 
