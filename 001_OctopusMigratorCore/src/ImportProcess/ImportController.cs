@@ -461,13 +461,12 @@ namespace Octopus.Migrator.Core.ImportProcess
             // Saves each document's JSON and source file in import order so ConvertDocuments can
             // replay the same sequence. Under OnlyLogs it also caches documents that are not identified.
             convertCache = new List<(string Json, string SourceFilePath)>();
-            foreach (var group in grouped.SelectMany(g => g))
+            foreach (var item in grouped.SelectMany(g => g))
             {
-                var json = group.document.JsonString;
-                convertCache.Add((json, group.document.SourceFilePath));
+                convertCache.Add((item.document.JsonString, item.document.SourceFilePath));
                 if (configuration.RawLogImportBehaviour != RawLogImportBehaviour.OnlyLogs ||
-                    group.document.DocumentType == typeof(ServerTask))
-                    AddToContext(context, group.importer, group.document);
+                    item.document.DocumentType == typeof(ServerTask))
+                    AddToContext(context, item.importer, item.document);
             }
         }
 
@@ -520,14 +519,14 @@ namespace Octopus.Migrator.Core.ImportProcess
                 return;
             }
 
-            foreach (var group in context.Backup.ReadAttachments())
+            foreach (var attachment in context.Backup.ReadAttachments())
             {
-                var sourceId = group.Key;
+                var sourceId = attachment.Key;
                 // Attachment keys follow the remapping of their owning document. A key with no
                 // mapping keeps its current value.
-                sourceId = context.IdentityMap.RemapOrCurrent(group.SpaceId, sourceId);
-                log.VerboseFormat("  Mapped attachment key '{0}' to '{1}'", group.Key, sourceId);
-                context.IdentityMap.MapAttachment(group.SpaceId, group.Key, typeof(AttachmentReference), sourceId);
+                sourceId = context.IdentityMap.RemapOrCurrent(attachment.SpaceId, sourceId);
+                log.VerboseFormat("  Mapped attachment key '{0}' to '{1}'", attachment.Key, sourceId);
+                context.IdentityMap.MapAttachment(attachment.SpaceId, attachment.Key, typeof(AttachmentReference), sourceId);
             }
         }
 
@@ -543,22 +542,22 @@ namespace Octopus.Migrator.Core.ImportProcess
                 };
             });
 
-            foreach (var group in typedDocuments)
+            foreach (var item in typedDocuments)
             {
-                var doc = group.document;
+                var doc = item.document;
                 try
                 {
                     log.Verbose("  Converting " + doc.DocumentType.Name + " " + doc.SourceId);
 
                     // Filter runs again here because the documents are rebuilt from cached JSON,
                     // not from the identified instances.
-                    if (!group.importer.Filter(doc, context))
+                    if (!item.importer.Filter(doc, context))
                     {
                         log.TraceFormat("  Filtered out {0}", doc.SourceId);
                         continue;
                     }
                     
-                    group.importer.Import(doc, context);
+                    item.importer.Import(doc, context);
                 }
                 catch (ControlledFailureException cfe)
                 {

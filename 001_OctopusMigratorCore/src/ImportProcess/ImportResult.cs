@@ -99,20 +99,20 @@ namespace Octopus.Migrator.Core.ImportProcess
         /// Keeps at most 99 errors, then adds one "..." marker; any more are dropped, so the list
         /// never grows past 100.
         /// </summary>
-        internal void AddError(string p)
+        internal void AddError(string error)
         {
             if (errors.Count < 99)
             {
-                errors.Add(p);
+                errors.Add(error);
                 return;
             }
             if (errors.Count == 99)
                 errors.Add("...");
         }
 
-        internal void AddExplanation(string p)
+        internal void AddExplanation(string explanation)
         {
-            explanations.Add(p);
+            explanations.Add(explanation);
         }
 
         public bool IsEquivalentTo(ImportResult other)

@@ -26,7 +26,7 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
 
             // Re-encrypt encrypted values
             if (member.GetCustomAttributes(typeof(EncryptedAttribute), true).Any())
-                property.Converter = property.Converter = new EncryptedValueConverter(masterKey);
+                property.Converter = new EncryptedValueConverter(masterKey);
 
             return property;
         }

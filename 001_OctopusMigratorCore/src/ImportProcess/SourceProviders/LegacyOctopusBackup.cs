@@ -78,7 +78,7 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
 
             // Documents go through 4 worker threads; disposing this object cancels the pipeline
             // through the linked token.
-            var pipeline = Pipeline.Pipeline.Start<ImportedDocument>(SourceDocs(), numberOfWorkerThreads, cancelMasterCancellationToken.Token);
+            var pipeline = Pipeline.Pipeline.Start(SourceDocs(), numberOfWorkerThreads, cancelMasterCancellationToken.Token);
             foreach (var document in pipeline)
             {
                 if (document.DocumentType == typeof(Lifecycle))
@@ -131,7 +131,7 @@ namespace Octopus.Migrator.Core.ImportProcess.SourceProviders
             const int numberOfWorkerThreads = 4;
 
             // Unlike documents, attachments are not checked against the master key here.
-            return Pipeline.Pipeline.Start<ImportedAttachment>(GetAttachments(), numberOfWorkerThreads, cancelMasterCancellationToken.Token);
+            return Pipeline.Pipeline.Start(GetAttachments(), numberOfWorkerThreads, cancelMasterCancellationToken.Token);
         }
 
         private IEnumerable<ImportedAttachment> GetAttachments()

@@ -93,10 +93,10 @@ namespace Octopus.Migrator.Core.ImportProcess.TaskLogs
 
             // Only "L" entries carry an extra string, and only "P" entries a percentage; the other
             // field stays null.
-            var category2 = messageType == LogPrefix ? reader.ReadAsString() : null;
+            var detail = messageType == LogPrefix ? reader.ReadAsString() : null;
             var percentComplete = messageType == ProgressPrefix ? reader.ReadAsInt32() : (int?)null;
 
-            return new ActivityLogEntry(occurredAt.Value, category, messageText, category2, percentComplete);
+            return new ActivityLogEntry(occurredAt.Value, category, messageText, detail, percentComplete);
         }
 
         static string EncodeNewFormat(string correlationId, ActivityLogEntry entry)
