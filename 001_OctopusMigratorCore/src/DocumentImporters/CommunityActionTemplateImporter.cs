@@ -21,8 +21,8 @@ namespace Octopus.Migrator.Core.DocumentImporters
             }
             else
             {
-                var destinationKey = "attachments/" + source.SourceId.ToLowerInvariant() + "/logo";
-                converted.LogoAttachmentKey = context.IdentityMap.RemapOptional(SystemLevel, destinationKey);
+                var potentialAttachmentKey = "attachments/" + source.SourceId.ToLowerInvariant() + "/logo";
+                converted.LogoAttachmentKey = context.IdentityMap.RemapOptional(SystemLevel, potentialAttachmentKey);
                 if (converted.LogoAttachmentKey != null)
                 {
                     converted.LogoAttachmentMimeType = "image/jpeg";

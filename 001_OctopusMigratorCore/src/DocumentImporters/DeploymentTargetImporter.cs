@@ -93,8 +93,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
                 {
                     var squidOrRandomKey = (squid ?? RandomStringGenerator.Generate(20)).ToLowerInvariant();
                     // lowercase the polling tentacle squid
-                    var thumbprintForPollingTentacleEndpoint = thumbprint;
-                    destination.Endpoint = new PollingTentacleEndpoint(new Uri(@"poll://" + squidOrRandomKey), thumbprintForPollingTentacleEndpoint);
+                    destination.Endpoint = new PollingTentacleEndpoint(new Uri(@"poll://" + squidOrRandomKey), thumbprint);
                 }
             }
         }

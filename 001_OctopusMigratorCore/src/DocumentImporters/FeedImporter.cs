@@ -18,7 +18,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
         protected override Feed Convert(ImportedDocument source, ImportContext context, string destinationId, Feed existing)
         {
             var feed = context.Backup is LegacyOctopusBackup 
-                ? source.As<NuGetFeed>().WithId<NuGetFeed>(destinationId) 
+                ? source.As<NuGetFeed>().WithId(destinationId) 
                 : base.Convert(source, context, destinationId, existing);
 
             // Convert feeds of the base type into NuGet feeds
@@ -32,8 +32,8 @@ namespace Octopus.Migrator.Core.DocumentImporters
                 feed = newNuGetFeed.WithId(feed.Id);
             }
 
-            feed.SpaceId = String.IsNullOrWhiteSpace(feed.SpaceId) ? "Spaces-1" : feed.SpaceId;
-            if (feed.Id == "feeds-builtin")
+            feed.SpaceId = String.IsNullOrWhiteSpace(feed.SpaceId) ? DefaultIdentifiers.DefaultSpaceId : feed.SpaceId;
+            if (feed.Id == Feed.BuiltIn)
             {
 #pragma warning disable PAPI0001
                 if (feed.FeedType == FeedType.None)

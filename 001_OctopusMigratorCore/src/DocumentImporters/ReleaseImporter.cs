@@ -24,7 +24,6 @@ namespace Octopus.Migrator.Core.DocumentImporters
         public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
         {
             var doc = source.As<Release>();
-            var id = doc.ProjectId;
             // For example, ticks 636000000000000000 with version 1.2.0 give
             // "636000000000000000_1.2.0".
             var key = MakeKey(doc.Assembled.UtcTicks, doc.Version);
@@ -32,7 +31,7 @@ namespace Octopus.Migrator.Core.DocumentImporters
             return new KeyAndOwner
                    {
                        Key = new IdentityKey(source.SourceSpaceId, key),
-                       OwnerId = id
+                       OwnerId = doc.ProjectId
                    };
 
         }
@@ -62,29 +61,29 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
         protected override Release GetExistingDestinationDocument(ImportedDocument source, ImportContext context, Identity identity)
         {
-            var thing = base.GetExistingDestinationDocument(source, context, identity);
+            var existing = base.GetExistingDestinationDocument(source, context, identity);
 
             var release = source.As<Release>();
             var projectId = context.IdentityMap.RemapOptional(source.SourceSpaceId, release.ProjectId);
 
-            if (thing == null && projectId != null)
+            if (existing == null && projectId != null)
             {
                 // Falls back to matching on project and version, taking the newest; First gives
                 // null if nothing matches.
-                thing = context.Transaction.Query<Release>()
-                                           .Where("[ProjectId] = @projectId AND [Version] = @version")
-                                           .Parameter("projectId", projectId)
-                                           .Parameter("version", release.Version)
-                                           .OrderByDescending("Assembled")
-                                           .First();
+                existing = context.Transaction.Query<Release>()
+                                              .Where("[ProjectId] = @projectId AND [Version] = @version")
+                                              .Parameter("projectId", projectId)
+                                              .Parameter("version", release.Version)
+                                              .OrderByDescending("Assembled")
+                                              .First();
 
                 // The release found is the one to update, and the one references to this release
                 // now name.
-                if (thing != null)
-                    identity.DestinationId = thing.Id;
+                if (existing != null)
+                    identity.DestinationId = existing.Id;
             }
 
-            return thing;
+            return existing;
         }
 
         protected override Release Convert(ImportedDocument source, ImportContext context, string destinationId, Release existing)

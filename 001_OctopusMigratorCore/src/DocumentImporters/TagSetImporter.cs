@@ -25,9 +25,8 @@ namespace Octopus.Migrator.Core.DocumentImporters
 
         public override IEnumerable<Identity> GetSubDocumentDestinationIdentities(Identity tagSetIdentity, ImportedDocument tagSetSourceDocument)
         {
-            var tagSetDestinationDocument = tagSetSourceDocument.As<TagSet>();
-            // Despite its name, this variable holds the source document deserialized as a TagSet.
-            foreach (var sourceTag in tagSetDestinationDocument.Tags)
+            var sourceTagSet = tagSetSourceDocument.As<TagSet>();
+            foreach (var sourceTag in sourceTagSet.Tags)
             {
                 var sourceId = sourceTag.Id;
                 // Each tag's destination Id combines the tag set's destination Id with the source
