@@ -296,7 +296,7 @@ namespace Octopus.Migrator.Core.ExportProcess
         {
             // Triggers are queried per project from the transaction, outside the data source. A
             // failure on one trigger is counted and logged, and the loop continues.
-            var projectTriggers = transaction.Query<ProjectTrigger>().Where("[ProjectId] = @projectId").Parameter("projectId", project.Id).Stream(); ;
+            var projectTriggers = transaction.Query<ProjectTrigger>().Where("[ProjectId] = @projectId").Parameter("projectId", project.Id).Stream();
             foreach (var projectTrigger in projectTriggers)
             {
                 try
@@ -565,7 +565,7 @@ namespace Octopus.Migrator.Core.ExportProcess
             {
                 var variableSet = transaction.LoadRequired<VariableSet>(libraryVariableSet.VariableSetId);
 
-                var setFileStatus = WriteFile(libraryDirectoryName, WithSpaceId(libraryVariableSet, @libraryVariableSet.Name.Trim()) + ".json", libraryVariableSet);
+                var setFileStatus = WriteFile(libraryDirectoryName, WithSpaceId(libraryVariableSet, libraryVariableSet.Name.Trim()) + ".json", libraryVariableSet);
                 result.Increment(setFileStatus, "LibraryVariableSet");
                 
                 var variableSetFileStatus = WriteFile(libraryDirectoryName, WithSpaceId(libraryVariableSet, libraryVariableSet.Name) + "-VariableSet.json", variableSet);
@@ -585,19 +585,16 @@ namespace Octopus.Migrator.Core.ExportProcess
         
         private void WriteActionTemplateVersions(IEnumerable<ActionTemplateVersion> actionTemplateVersions)
         {
-            foreach (var versions in actionTemplateVersions)
+            foreach (var version in actionTemplateVersions)
             {
-                // Each version is cast to ActionTemplate to read its name and version. An element
-                // that is not an ActionTemplate throws InvalidCastException, and there is no catch
-                // here.
-                var templateDirectory = WithSpaceId(versions, PathSegmentValidator.MakeValid(((ActionTemplate)versions).Name));
+                var templateDirectory = WithSpaceId(version, PathSegmentValidator.MakeValid(version.Name));
                 
                 var actionTemplateVersionDirectory = Path.Combine(configuration.Directory, "ActionTemplateVersions", templateDirectory);
                 
 
                 // Example: version 4 of template "Deploy IIS" in Spaces-1 is written to
                 // ActionTemplateVersions\Spaces-1.Deploy IIS\4.json.
-                var templateFileStatus = WriteFile(actionTemplateVersionDirectory, $"{((ActionTemplate)versions).Version}" + ".json", versions);
+                var templateFileStatus = WriteFile(actionTemplateVersionDirectory, $"{version.Version}" + ".json", version);
                 result.Increment(templateFileStatus, "ActionTemplateVersion");
             }
         }
@@ -696,16 +693,14 @@ namespace Octopus.Migrator.Core.ExportProcess
 
         private void WriteWebConfig()
         {
-            // This local shadows the configuration field, so the output directory below is read
-            // through this.configuration.
-            var configuration = transaction.Load<WebPortalConfiguration>(WebPortalConfigurationStore.SingletonId);
-            if (configuration == null)
+            var webPortalConfiguration = transaction.Load<WebPortalConfiguration>(WebPortalConfigurationStore.SingletonId);
+            if (webPortalConfiguration == null)
             {
                 return;
             }
 
             Log.Verbose("Writing web portal config");
-            var fileStatus = WriteFile(Path.Combine(this.configuration.Directory, "Configuration"), "webportal.json", configuration);
+            var fileStatus = WriteFile(Path.Combine(this.configuration.Directory, "Configuration"), "webportal.json", webPortalConfiguration);
             result.Increment(fileStatus, "WebPortalConfiguration");
         }
 

@@ -333,7 +333,7 @@ namespace Octopus.Migrator.Core.ExportProcess
             Log.Info("Loading deployment targets...");
             // Target roles are a comma-separated step property. Each entry is trimmed, so "web,
             // db" yields "web" and "db".
-            var roles = new ReferenceCollection(deploymentProcessSteps.Value.SelectMany(step => step.Properties.TryGetValue(SpecialVariables.Action.TargetRoles, out var propY) ? propY.Value.Split(',').Select(role => role.Trim()) : new string [0]).NotNull());
+            var roles = new ReferenceCollection(deploymentProcessSteps.Value.SelectMany(step => step.Properties.TryGetValue(SpecialVariables.Action.TargetRoles, out var targetRoles) ? targetRoles.Value.Split(',').Select(role => role.Trim()) : new string [0]).NotNull());
             
             return transaction.Query<DeploymentTarget>()
                               .Stream()
@@ -402,12 +402,12 @@ namespace Octopus.Migrator.Core.ExportProcess
             Log.Info("Loading spaces...");
             // Spaces are limited to those owning an exported project. The default space is
             // excluded in SQL, so the defaults added later are only for other spaces.
-            var projects = projectIds.BatchWithBlockSize().SelectMany(batch => transaction.Query<Space>()
+            var exported = projectIds.BatchWithBlockSize().SelectMany(batch => transaction.Query<Space>()
                                                                                           .Where("[Id] IN (SELECT [SpaceId] FROM [" + new ProjectMap().TableName + "] WHERE [Id] IN @projectIds) AND [Id] <> '" + DefaultIdentifiers.DefaultSpaceId + "'")
                                                                                           .Parameter("projectIds", batch)
                                                                                           .ToList())
                                                 .ToArray();
-            return projects;
+            return exported;
         }
 
         public IEnumerable<Account> GetAccounts()
@@ -586,7 +586,7 @@ namespace Octopus.Migrator.Core.ExportProcess
             // loads.
             var deploymentTargetMachinePolicyIds = deploymentTargets.Value.Select(machine => machine.MachinePolicyId);
             var workerMachinePolicyIds = workers.Value.Select(machine => machine.MachinePolicyId);
-            var worksandusedpolicyids = transaction.Query<MachinePolicy>().Where(nameof(MachinePolicy.Id), ArraySqlOperand.In, deploymentTargetMachinePolicyIds.Union(workerMachinePolicyIds)).ToList();
+            var usedPolicies = transaction.Query<MachinePolicy>().Where(nameof(MachinePolicy.Id), ArraySqlOperand.In, deploymentTargetMachinePolicyIds.Union(workerMachinePolicyIds)).ToList();
 
             var defaults = new List<MachinePolicy>();
 
@@ -596,7 +596,7 @@ namespace Octopus.Migrator.Core.ExportProcess
             // updates.
             foreach (var s in spaces.Value.Where(s => s.Id != DefaultIdentifiers.DefaultSpaceId))
             {
-                if (worksandusedpolicyids.Any(x => x.SpaceId == s.Id && x.Name == "Default Machine Policy")) continue;
+                if (usedPolicies.Any(x => x.SpaceId == s.Id && x.Name == "Default Machine Policy")) continue;
                 defaults.Add(new MachinePolicy(s.Id)
                 {
                     Name = "Default Machine Policy",
@@ -620,7 +620,7 @@ namespace Octopus.Migrator.Core.ExportProcess
                 }.WithId("MachinePolicies-0"));
             }
 
-            return worksandusedpolicyids.Union(defaults);
+            return usedPolicies.Union(defaults);
         }
 
         public IEnumerable<DeploymentTarget> GetMachines()
