@@ -748,7 +748,7 @@ namespace Octopus.Kubernetes
             // The target port accepts either a number in range or a port name, so "http" and
             // "8080" can both pass TargetPortValid.
             validator.RuleFor(a => BuildService(a.Properties))
-                .Must(a => new g().AllServicePortsHaveValidTargetPort(a))
+                .Must(a => new ServiceAndIngressChecks().AllServicePortsHaveValidTargetPort(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.ServicePorts")
                 .WithMessage("The service target ports must all be numbers between 1 and 65535, or a port name.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesService") && BuildService(a.Properties) != null ||
@@ -804,7 +804,7 @@ namespace Octopus.Kubernetes
             
             // A rule path may be null, empty or start with "/". "api" fails and "/api" passes.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => new g().AllIngressPathsValid(a))
+                .Must(a => new ServiceAndIngressChecks().AllIngressPathsValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress paths must be empty, or start with a '/'.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesIngress")
@@ -812,7 +812,7 @@ namespace Octopus.Kubernetes
             
             // The service port of each rule accepts a number in range or a port name.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => new g().AllIngressServicePortsValid(a))
+                .Must(a => new ServiceAndIngressChecks().AllIngressServicePortsValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress service ports must all be an integer between 1 and 65535, or a port name.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployContainers" && FeatureEnabled(a, "Octopus.Features.KubernetesIngress")
@@ -821,7 +821,7 @@ namespace Octopus.Kubernetes
             // The rule service names are checked only for the standalone ingress step. Container
             // steps do not run this check.
             validator.RuleFor(a => BuildIngress(a.Properties))
-                .Must(a => new g().AllIngressServiceNamesValid(a))
+                .Must(a => new ServiceAndIngressChecks().AllIngressServiceNamesValid(a))
                 .OverridePropertyName("Octopus.Action.KubernetesContainers.IngressRules")
                 .WithMessage("The ingress service name must consist of lower case alphanumeric characters, '-' or '.', and must start and end with an alphanumeric character.")
                 .When(a => a.ActionType == "Octopus.KubernetesDeployIngress");

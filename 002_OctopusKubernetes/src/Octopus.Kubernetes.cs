@@ -28,7 +28,7 @@ namespace Octopus.Kubernetes
 {
 	internal partial class KubernetesValidation : IDeploymentActionValidator
 	{
-		private sealed partial class g
+		private sealed partial class ServiceAndIngressChecks
 		{
 			/// <summary>
 			/// Returns true when the service, its spec or its port list is null, so a missing
@@ -37,52 +37,43 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllServicePortsHaveValidTargetPort(Octopus.Kubernetes.Resources.Service.Service service)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (service == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					Octopus.Kubernetes.Resources.Service.ServiceSpec spec = service.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<Octopus.Kubernetes.Resources.Service.ServicePort> ports = spec.Ports;
 						if (ports == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<Octopus.Kubernetes.Resources.Service.ServicePort>(ports, new Func<Octopus.Kubernetes.Resources.Service.ServicePort, bool>((Octopus.Kubernetes.Resources.Service.ServicePort p) =>
-							{
-								return p.TargetPortValid;
-							})));
+							allValid = ports.All(p => p.TargetPortValid);
 						}
 					}
 				}
 				// A null result here means some link in the chain was missing, and that is treated
 				// as valid rather than as a failure.
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool IsTargetPortValid(Octopus.Kubernetes.Resources.Service.ServicePort p)
+			internal bool IsTargetPortValid(Octopus.Kubernetes.Resources.Service.ServicePort port)
 			{
-				return p.TargetPortValid;
+				return port.TargetPortValid;
 			}
 
 			/// <summary>
@@ -91,94 +82,79 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllIngressPathsValid(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (ingress == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<IngressRule>(rules, new Func<IngressRule, bool>(AllRulePathsValid)));
+							allValid = rules.All(AllRulePathsValid);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
 			/// <summary>
 			/// A null rule, null Http or null Paths yields true, so a rule with no paths is not
 			/// rejected here; HasIngressRules and RuleHasPaths are the checks that require content.
 			/// </summary>
-			internal bool AllRulePathsValid(IngressRule r)
+			internal bool AllRulePathsValid(IngressRule rule)
 			{
-				bool? flag;
-				bool? flag2;
-				if (r == null)
+				bool? allValid;
+				if (rule == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
-					HTTPIngressRuleValue http = r.Http;
+					HTTPIngressRuleValue http = rule.Http;
 					if (http == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<HTTPIngressPath> paths = http.Paths;
 						if (paths == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<HTTPIngressPath>(paths, new Func<HTTPIngressPath, bool>((HTTPIngressPath p) =>
-							{
-								return p.PathValid;
-							})));
+							allValid = paths.All(p => p.PathValid);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool IsPathValid(HTTPIngressPath p)
+			internal bool IsPathValid(HTTPIngressPath path)
 			{
-				return p.PathValid;
+				return path.PathValid;
 			}
 
 			/// <summary>
@@ -187,92 +163,77 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllIngressServicePortsValid(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (ingress == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<IngressRule>(rules, new Func<IngressRule, bool>(AllRuleServicePortsValid)));
+							allValid = rules.All(AllRuleServicePortsValid);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool AllRuleServicePortsValid(IngressRule r)
+			internal bool AllRuleServicePortsValid(IngressRule rule)
 			{
-				bool? flag;
-				bool? flag2;
-				if (r == null)
+				bool? allValid;
+				if (rule == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
-					HTTPIngressRuleValue http = r.Http;
+					HTTPIngressRuleValue http = rule.Http;
 					if (http == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<HTTPIngressPath> paths = http.Paths;
 						if (paths == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
 							// A path with neither a service port nor a service name has no backend,
 							// and so no valid port.
-							flag = new bool?(System.Linq.Enumerable.All<HTTPIngressPath>(paths, new Func<HTTPIngressPath, bool>((HTTPIngressPath p) =>
-							{
-								return p.Backend?.ServicePortValid == true;
-							})));
+							allValid = paths.All(p => p.Backend?.ServicePortValid == true);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool IsServicePortValid(HTTPIngressPath p)
+			internal bool IsServicePortValid(HTTPIngressPath path)
 			{
-				return p.Backend.ServicePortValid;
+				return path.Backend.ServicePortValid;
 			}
 
 			/// <summary>
@@ -280,90 +241,75 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllIngressServiceNamesValid(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (ingress == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<IngressRule>(rules, new Func<IngressRule, bool>(AllRuleServiceNamesValid)));
+							allValid = rules.All(AllRuleServiceNamesValid);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool AllRuleServiceNamesValid(IngressRule r)
+			internal bool AllRuleServiceNamesValid(IngressRule rule)
 			{
-				bool? flag;
-				bool? flag2;
-				if (r == null)
+				bool? allValid;
+				if (rule == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
-					HTTPIngressRuleValue http = r.Http;
+					HTTPIngressRuleValue http = rule.Http;
 					if (http == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<HTTPIngressPath> paths = http.Paths;
 						if (paths == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<HTTPIngressPath>(paths, new Func<HTTPIngressPath, bool>((HTTPIngressPath p) =>
-							{
-								return p.Backend?.ServiceNameValid == true;
-							})));
+							allValid = paths.All(p => p.Backend?.ServiceNameValid == true);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool IsServiceNameValid(HTTPIngressPath p)
+			internal bool IsServiceNameValid(HTTPIngressPath path)
 			{
-				return p.Backend.ServiceNameValid;
+				return path.Backend.ServiceNameValid;
 			}
 
 			/// <summary>
@@ -372,52 +318,41 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllIngressHostsValid(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (ingress == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<IngressRule>(rules, new Func<IngressRule, bool>((IngressRule r) =>
-							{
-								IngressRule ingressRule = r;
-								return ingressRule?.HostValid ?? true;
-							})));
+							allValid = rules.All(r => r?.HostValid ?? true);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
-			internal bool IsHostValid(IngressRule r)
+			internal bool IsHostValid(IngressRule rule)
 			{
-				IngressRule ingressRule = r;
-				return ingressRule?.HostValid ?? true;
+				return rule?.HostValid ?? true;
 			}
 
 			/// <summary>
@@ -426,37 +361,32 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool HasIngressRules(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				int? nullable;
-				int? nullable2;
+				int? count;
 				if (ingress == null)
 				{
-					nullable2 = null;
-					nullable = nullable2;
+					count = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						nullable2 = null;
-						nullable = nullable2;
+						count = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							nullable2 = null;
-							nullable = nullable2;
+							count = null;
 						}
 						else
 						{
-							nullable = new int?(System.Linq.Enumerable.Count<IngressRule>(rules));
+							count = rules.Count();
 						}
 					}
 				}
-				nullable2 = nullable;
-				return (nullable2.HasValue ? nullable2.GetValueOrDefault() : 0) != 0;
+				return (count ?? 0) != 0;
 			}
 
 			/// <summary>
@@ -465,81 +395,70 @@ namespace Octopus.Kubernetes
 			/// </summary>
 			internal bool AllIngressRulesHavePaths(Octopus.Kubernetes.Resources.Ingress.Ingress ingress)
 			{
-				bool? flag;
-				bool? flag2;
+				bool? allValid;
 				if (ingress == null)
 				{
-					flag2 = null;
-					flag = flag2;
+					allValid = null;
 				}
 				else
 				{
 					IngressSpec spec = ingress.Spec;
 					if (spec == null)
 					{
-						flag2 = null;
-						flag = flag2;
+						allValid = null;
 					}
 					else
 					{
 						IEnumerable<IngressRule> rules = spec.Rules;
 						if (rules == null)
 						{
-							flag2 = null;
-							flag = flag2;
+							allValid = null;
 						}
 						else
 						{
-							flag = new bool?(System.Linq.Enumerable.All<IngressRule>(rules, new Func<IngressRule, bool>(RuleHasPaths)));
+							allValid = rules.All(RuleHasPaths);
 						}
 					}
 				}
-				flag2 = flag;
-				bool? flag3 = flag2;
-				if (!flag3.HasValue)
+				if (!allValid.HasValue)
 				{
 					return true;
 				}
-				return flag3.GetValueOrDefault();
+				return allValid.GetValueOrDefault();
 			}
 
 			/// <summary>
 			/// Returns true only when the rule has at least one path; null at any step counts as
 			/// zero.
 			/// </summary>
-			internal bool RuleHasPaths(IngressRule r)
+			internal bool RuleHasPaths(IngressRule rule)
 			{
-				int? nullable;
-				int? nullable2;
-				if (r == null)
+				int? count;
+				if (rule == null)
 				{
-					nullable2 = null;
-					nullable = nullable2;
+					count = null;
 				}
 				else
 				{
-					HTTPIngressRuleValue http = r.Http;
+					HTTPIngressRuleValue http = rule.Http;
 					if (http == null)
 					{
-						nullable2 = null;
-						nullable = nullable2;
+						count = null;
 					}
 					else
 					{
 						IEnumerable<HTTPIngressPath> paths = http.Paths;
 						if (paths == null)
 						{
-							nullable2 = null;
-							nullable = nullable2;
+							count = null;
 						}
 						else
 						{
-							nullable = new int?(System.Linq.Enumerable.Count<HTTPIngressPath>(paths));
+							count = paths.Count();
 						}
 					}
 				}
-				nullable2 = nullable;
-				return (nullable2.HasValue ? nullable2.GetValueOrDefault() : 0) != 0;
+				return (count ?? 0) != 0;
 			}
 		}
 	}
