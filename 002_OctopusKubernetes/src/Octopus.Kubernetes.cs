@@ -593,10 +593,10 @@ namespace Octopus.Kubernetes.TypeConverters
 		}
 	}
 	/// <summary>
-	/// Despite its name, this converter handles StringDictionary: keys are emitted with default
-	/// style and every value double-quoted, so "true" or "80" stay strings in the output.
+	/// Handles StringDictionary: keys are emitted with default style and every value
+	/// double-quoted, so "true" or "80" stay strings in the output.
 	/// </summary>
-	internal class BoolObjectConverter : IYamlTypeConverter
+	internal class StringDictionaryConverter : IYamlTypeConverter
 	{
 		public bool Accepts(Type type)
 		{
@@ -651,9 +651,9 @@ namespace Octopus.Kubernetes.TypeConverters
 		public void WriteYaml(IEmitter emitter, object value, Type type)
 		{
 			emitter.Emit(new SequenceStart(null, null, false, SequenceStyle.Block));
-			((StringList)value).ForEach(delegate(string number)
+			((StringList)value).ForEach(delegate(string item)
 			{
-				emitter.Emit(new Scalar(null, null, number, ScalarStyle.DoubleQuoted, true, true));
+				emitter.Emit(new Scalar(null, null, item, ScalarStyle.DoubleQuoted, true, true));
 			});
 			emitter.Emit(new SequenceEnd());
 		}
@@ -776,7 +776,7 @@ namespace Octopus.Kubernetes.Resources
 					return true;
 				}
 				// Label values may be at most 63 characters unless they are variable references.
-				return Enumerable.All(labels, (KeyValuePair<string, string> l) => YamlPropertyExtensions.IsVariableOrRegex(l.Key, ResourceValidation.LabelKeyRegex) && YamlPropertyExtensions.IsVariableOrLessThanLength(l.Value, 63));
+				return Enumerable.All(labels, (KeyValuePair<string, string> l) => YamlPropertyExtensions.IsVariableOrRegex(l.Key, ResourceValidation.LabelKeyRegex) && YamlPropertyExtensions.IsVariableOrLessThanLength(l.Value, ResourceValidation.MaxValueLength));
 			}
 		}
 
@@ -810,8 +810,7 @@ namespace Octopus.Kubernetes.Resources
 				// against the label-key pattern, so an empty part like in "a//b" fails.
 				return Enumerable.All(annotations, delegate(KeyValuePair<string, string> a)
 				{
-					KeyValuePair<string, string> keyValuePair = a;
-					return Enumerable.All(keyValuePair.Key.Split(new char[1]
+					return Enumerable.All(a.Key.Split(new char[1]
 					{
 						'/'
 					}), (string k) => YamlPropertyExtensions.IsVariableOrRegex(k, ResourceValidation.LabelKeyRegex));
@@ -957,16 +956,16 @@ namespace Octopus.Kubernetes.Resources
 		/// </summary>
 		public static Secret BuildTlsCertificateSecret(string certificateVariableName, IImmutableVariableDictionary variables)
 		{
-			string text = variables.Get(certificateVariableName);
-			string text2 = variables.Get(KnownVariables.Certificate.Name(certificateVariableName));
-			string text3 = variables.Get(KnownVariables.Certificate.CertificatePem(certificateVariableName));
-			string text4 = variables.Get(KnownVariables.Certificate.PrivateKey(certificateVariableName));
+			string certificateId = variables.Get(certificateVariableName);
+			string certificateName = variables.Get(KnownVariables.Certificate.Name(certificateVariableName));
+			string certificatePem = variables.Get(KnownVariables.Certificate.CertificatePem(certificateVariableName));
+			string privateKey = variables.Get(KnownVariables.Certificate.PrivateKey(certificateVariableName));
 			// TLS secrets need both parts; the check runs before the secret is built so a
 			// certificate without a key stops the deployment instead of producing an unusable
 			// secret.
-			if (string.IsNullOrEmpty(text4))
+			if (string.IsNullOrEmpty(privateKey))
 			{
-				throw new Exception("Certificate '" + text2 + "' does not have a private-key. Certificates used for ingress TLS must have a private-key.");
+				throw new Exception("Certificate '" + certificateName + "' does not have a private-key. Certificates used for ingress TLS must have a private-key.");
 			}
 			return new Secret
 			{
@@ -974,16 +973,16 @@ namespace Octopus.Kubernetes.Resources
 				{
 					{
 						"tls.crt",
-						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(text3))
+						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(certificatePem))
 					},
 					{
 						"tls.key",
-						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(text4))
+						System.Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKey))
 					}
 				},
 				Metadata = new ObjectMeta
 				{
-					Name = CertificateSecretName(text)
+					Name = CertificateSecretName(certificateId)
 				},
 				Type = "kubernetes.io/tls"
 			};

@@ -72,7 +72,7 @@ namespace Octopus.Kubernetes.ActionHandler
         {
             var builder = new SerializerBuilder()
                 .WithNamingConvention(new YamlDotNet.Serialization.NamingConventions.CamelCaseNamingConvention())
-                .WithTypeConverter(new BoolObjectConverter())
+                .WithTypeConverter(new StringDictionaryConverter())
                 .WithTypeConverter(new IntegerListConverter())
                 .WithTypeConverter(new StringListConverter());
             if (quoteAllString)

@@ -35,7 +35,7 @@ namespace Octopus.Kubernetes.Resources.Service
 
         // See https://tools.ietf.org/html/rfc1123
         [YamlDotNet.Serialization.YamlIgnore]
-        public bool SelectorValid => Selector == null || Selector.All(l => ResourceValidation.LabelKeyRegex.IsMatch(l.Key) && l.Value.Length <= 63);
+        public bool SelectorValid => Selector == null || Selector.All(l => ResourceValidation.LabelKeyRegex.IsMatch(l.Key) && l.Value.Length <= ResourceValidation.MaxValueLength);
 
         public string LoadBalancerIP
         {
