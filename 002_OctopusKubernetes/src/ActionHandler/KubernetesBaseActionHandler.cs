@@ -24,7 +24,7 @@ namespace Octopus.Kubernetes.ActionHandler
         protected const string IngressFileName = "ingress.yml";
         protected const string ConfigMapFileName = "configmap.yml";
         protected const string SecretFileName = "secret.yml";
-        protected const string CustomResourceName = "customresource.yml";
+        protected const string CustomResourceFileName = "customresource.yml";
 
         static readonly HashSet<char> InvalidKubectlFileNameArgumentChars = new HashSet<char>(System.IO.Path.GetInvalidFileNameChars().Concat(new[] { ' ' }));
 
@@ -128,15 +128,15 @@ namespace Octopus.Kubernetes.ActionHandler
 
             commandBuilder.WithDataFileNoBom(secrets.ToArray().Map(BuildYaml), SecretFileName);
             // Each secret must have Metadata, because its name is read directly.
-            commandBuilder.WithVariable("Octopus.Action.KubernetesContainers.SecretNames", secrets.Select(feedSecret => feedSecret.Metadata.Name).ToArray().Map(arr => String.Join(",", arr)), false);
+            commandBuilder.WithVariable("Octopus.Action.KubernetesContainers.SecretNames", secrets.Select(secret => secret.Metadata.Name).ToArray().Map(arr => String.Join(",", arr)), false);
 
             // Secret values from all secrets are numbered in one running sequence and passed as
             // sensitive variables. Example: two secrets with 2 and 1 entries give Secrets[0] to
             // Secrets[2].
-            secrets.SelectMany(feedSecret => feedSecret.Data)
-                .Aggregate(0, (index, feedSecret) =>
+            secrets.SelectMany(secret => secret.Data)
+                .Aggregate(0, (index, entry) =>
                 {
-                    commandBuilder.WithVariable($"Octopus.Kubernetes.Secrets[{index}]", feedSecret.Value, sensitive: true);
+                    commandBuilder.WithVariable($"Octopus.Kubernetes.Secrets[{index}]", entry.Value, sensitive: true);
                     return index + 1;
                 });
         }

@@ -69,7 +69,7 @@ namespace Octopus.Kubernetes.ActionHandler
                 seLinuxUser: context.Variables.Get(KubernetesVariables.PodSecuritySeLinuxUser),
                 supplementalGroups: context.Variables.Get(KubernetesVariables.PodSecuritySupplementalGroups),
                 sysctls: context.Variables.Get(KubernetesVariables.PodSecuritySysctls),
-                ingressAnnotations: context.Variables.Get(KubernetesVariables.DeploymentAnnotations),
+                deploymentAnnotations: context.Variables.Get(KubernetesVariables.DeploymentAnnotations),
                 podAnnotations: context.Variables.Get(KubernetesVariables.PodAnnotations),
                 podAffinity: context.Variables.Get(KubernetesVariables.PodAffinity),
                 podAntiAffinity: context.Variables.Get(KubernetesVariables.PodAntiAffinity),
@@ -127,7 +127,7 @@ namespace Octopus.Kubernetes.ActionHandler
                 .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), LoadScript("KubernetesDeployment.sh"))
                 .WithVariable(KnownVariables.Action.SubstituteInFiles.Enabled, true)
                 .WithVariable(KnownVariables.Action.SubstituteInFiles.Targets, "**/*.yml")
-                .WithVariable(KubernetesVariables.CustomResourceYamlFileName, CustomResourceName)
+                .WithVariable(KubernetesVariables.CustomResourceYamlFileName, CustomResourceFileName)
                 .WithVariable(KubernetesVariables.KubernetesConfigMapEnabled,
                     FeatureEnabled(context, KnownVariables.Features.KubernetesConfigMap))
                 .WithVariable(KubernetesVariables.KubernetesSecretEnabled,
@@ -166,11 +166,11 @@ namespace Octopus.Kubernetes.ActionHandler
 
             if (customResources != null)
             {
-                // Every custom resource is written under the same CustomResourceName. The script
+                // Every custom resource is written under the same CustomResourceFileName. The script
                 // reads them through that name and the names list passed below.
                 customResources.ToArray()
                     .Map(BuildYaml)
-                    .Map(yaml => commandBuilder.WithDataFileNoBom(yaml, CustomResourceName));
+                    .Map(yaml => commandBuilder.WithDataFileNoBom(yaml, CustomResourceFileName));
             }
 
             // This is set even when customResources is null, so the script always receives the
@@ -202,9 +202,9 @@ namespace Octopus.Kubernetes.ActionHandler
                 }
 
                 var registry = variables.Get(KnownVariables.Action.Packages.Registry(container.Name));
-                var secretValue = variables.Get(KnownVariables.Action.Packages.FeedPassword(container.Name));
+                var password = variables.Get(KnownVariables.Action.Packages.FeedPassword(container.Name));
                 
-                yield return Secret.BuildDockerSecret(registry, userName, secretValue, KubernetesUtils.ConvertFeedIdToSecretName(feedId));
+                yield return Secret.BuildDockerSecret(registry, userName, password, KubernetesUtils.ConvertFeedIdToSecretName(feedId));
             }
         }
 
@@ -232,14 +232,12 @@ namespace Octopus.Kubernetes.ActionHandler
         static string GetConfigMapName(IActionHanderContext context)
         {
             // A configured template overrides the per-deployment default name.
-            var templateVariable = context.Variables.Get(KubernetesVariables.ConfigMapNameTemplate, DefaultConfigMapName);
-            return templateVariable;
+            return context.Variables.Get(KubernetesVariables.ConfigMapNameTemplate, DefaultConfigMapName);
         }
 
         static string GetSecretName(IActionHanderContext context)
         {
-            var templateVariable = context.Variables.Get(KubernetesVariables.SecretNameTemplate, DefaultSecretName);
-            return templateVariable;
+            return context.Variables.Get(KubernetesVariables.SecretNameTemplate, DefaultSecretName);
         }
 
         static string GetDeploymentName(IActionHanderContext context)
@@ -248,12 +246,10 @@ namespace Octopus.Kubernetes.ActionHandler
             {
                 // Under blue/green each deployment gets its own name, suffixed by the lower-cased
                 // deployment id by default, so the old and new deployments can exist side by side.
-                var templateVariable = context.Variables.Get(KubernetesVariables.DeploymentNameTemplate, DefaultDeploymentName);
-                return templateVariable;
+                return context.Variables.Get(KubernetesVariables.DeploymentNameTemplate, DefaultDeploymentName);
             }
 
-            var singleDeploymentName = context.Variables.Get(KubernetesVariables.DeploymentName);
-            return singleDeploymentName;
+            return context.Variables.Get(KubernetesVariables.DeploymentName);
         }
 
         static bool DoingBlueGreen(IActionHanderContext context)

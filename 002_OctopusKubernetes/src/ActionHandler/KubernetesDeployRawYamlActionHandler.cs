@@ -45,9 +45,9 @@ namespace Octopus.Kubernetes.ActionHandler
                 
                 // The file name variable is pointed at the generated file so the deployment script
                 // finds the inline YAML the same way it finds a packaged one.
-                commandBuilder.WithVariable("Octopus.Action.KubernetesContainers.CustomResourceYamlFileName", CustomResourceName)
+                commandBuilder.WithVariable("Octopus.Action.KubernetesContainers.CustomResourceYamlFileName", CustomResourceFileName)
                     .WithVariable(KnownVariables.Action.SubstituteInFiles.Targets, "**/*.yml")
-                    .WithDataFileNoBom(BuildYaml(customResources.ToArray()), CustomResourceName);
+                    .WithDataFileNoBom(BuildYaml(customResources.ToArray()), CustomResourceFileName);
             }
 
             return commandBuilder.Execute();

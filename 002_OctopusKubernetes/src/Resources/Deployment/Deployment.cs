@@ -57,7 +57,7 @@ namespace Octopus.Kubernetes.Resources.Deployment
             string seLinuxUser,
             string supplementalGroups,
             string sysctls,
-            string ingressAnnotations,
+            string deploymentAnnotations,
             string podAnnotations,
             string podAffinity,
             string podAntiAffinity,
@@ -74,7 +74,7 @@ namespace Octopus.Kubernetes.Resources.Deployment
                     Name = deploymentName,
                     Labels = labels,
                     Annotations = JsonConvert.DeserializeObject<IEnumerable<KeyValueOption>>(
-                                          ingressAnnotations.GetJsonArray())
+                                          deploymentAnnotations.GetJsonArray())
                                       .ToDictionary(k => k.Key, v => v.Value)
                                       .Map(dict => new StringDictionary(dict))
                 },
