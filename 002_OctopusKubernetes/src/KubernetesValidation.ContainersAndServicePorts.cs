@@ -202,33 +202,33 @@ namespace Octopus.Kubernetes
         /// True only when at least one port is listed. A null service, a null spec or a null port
         /// list all count as zero ports.
         /// </summary>
-        static bool ServiceHasPorts(Service? context)
+        static bool ServiceHasPorts(Service? service)
         {
-            return (context?.Spec?.Ports?.Count() ?? 0) != 0;
+            return (service?.Spec?.Ports?.Count() ?? 0) != 0;
         }
 
         /// <summary>
         /// A null service or missing port list passes here, so this check alone does not require
         /// ports to exist. ServiceHasPorts is the separate check that enforces that.
         /// </summary>
-        static bool ValidateServicePorts(Service? context)
+        static bool ValidateServicePorts(Service? service)
         {
-            return context?.Spec?.Ports?
+            return service?.Spec?.Ports?
                        .All(p => p.PortValid) ?? true;
         }
 
-        static bool ValidateServicePortNames(Service? context)
+        static bool ValidateServicePortNames(Service? service)
         {
-            return context?.Spec?.Ports?
+            return service?.Spec?.Ports?
                        .All(p => p.NameValid) ?? true;
         }
 
         /// <summary>
         /// Each port's NodePortValid decides validity, and an empty port list passes.
         /// </summary>
-        static bool ValidateServiceNodePorts(Service? context)
+        static bool ValidateServiceNodePorts(Service? service)
         {
-            return context?.Spec?.Ports?
+            return service?.Spec?.Ports?
                        .All(p => p.NodePortValid) ?? true;
         }
     }

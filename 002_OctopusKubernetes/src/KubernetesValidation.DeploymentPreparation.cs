@@ -22,7 +22,7 @@ namespace Octopus.Kubernetes
         {
             // The query is lazy, so every check below re-runs the filter and parses each YAML
             // object again. Objects of any other kind, and blank objects, are never checked.
-            var deployment = context.Variables.GetIndexed(ScriptVariables.K8SObjects)
+            var deployments = context.Variables.GetIndexed(ScriptVariables.K8SObjects)
                 .Where(o => o.Kind == "Deployment")
                 .Where(o => !o.IsBlankObject())
                 .Select(YamlToResource.Parse);
@@ -30,7 +30,7 @@ namespace Octopus.Kubernetes
             // `!= false` treats a null label map, or a deployment with no metadata, as passing,
             // and a label with a null key also passes. Keys are trimmed first, so " Octopus.x" is
             // still rejected. The prefix check is case-sensitive.
-            if (!deployment.All(a => a.Metadata?.Labels?.All(l => l.Key?.Trim().StartsWith("Octopus.") != true) != false))
+            if (!deployments.All(a => a.Metadata?.Labels?.All(l => l.Key?.Trim().StartsWith("Octopus.") != true) != false))
             {
                 actionValidation.RecordError("DEPLOYMENT_LABEL_PREFIX",
                     "Labels should not be prefixed with `Octopus.`. This prefix is reserved for use by Octopus Deploy.");
@@ -38,7 +38,7 @@ namespace Octopus.Kubernetes
             
             // Every check uses `!= false`, so a missing section anywhere in the affinity path
             // counts as valid. Only an element that is present and invalid records an error.
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.WeightValid) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.WeightValid) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_WEIGHT",
                     "Node preferences must have a weight between 1 and 100.");
@@ -47,43 +47,43 @@ namespace Octopus.Kubernetes
             // Required and preferred node rules share the same error codes. One definition can
             // therefore record NODE_AFFINITY_INVALID_CHARACTERS up to four times, once per failing
             // check.
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.KeyValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.KeyValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_CHARACTERS",
                     "Node keys may only contain alphanumeric characters, -, and _.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.ValuesValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.ValuesValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_CHARACTERS",
                     "Node values may only contain alphanumeric characters, -, and _.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.OperatorValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.Preference?.MatchExpressions?.All(p => p.OperatorValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_OPERATOR",
                     "Node preferences only support the `In`, `NotIn`, `Exists`, `DoesNotExist`, `Gt` and `Lt` operators.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.KeyValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.KeyValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_CHARACTERS",
                     "Node keys may only contain alphanumeric characters, -, and _.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.ValuesValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.ValuesValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_CHARACTERS",
                     "Node values may only contain alphanumeric characters, -, and _.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.OperatorValid) != false) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.NodeAffinity?.RequiredDuringSchedulingIgnoredDuringExecution?.NodeSelectorTerms?.All(r => r.MatchExpressions?.All(p => p.OperatorValid) != false) != false))
             {
                 actionValidation.RecordError("NODE_AFFINITY_INVALID_OPERATOR",
                     "Node selectors only support the `In`, `NotIn`, `Exists`, `DoesNotExist`, `Gt` and `Lt` operators.");
             }
             
-            if (!deployment.All(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.WeightValid) != false))
+            if (!deployments.All(a => a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(r => r.WeightValid) != false))
             {
                 actionValidation.RecordError("POD_AFFINITY_WEIGHT",
                     "Pod affinities must have a weight between 1 and 100.");
@@ -91,7 +91,7 @@ namespace Octopus.Kubernetes
 
             // Only pod affinity keys are checked here. Values, operators and pod anti-affinity are
             // not validated.
-            if (!deployment.All(a =>
+            if (!deployments.All(a =>
                 a.Spec?.Template?.Spec?.Affinity?.PodAffinity?.PreferredDuringSchedulingIgnoredDuringExecution?.All(
                     r => r.PodAffinityTerm?.LabelSelector?.MatchExpressions?.All(p => p.KeyValid) != false) != false))
             {

@@ -19,13 +19,11 @@ namespace Octopus.Kubernetes
             // Each method group passed here only registers rules on the decoded resource, and the
             // decoder applies them. The result is the collected validation errors, so a new
             // resource kind needs its own registration method added to this list.
-            var resource = ManifestFileResourceDecoder.DecodeAndValidate(content, Errors.Builder,
+            return ManifestFileResourceDecoder.DecodeAndValidate(content, Errors.Builder,
                 DeploymentValidations,
                 PodValidations,
                 IngressValidation,
                 NetworkPolicyValidation);
-
-            return resource;
         }
 
         /// <summary>
@@ -44,7 +42,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.LivenessProbe?.FailureThresholdValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerLivenessFailureThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerLivenessFailureThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.LivenessProbe?.InitialDelaySecondsValid ?? true) ?? true,
@@ -52,7 +50,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.LivenessProbe?.InitialDelaySecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerLivenessInitialDelaySeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerLivenessInitialDelaySeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.LivenessProbe?.PeriodSecondsValid ?? true) ?? true,
@@ -60,7 +58,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.LivenessProbe?.PeriodSecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerLivenessPeriodSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerLivenessPeriodSeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.LivenessProbe?.TimeoutSecondsValid ?? true) ?? true,
@@ -68,7 +66,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.LivenessProbe?.TimeoutSecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerLivenessTimeoutSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerLivenessTimeoutSeconds(res.FileName, cont.Name));
 
             // Readiness probes also get a success-threshold check, which liveness probes here do
             // not.
@@ -78,7 +76,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.SuccessThresholdValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessSuccessThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessSuccessThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.FailureThresholdValid ?? true) ?? true,
@@ -86,7 +84,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.FailureThresholdValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessFailureThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessFailureThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.InitialDelaySecondsValid ?? true) ?? true,
@@ -94,7 +92,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.InitialDelaySecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessInitialDelaySeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessInitialDelaySeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.PeriodSecondsValid ?? true) ?? true,
@@ -102,7 +100,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.PeriodSecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessPeriodSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessPeriodSeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.TimeoutSecondsValid ?? true) ?? true,
@@ -110,7 +108,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.TimeoutSecondsValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessTimeoutSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessTimeoutSeconds(res.FileName, cont.Name));
 
             // A readiness probe that is present must name at least one handler: exec, httpGet or
             // tcpSocket. A container with no readiness probe at all passes.
@@ -122,7 +120,7 @@ namespace Octopus.Kubernetes
             // container name can be reported.
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe == null || c.ReadinessProbe.Exec != null || c.ReadinessProbe.HttpGet != null || c.ReadinessProbe.TcpSocket != null,
-                (cont, initial) => Errors.DeploymentContainerReadinessProbeHttpGetHandler(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessProbeHttpGetHandler(res.FileName, cont.Name));
 
             // Port, scheme and path are checked only when an httpGet handler exists. An exec or
             // tcpSocket probe skips these three rules.
@@ -132,7 +130,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.HttpGet?.PortValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessProbeHttpGetPort(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessProbeHttpGetPort(res.FileName, cont.Name));
 
 
             resource.AddValidation<Deployment>(
@@ -141,7 +139,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.HttpGet?.SchemeValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessProbeHttpGetScheme(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessProbeHttpGetScheme(res.FileName, cont.Name));
 
             resource.AddValidation<Deployment>(
                 a => a.Spec?.Template?.Spec?.Containers?.All(c => c.ReadinessProbe?.HttpGet?.PathValid ?? true) ?? true,
@@ -149,7 +147,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.HttpGet?.PathValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessProbeHttpGetPath(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessProbeHttpGetPath(res.FileName, cont.Name));
 
             // The TCP port is checked only when a tcpSocket handler exists.
             resource.AddValidation<Deployment>(
@@ -158,7 +156,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.ReadinessProbe?.TcpSocket?.PortValid ?? true,
-                (cont, initial) => Errors.DeploymentContainerReadinessProbeTcpSocketPort(initial.FileName, cont.Name));
+                (cont, res) => Errors.DeploymentContainerReadinessProbeTcpSocketPort(res.FileName, cont.Name));
 
             // Container name validity has no null guard on the container itself, so every listed
             // container is checked. An empty container list passes because All over no items is
@@ -169,7 +167,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.NameValid,
-                (cont, initial) => Errors.DeploymentContainerNameValueIsInvalid(initial.FileName));
+                (cont, res) => Errors.DeploymentContainerNameValueIsInvalid(res.FileName));
 
             // A container with no ports list passes, and otherwise every declared containerPort
             // must be valid.
@@ -179,7 +177,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.Ports?.All(v => v.ContainerPortValueValid) ?? true,
-                (cont, initial) => Errors.DeploymentContainerPortValueIsInvalid(initial.FileName));
+                (cont, res) => Errors.DeploymentContainerPortValueIsInvalid(res.FileName));
 
             // A container with no volume mounts passes, and otherwise every mount's name must be
             // valid.
@@ -189,7 +187,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Container>(
                 c => c.VolumeMounts?.All(v => v.NameValid) ?? true,
-                (cont, initial) => Errors.DeploymentContainerVolumeMountNameIsInvalid(initial.FileName));
+                (cont, res) => Errors.DeploymentContainerVolumeMountNameIsInvalid(res.FileName));
         }
 
         /// <summary>
@@ -206,7 +204,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.LivenessProbe?.FailureThresholdValid ?? true,
-                (cont, initial) => Errors.PodContainerLivenessFailureThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerLivenessFailureThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.LivenessProbe?.InitialDelaySecondsValid ?? true) ?? true,
@@ -214,7 +212,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.LivenessProbe?.InitialDelaySecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerLivenessInitialDelaySeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerLivenessInitialDelaySeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.LivenessProbe?.PeriodSecondsValid ?? true) ?? true,
@@ -222,7 +220,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.LivenessProbe?.PeriodSecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerLivenessPeriodSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerLivenessPeriodSeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.LivenessProbe?.TimeoutSecondsValid ?? true) ?? true,
@@ -230,7 +228,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.LivenessProbe?.TimeoutSecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerLivenessTimeoutSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerLivenessTimeoutSeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.SuccessThresholdValid ?? true) ?? true,
@@ -238,7 +236,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.SuccessThresholdValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessSuccessThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessSuccessThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.FailureThresholdValid ?? true) ?? true,
@@ -246,7 +244,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.FailureThresholdValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessFailureThreshold(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessFailureThreshold(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.InitialDelaySecondsValid ?? true) ?? true,
@@ -254,7 +252,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.InitialDelaySecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessInitialDelaySeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessInitialDelaySeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.PeriodSecondsValid ?? true) ?? true,
@@ -262,7 +260,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.PeriodSecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessPeriodSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessPeriodSeconds(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.TimeoutSecondsValid ?? true) ?? true,
@@ -270,7 +268,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.TimeoutSecondsValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessTimeoutSeconds(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessTimeoutSeconds(res.FileName, cont.Name));
 
             // A present readiness probe must have an exec, httpGet or tcpSocket handler. An absent
             // probe passes.
@@ -280,7 +278,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe == null || c.ReadinessProbe.Exec != null || c.ReadinessProbe.HttpGet != null || c.ReadinessProbe.TcpSocket != null,
-                (cont, initial) => Errors.PodContainerReadinessProbeHttpGetHandler(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessProbeHttpGetHandler(res.FileName, cont.Name));
 
             // The httpGet port, scheme and path are checked only when the probe uses httpGet.
             resource.AddValidation<Pods.Pod>(
@@ -289,7 +287,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.HttpGet?.PortValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessProbeHttpGetPort(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessProbeHttpGetPort(res.FileName, cont.Name));
 
 
             resource.AddValidation<Pods.Pod>(
@@ -298,7 +296,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.HttpGet?.SchemeValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessProbeHttpGetScheme(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessProbeHttpGetScheme(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.HttpGet?.PathValid ?? true) ?? true,
@@ -306,7 +304,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.HttpGet?.PathValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessProbeHttpGetPath(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessProbeHttpGetPath(res.FileName, cont.Name));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.ReadinessProbe?.TcpSocket?.PortValid ?? true) ?? true,
@@ -314,7 +312,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.ReadinessProbe?.TcpSocket?.PortValid ?? true,
-                (cont, initial) => Errors.PodContainerReadinessProbeTcpSocketPort(initial.FileName, cont.Name));
+                (cont, res) => Errors.PodContainerReadinessProbeTcpSocketPort(res.FileName, cont.Name));
 
             // Every listed container needs a valid name, and an empty list passes.
             resource.AddValidation<Pods.Pod>(
@@ -323,7 +321,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.NameValid,
-                (cont, initial) => Errors.PodContainerNameValueIsInvalid(initial.FileName));
+                (cont, res) => Errors.PodContainerNameValueIsInvalid(res.FileName));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.Ports?.All(v => v.ContainerPortValueValid) ?? true) ?? true,
@@ -331,7 +329,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.Ports?.All(v => v.ContainerPortValueValid) ?? true,
-                (cont, initial) => Errors.PodContainerPortValueIsInvalid(initial.FileName));
+                (cont, res) => Errors.PodContainerPortValueIsInvalid(res.FileName));
 
             resource.AddValidation<Pods.Pod>(
                 a => a.Spec?.Containers?.All(c => c.VolumeMounts?.All(v => v.NameValid) ?? true) ?? true,
@@ -339,7 +337,7 @@ namespace Octopus.Kubernetes
 
             resource.AddValidation<Resources.Pod.Container>(
                 c => c.VolumeMounts?.All(v => v.NameValid) ?? true,
-                (cont, initial) => Errors.PodContainerVolumeMountNameIsInvalid(initial.FileName));
+                (cont, res) => Errors.PodContainerVolumeMountNameIsInvalid(res.FileName));
         }
 
         /// <summary>
