@@ -148,10 +148,10 @@ namespace Octopus.Kubernetes.Resources
 
         public static bool IsVariableOrLessThanLength(this string input, int maxLength)
         {
-            var trimmedInput = input ?? "";
+            var text = input ?? "";
 
             // The length is measured on the untrimmed input, unlike the other checks.
-            return trimmedInput.Contains("#{") || trimmedInput.Length <= maxLength;
+            return text.Contains("#{") || text.Length <= maxLength;
         }
 
         public static bool IsEmptyVariableOrNumber(this string input, int min, int max)

@@ -68,7 +68,7 @@ namespace Octopus.Kubernetes.Resources.Ingress
                                 t.Hosts.NullTrimmedCollectionWithWhitespace()))
                 },
                 TlsCertificates = tls
-            }.Map(i => !i.HasValues() ? (Ingress)null : i);
+            }.Map(i => !i.HasValues() ? null : i);
         }
 
         /// <summary>
